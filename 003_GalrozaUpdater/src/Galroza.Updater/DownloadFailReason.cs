@@ -1,0 +1,11 @@
+namespace Galroza.Updater
+{
+	public enum DownloadFailReason
+	{
+		Cancelled,
+		VersionParseFailed,
+		HttpProblem,
+		LengthAndChecksumParseFailed,
+		LengthAndChecksumVerificationFailed
+	}
+}

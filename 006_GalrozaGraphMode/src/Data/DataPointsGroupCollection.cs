@@ -1,0 +1,8 @@
+using System.Collections.ObjectModel;
+
+namespace Galroza.GraphMode
+{
+    public class DataPointsGroupCollection : ObservableCollection<DataPointsGroup>
+    {
+    }
+}

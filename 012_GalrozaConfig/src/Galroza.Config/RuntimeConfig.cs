@@ -1,0 +1,9 @@
+using Newtonsoft.Json;
+
+namespace Galroza.Config
+{
+    public class RuntimeConfiguration
+    {
+        [JsonProperty("options")] public MachineOptions Options { get; set; }
+    }
+}

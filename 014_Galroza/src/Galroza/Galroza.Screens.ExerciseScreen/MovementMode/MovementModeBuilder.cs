@@ -1,0 +1,3 @@
+namespace Galroza.Screens.ExerciseScreen.MovementMode {
+    internal delegate IMovementMode MovementModeBuilder(string repSchemeName, IMovementModeCompatible parentViewModel);
+}

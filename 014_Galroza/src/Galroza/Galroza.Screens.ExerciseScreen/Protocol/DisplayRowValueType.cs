@@ -1,0 +1,8 @@
+namespace Galroza.Screens.ExerciseScreen.Protocol {
+    public enum DisplayRowValueType {
+        String,
+        Double,
+        Int,
+        TimeSpan
+    }
+}

@@ -1,0 +1,9 @@
+namespace Galroza.Screens.ExerciseScreen.MovementMode.Manual
+{
+    public class MarkerManualModeViewModel
+    {
+        public MarkerManualModeViewModel()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using Galroza.Screens.ExerciseScreen.ViewModel;
+using Galroza.Util.Wpf;
+
+namespace Galroza.Screens.ExerciseScreen
+{
+    public class MotorControlExerciseProxy : BindingProxy<MotorControlExerciseViewModel>
+    {
+    }
+}

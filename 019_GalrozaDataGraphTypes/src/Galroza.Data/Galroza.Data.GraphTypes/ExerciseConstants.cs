@@ -1,0 +1,7 @@
+namespace Galroza.Data.GraphTypes
+{
+    public static class ExerciseConstants
+    {
+        public const float WorkScale = 10;
+    }
+}

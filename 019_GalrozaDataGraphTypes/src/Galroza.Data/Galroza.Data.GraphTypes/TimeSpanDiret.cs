@@ -1,0 +1,12 @@
+using JetBrains.Annotations;
+
+namespace Galroza.Data.GraphTypes
+{
+    public enum Direction
+    {
+        NotSetYet,
+        Concentric,
+        Eccentric,
+        Static
+    }
+}

@@ -1,0 +1,8 @@
+namespace Galroza.Services.ForceCell.Bluetooth
+{
+	public enum BluetoothType
+	{
+		Paired,
+		Discoverable
+	}
+}

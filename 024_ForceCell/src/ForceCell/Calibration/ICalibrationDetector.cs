@@ -1,0 +1,10 @@
+using System;
+using System.ComponentModel;
+
+namespace Galroza.Services.ForceCell.Calibration
+{
+	public interface ICalibrationDetector : INotifyPropertyChanged, IDisposable
+	{
+		bool IsCalibrated { get; }
+	}
+}

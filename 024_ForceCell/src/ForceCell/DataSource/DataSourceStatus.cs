@@ -1,0 +1,10 @@
+namespace Galroza.Services.ForceCell.DataSource
+{
+	public enum DataSourceStatus
+	{
+		DoesNotExist,
+		AvailableToTry,
+		InUseByLoadCell,
+		InUseByMotorController
+	}
+}

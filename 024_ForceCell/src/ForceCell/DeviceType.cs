@@ -1,0 +1,9 @@
+namespace Galroza.Services.ForceCell
+{
+	public enum DeviceType
+	{
+		DevModeRng,
+		Bluetooth,
+		WiredUsb
+	}
+}

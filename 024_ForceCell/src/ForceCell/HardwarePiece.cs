@@ -1,0 +1,8 @@
+namespace Galroza.Services.ForceCell
+{
+    public enum HardwarePiece
+    {
+        LoadCell,
+        MotorController
+    }
+}

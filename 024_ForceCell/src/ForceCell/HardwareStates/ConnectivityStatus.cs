@@ -1,0 +1,10 @@
+namespace Galroza.Services.ForceCell.HardwareStates
+{
+	public enum ConnectivityStatus
+	{
+		Connecting,
+		Connected,
+		ConnectedButWarning,
+		ConnectionError
+	}
+}

@@ -1,0 +1,9 @@
+namespace Galroza.Services.ForceCell
+{
+	public interface ILogsRetrievable
+	{
+		string GetLogs();
+
+		string GetDebugLogs();
+	}
+}

@@ -1,0 +1,7 @@
+namespace Galroza.Services.ForceCell
+{
+	public interface IReaderIdentifier
+	{
+		string ReaderIdentifier { get; }
+	}
+}

@@ -1,0 +1,8 @@
+namespace Galroza.Services.ForceCell.Intervention
+{
+	internal enum ConnectivityType
+	{
+		FirstTime,
+		KnownDevice
+	}
+}

@@ -1,0 +1,8 @@
+namespace Galroza.Services.ForceCell.LoadCell.Connecting
+{
+	internal enum InitializationErrorType
+	{
+		NoDataRead,
+		DataReturnedOutOfRange
+	}
+}

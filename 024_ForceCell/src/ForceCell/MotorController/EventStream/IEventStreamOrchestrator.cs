@@ -1,0 +1,9 @@
+using System;
+
+namespace Galroza.Services.ForceCell.MotorController.EventStream
+{
+	public interface IEventStreamOrchestrator : IDisposable
+	{
+		IEventStreamAccumulatorControl EventStream { get; }
+	}
+}

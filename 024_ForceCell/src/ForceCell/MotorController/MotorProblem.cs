@@ -1,0 +1,12 @@
+namespace Galroza.Services.ForceCell.MotorController
+{
+	public enum MotorProblem
+	{
+		None,
+		NotInitialized,
+		AlarmRaised,
+		EstopTriggered,
+		NeedsHomeFinding,
+		HomeFindingError
+	}
+}

@@ -1,0 +1,9 @@
+using Galroza.Services.ForceCell.DataSource;
+
+namespace Galroza.Services.ForceCell.RememberedSource
+{
+	public interface IDataSourceParser
+	{
+		IDataReadWriteSource CreateDataSource(string deviceIdentifier);
+	}
+}

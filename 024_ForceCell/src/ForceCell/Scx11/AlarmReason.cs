@@ -1,0 +1,10 @@
+namespace Galroza.Services.ForceCell.Scx11
+{
+	public enum AlarmReason
+	{
+		None,
+		PanicStop,
+		DriverAlarm,
+		Unknown
+	}
+}

@@ -1,0 +1,7 @@
+namespace Galroza.Services.ForceCell.Scx11
+{
+	public interface IDeadManWait : IKillDeadManSwitch
+	{
+		void DeadManWait(decimal amountBeforeAdditionalTime);
+	}
+}

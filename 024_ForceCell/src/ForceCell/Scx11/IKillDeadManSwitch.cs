@@ -1,0 +1,7 @@
+namespace Galroza.Services.ForceCell.Scx11
+{
+	public interface IKillDeadManSwitch
+	{
+		void KillDeadManSwitch();
+	}
+}

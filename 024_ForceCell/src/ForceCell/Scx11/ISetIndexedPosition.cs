@@ -1,0 +1,7 @@
+namespace Galroza.Services.ForceCell.Scx11
+{
+	public interface ISetIndexedPosition
+	{
+		void SetIndexedPosition(int index, decimal position);
+	}
+}

@@ -1,0 +1,9 @@
+namespace Galroza.Services.ForceCell.Scx11
+{
+	public enum RunningStatus
+	{
+		NotRunning,
+		Running,
+		DeadmanState
+	}
+}

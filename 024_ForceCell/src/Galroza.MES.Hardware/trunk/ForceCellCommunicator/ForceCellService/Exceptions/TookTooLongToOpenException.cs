@@ -1,0 +1,11 @@
+using System;
+
+namespace Galroza.Services.ForceCell.Exceptions
+{
+    public class TookTooLongToOpenException : Exception
+    {
+        public TookTooLongToOpenException()
+        {
+        }
+    }
+}

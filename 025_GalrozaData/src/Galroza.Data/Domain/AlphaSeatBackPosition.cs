@@ -1,0 +1,7 @@
+namespace Galroza.Data.Domain
+{
+    public enum AlphaSeatBackPosition
+    {
+        Upright, Middle, LeanedBack, WhateverIsPreferred
+    }
+}

@@ -1,0 +1,7 @@
+namespace Galroza.Data.Domain
+{
+    internal enum CrossArmsPosition
+    {
+        NotUsed, Lower, Horizontal, Upper
+    }
+}

@@ -1,0 +1,8 @@
+namespace Galroza.Data.Domain
+{
+    public interface IProtocolLine
+    {
+        ProtocolType Protocol { get; }
+        int ProtocolParameter { get; }
+    }
+}

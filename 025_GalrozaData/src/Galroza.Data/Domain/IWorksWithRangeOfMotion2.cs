@@ -1,0 +1,9 @@
+namespace Galroza.Data.Domain
+{
+    public interface IWorksWithRangeOfMotion2
+    {
+        int LocationId { get; }
+        string MachineGuid { get; }
+        ExerciseType Exercise { get;  }
+    }
+}

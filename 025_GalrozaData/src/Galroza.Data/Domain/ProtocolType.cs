@@ -1,0 +1,10 @@
+namespace Galroza.Data.Domain
+{
+    public enum ProtocolType
+    {
+        Inroad,
+        Countdown,
+        TimeTrial,
+        Reps,
+    }
+}

@@ -1,0 +1,7 @@
+namespace Galroza.Data.Domain
+{
+    internal enum Pulley
+    {
+        Platform, PlatformWithRowingAttachment, Chest, Tower
+    }
+}

@@ -1,0 +1,7 @@
+namespace Galroza.Data.Domain
+{
+    internal enum SeatBottomPosition
+    {
+        FoldedDown, Flat, AngledUp, FlatOrAngledUp, NotUsed
+    }
+}

@@ -1,0 +1,8 @@
+using Prism.Events;
+
+namespace Galroza.Data.Events
+{
+    public class ExerciseSetSaved : PubSubEvent
+    {
+    }
+}

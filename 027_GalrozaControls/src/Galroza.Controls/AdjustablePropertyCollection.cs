@@ -1,0 +1,9 @@
+using System.Collections.ObjectModel;
+
+namespace Galroza.Controls
+{
+    public class AdjustablePropertyCollection : ObservableCollection<PipAdjustableProperty>
+    {
+
+    }
+}

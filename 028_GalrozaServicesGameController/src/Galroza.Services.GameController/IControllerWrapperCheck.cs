@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace Galroza.Services.GameController
+{
+    public interface IControllerWrapperCheck
+    {
+        Task CheckState();
+    }
+}

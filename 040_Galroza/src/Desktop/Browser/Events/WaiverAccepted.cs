@@ -1,0 +1,5 @@
+using Prism.Events;
+
+namespace Galroza.Events;
+
+public class WaiverAccepted : PubSubEvent;

@@ -1,0 +1,12 @@
+using Prism.Events;
+
+namespace Galroza.Events
+{
+    public class LicenseInitializationFinished : PubSubEvent
+    {
+    }
+
+    public class UpdateLicense : PubSubEvent
+    {
+    }
+}

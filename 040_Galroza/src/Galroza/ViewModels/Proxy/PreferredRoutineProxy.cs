@@ -1,0 +1,9 @@
+using Galroza.Util.Wpf;
+
+namespace Galroza.ViewModels.Proxy
+{
+	public class PreferredRoutineProxy : BindingProxy<PreferredRoutineScreenViewModel>
+	{
+		
+	}
+}

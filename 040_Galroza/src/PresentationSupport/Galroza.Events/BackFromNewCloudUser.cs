@@ -1,0 +1,8 @@
+using Prism.Events;
+
+namespace Galroza.Events
+{
+    public class BackFromNewCloudUser : PubSubEvent
+    {
+    }
+}

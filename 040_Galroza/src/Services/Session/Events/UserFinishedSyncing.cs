@@ -1,0 +1,6 @@
+using Galroza.Internal;
+using Prism.Events;
+
+namespace Galroza.Events;
+
+public class UserFinishedSyncing : PubSubEvent<UserSetupSyncType>;
