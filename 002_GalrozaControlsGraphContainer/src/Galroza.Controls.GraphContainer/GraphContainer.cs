@@ -112,6 +112,14 @@ namespace Galroza.Controls.GraphContainer
             base.OnApplyTemplate();
             Graph = GetTemplateChild("PART_Graph") as Graph ??
                     throw new Exception("CANNOT GET GRAPH!  DIE IN A FUCKING FIRE!");
+
+            if (Sets != null)
+            {
+                foreach (var set in Sets)
+                {
+                    AddGraphLine(set);
+                }
+            }
         }
 
         private Graph Graph { get; set; }
@@ -190,6 +198,11 @@ namespace Galroza.Controls.GraphContainer
 
         private void AdjustZValues()
         {
+            if (Graph == null)
+            {
+                return;
+            }
+
             var index = 100;
             foreach (var kvp in Sets.OrderBy(s => s.Set.Set.ExerciseDate))
             {
@@ -210,6 +223,11 @@ namespace Galroza.Controls.GraphContainer
 
         private void AddGraphLine(ColoredExerciseSet set)
         {
+            if (Graph == null)
+            {
+                return;
+            }
+
             var data = IsOutput
                 ? set.Set.Set.DetailedData.ToTimeSpanDataPoints(ProtocolNumberCrunching.MakeNextOutputPoint)
                 : set.Set.Set.DetailedData.ToTimeSpanDataPoints();
@@ -234,6 +252,11 @@ namespace Galroza.Controls.GraphContainer
 
         private void RemoveGraphLine(ColoredExerciseSet set)
         {
+            if (Graph == null)
+            {
+                return;
+            }
+
             _setToSpans.Remove(set);
             _setToYValues.Remove(set);
 
@@ -248,6 +271,11 @@ namespace Galroza.Controls.GraphContainer
 
         private void UpdateGraphValues()
         {
+            if (Graph == null)
+            {
+                return;
+            }
+
             var dataSpans = _setToSpans.Values.Any()
                 ? (System.Collections.Generic.IEnumerable<TimeSpan>)_setToSpans.Values
                 : new[] { TimeSpan.FromMinutes(1) };

@@ -29,7 +29,7 @@ namespace Galroza.GraphMode.Parts
 			new ObservableCollection<HighPerformanceLineSegmentData>();
 
 		private int _currentSegmentIndex = -1;
-		private Direction _currentDirection = Direction.NEITHER;
+		private Direction _currentDirection = Direction.NotSetYet;
 		private bool _disposed;
 
 		#endregion
@@ -183,7 +183,7 @@ namespace Galroza.GraphMode.Parts
 				nameof(InitialDirection),
 				typeof(Direction),
 				typeof(ConcentricEccentricGraphLine),
-				new PropertyMetadata(Direction.NEITHER)
+				new PropertyMetadata(Direction.NotSetYet)
 			);
 
 		#endregion
@@ -191,7 +191,7 @@ namespace Galroza.GraphMode.Parts
 		private bool ShouldBeInNewSubSegment(TimeSpanDataPoint dataPoint)
 		{
 			return UseSecondaryColor &&
-			       _currentDirection != Direction.NEITHER &&
+			       _currentDirection != Direction.NotSetYet &&
 			       dataPoint.Direction != _currentDirection;
 		}
 
@@ -204,14 +204,14 @@ namespace Galroza.GraphMode.Parts
 
 			switch (direction)
 			{
-				case Direction.UP:
+				case Direction.Eccentric:
 					return StrokeColor;
 
-				case Direction.DOWN:
+				case Direction.Concentric:
 					return SecondaryStrokeColor;
 
-				case Direction.NEITHER:
-				case Direction.DONT_KNOW:
+				case Direction.NotSetYet:
+				case Direction.Static:
 				default:
 					return defaultColor;
 			}
@@ -222,7 +222,7 @@ namespace Galroza.GraphMode.Parts
 			_currentSegmentLocalPointsIndex = 0;
 			_currentSubSegmentIndex = 0;
 			_currentGlobalPointsIndex = 0;
-			_currentDirection = Direction.NEITHER;
+			_currentDirection = Direction.NotSetYet;
 		}
 
 		private void UpdateSegmentProperties(HighPerformanceLineSegmentData segment)
@@ -240,11 +240,11 @@ namespace Galroza.GraphMode.Parts
 					var startOffset = ((SceneSegment)subSegment).PointCollectionStartOffset;
 					var endOffset = startOffset + subSegment.Points.Count;
 
-					var d = Direction.NEITHER;
+					var d = Direction.NotSetYet;
 
 					for (var i = startOffset; i < endOffset; i++)
 					{
-						if (DataPoints[i].Direction != Direction.NEITHER)
+						if (DataPoints[i].Direction != Direction.NotSetYet)
 						{
 							d = DataPoints[i].Direction;
 							break;
@@ -320,8 +320,8 @@ namespace Galroza.GraphMode.Parts
 
 			_currentDirection = dataPoint.Direction;
 
-			if (oldDirection == Direction.NEITHER &&
-				_currentDirection != Direction.NEITHER)
+			if (oldDirection == Direction.NotSetYet &&
+				_currentDirection != Direction.NotSetYet)
 			{
 				UpdateSegmentProperties(GetCurrentSegment());
 			}
@@ -419,7 +419,7 @@ namespace Galroza.GraphMode.Parts
 		{
 			if (_segments.Count == 0)
 			{
-				SetupNextSegment(0, 0, Direction.NEITHER);
+				SetupNextSegment(0, 0, Direction.NotSetYet);
 			}
 		}
 
@@ -652,7 +652,7 @@ namespace Galroza.GraphMode.Parts
 
 			if (_segments.Count > 0)
 			{
-				SetupNextSubSegment(_segments[0], 0, Direction.NEITHER);
+				SetupNextSubSegment(_segments[0], 0, Direction.NotSetYet);
 			}
 		}
 

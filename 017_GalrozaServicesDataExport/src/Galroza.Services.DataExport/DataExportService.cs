@@ -38,6 +38,7 @@ namespace Galroza.Services.DataExport
             writer.Configuration.RegisterClassMap<ExerciseSetRecordMap>();
             writer.Configuration.QuoteAllFields = true;
             writer.WriteHeader<ExerciseSetRecord>();
+            writer.NextRecord();
 
             int numUsers = 0;
             int numExercisesTotal = 0;
@@ -65,7 +66,7 @@ namespace Galroza.Services.DataExport
         }
 
         // Returns the number of rows written for the user
-        private int WriteUserData(IStatelessSession session, User user, string clientName, ICsvWriter csvWriter, int currentUser, IProgress<(char, int, int, int)> progress)
+        private int WriteUserData(IStatelessSession session, User user, string clientName, IWriter csvWriter, int currentUser, IProgress<(char, int, int, int)> progress)
         {
             var c = 0;
 
@@ -105,7 +106,7 @@ namespace Galroza.Services.DataExport
                         record.Finished = set.TimeTrialFinished;
                         break;
 
-                    case ProtocolType.RepBased:
+                    case ProtocolType.Reps:
                         record.NumReps = set.ProtocolParameter;
 
                         var eventStreamData = set.ReadEventStreamData();
@@ -117,6 +118,7 @@ namespace Galroza.Services.DataExport
 
                 ++c;
                 csvWriter.WriteRecord(record);
+                csvWriter.NextRecord();
             }
 
             return c;

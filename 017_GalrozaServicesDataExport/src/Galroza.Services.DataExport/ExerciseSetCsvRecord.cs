@@ -30,13 +30,13 @@ namespace Galroza.Services.DataExport
         public string UniqueClientId { get; set; }
     }
 
-    public sealed class ExerciseSetRecordMap : CsvClassMap<ExerciseSetRecord>
+    public sealed class ExerciseSetRecordMap : ClassMap<ExerciseSetRecord>
     {
         public ExerciseSetRecordMap()
         {
             Map(m => m.ClientName).Name("Client");
             Map(m => m.UniqueClientId).Name("Client ID");
-            Map(m => m.Date).Name("ExerciseDate").TypeConverterOption("MM/dd/yyyy hh\\:mm\\:ss tt");
+            Map(m => m.Date).Name("ExerciseDate").TypeConverterOption.Format("MM/dd/yyyy hh\\:mm\\:ss tt");
             Map(m => m.ExerciseName).Name("Exercise");
             Map(m => m.ProtocolName).Name("Protocol");
             Map(m => m.MovementMode).Name("Movement Mode");
@@ -49,13 +49,13 @@ namespace Galroza.Services.DataExport
             Map(m => m.PauseAfterStartPosition).Name("Pause After Start Position");
             Map(m => m.NumReps).Name("# of Reps");
             Map(m => m.InroadPercentage).Name("Inroad %");
-            Map(m => m.CountdownTimer).Name("Countdown Timer").TypeConverterOption("mm\\:ss");
+            Map(m => m.CountdownTimer).Name("Countdown Timer").TypeConverterOption.Format("mm\\:ss");
             Map(m => m.OutputLimit).Name("Output Limit");
             Map(m => m.Finished).Name("Finished");
-            Map(m => m.ElapsedTime).Name("Exercise Time").TypeConverterOption("mm\\:ss\\.ff");
-            Map(m => m.Intensity).Name("Intensity").TypeConverterOption("F0");
+            Map(m => m.ElapsedTime).Name("Exercise Time").TypeConverterOption.Format("mm\\:ss\\.ff");
+            Map(m => m.Intensity).Name("Intensity").TypeConverterOption.Format("F0");
             Map(m => m.Max).Name("Max");
-            Map(m => m.Output).Name("Output").TypeConverterOption("F0");
+            Map(m => m.Output).Name("Output").TypeConverterOption.Format("F0");
             Map(m => m.Notes).Name("Notes");
         }
     }

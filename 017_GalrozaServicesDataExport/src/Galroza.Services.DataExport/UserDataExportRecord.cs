@@ -13,7 +13,7 @@ namespace Galroza.Services.DataExport
         public string LastWorkout { get; set; }
     }
 
-    public sealed class UserDataExportRecordMap : CsvClassMap<UserDataExportRecord>
+    public sealed class UserDataExportRecordMap : ClassMap<UserDataExportRecord>
     {
         public UserDataExportRecordMap()
         {

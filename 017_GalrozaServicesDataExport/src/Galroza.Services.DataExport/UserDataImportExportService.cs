@@ -31,6 +31,7 @@ namespace Galroza.Services.DataExport
                 var users = userDao.GetAll();
 
                 csvWriter.WriteHeader<UserDataExportRecord>();
+                csvWriter.NextRecord();
                 foreach (var user in users)
                 {
                     var latestExerciseTime =
@@ -48,6 +49,7 @@ namespace Galroza.Services.DataExport
                         LastWorkout = lastWorkout
                     };
                     csvWriter.WriteRecord(record);
+                    csvWriter.NextRecord();
                 }
 
                 return System.Threading.Tasks.Task.FromResult($"Exported {users.Count} users to {filePath}");
@@ -76,6 +78,8 @@ namespace Galroza.Services.DataExport
                     var userDao = factory.Get<UserDao>();
                     return userDao.RunInTransaction(() =>
                     {
+                        csvReader.Read();
+                        csvReader.ReadHeader();
                         while (csvReader.Read())
                         {
                             var userRecord = csvReader.GetRecord<UserDataExportRecord>();

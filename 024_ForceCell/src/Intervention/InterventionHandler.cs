@@ -99,7 +99,7 @@ namespace Galroza.Services.ForceCell.Intervention
 
                 case ConnectivityAttemptStatus.InitializationFailed:
                     if (failure.FailureReason is InitializationException ex &&
-                        ex.Type == InitializationType.NoWeightDataRead)
+                        ex.Type == InitializationErrorType.NoDataRead)
                     {
                         return HandleLoadCellNoDataRead(failure);
                     }

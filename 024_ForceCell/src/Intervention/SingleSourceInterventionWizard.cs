@@ -70,9 +70,9 @@ namespace Galroza.Services.ForceCell.Intervention
 
             //The Com Port that had been remembered no longer exists in the list of available serial ports.
             //trying reset won't hurt even if they've tried it before.
-            if (LoadCellState.RememberedSourceDoesNotExist(assumeBluetooth:false))
+            if (LoadCellState.RememberedSourceDoesNotExist(false))
             {
-                if (LoadCellState.RememberedSourceDoesNotExist(assumeBluetooth: false) &&
+                if (LoadCellState.RememberedSourceDoesNotExist(false) &&
                     DataSourceState.OtherSourcesToTry(LoadCellState.RememberedSource) && !IsBluetooth(LoadCellState.RememberedSource))
                 {
                     IncrementSolutionCounter(AssumedProblem.ComPortsChanged);
@@ -84,7 +84,7 @@ namespace Galroza.Services.ForceCell.Intervention
 
             if (!IsBluetooth(LoadCellState.RememberedSource))
             {
-                if (LoadCellState.DidNotExist(assumeBluetooth:false))
+                if (LoadCellState.DidNotExist(false))
                 {
                     //COM port doesn't exist.  Solution is to use the discover button
                     IncrementSolutionCounter(AssumedProblem.LaurelOnlyNoComPort);
@@ -100,7 +100,7 @@ namespace Galroza.Services.ForceCell.Intervention
                 }
 
                 //electrical interference = load cell issue
-                if (LoadCellState.WasElectricalInterference(assumeBluetooth: false))
+                if (LoadCellState.WasElectricalInterference(false))
                 {
                     IncrementSolutionCounter(AssumedProblem.LoadCellElectricalInterference);
                     ShowInstructions(AssumedProblem.LoadCellElectricalInterference);
@@ -111,7 +111,7 @@ namespace Galroza.Services.ForceCell.Intervention
             //bluetooth stuff
             if (IsBluetooth(LoadCellState.RememberedSource))
             {
-                if (LoadCellState.RememberedSourceDoesNotExist(assumeBluetooth:false))
+                if (LoadCellState.RememberedSourceDoesNotExist(false))
                 {
                     IncrementSolutionCounter(AssumedProblem.RememberedBluetoothDoesNotExist);
                     ShowInstructions(AssumedProblem.RememberedBluetoothDoesNotExist);
@@ -155,7 +155,7 @@ namespace Galroza.Services.ForceCell.Intervention
 
             if (assumedProblem == AssumedProblem.UncategorizedProblem)
             {
-                var debugInfo = LoadCellState.ListFailures("Force");
+                var debugInfo = LoadCellState.ListFailures("Force", false);
                 InstructionSteps = new ObservableCollection<string>
                 {
                     $"Please e-mail helpdesk@support.example and we will walk you through reconnecting to your GALROZA machine.  Please send us a screenshot of this.\n\n{debugInfo}"
@@ -227,7 +227,7 @@ namespace Galroza.Services.ForceCell.Intervention
 
         public void NextAction()
         {
-            LoadCellState.BeginConnecting(letUserSelect: false);
+            LoadCellState.BeginConnecting(false);
         }
         
         private void OnPropertyChanged([CallerMemberName] string propertyName = null)

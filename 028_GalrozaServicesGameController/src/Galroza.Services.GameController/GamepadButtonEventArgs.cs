@@ -12,7 +12,19 @@ namespace Galroza.Services.GameController
         GoBack,
         Home,
         MoveToKnownPosition,
-        ThirdButton
+        ThirdButton,
+        A = GoForward,
+        B = GoBack,
+        Y = ThirdButton,
+        LeftShoulder = IncreaseSpeed,
+        RightShoulder = DecreaseSpeed,
+        Start = Home,
+        Up = MoveMotorForward,
+        Down = MoveMotorBackward,
+        Forward = MoveMotorForward,
+        Back = MoveMotorBackward,
+        Right = MoveMotorForward,
+        Left = MoveMotorBackward
     }
 
     public class GamepadButtonEventArgs : EventArgs

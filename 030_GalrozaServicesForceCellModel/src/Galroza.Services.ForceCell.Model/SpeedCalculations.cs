@@ -6,7 +6,7 @@ namespace Galroza.Services.ForceCell.Model
     public static class SpeedCalculations
     {
         public static decimal? CalculateNecessarySpeed(
-            decimal distance,
+            this decimal distance,
             decimal accelerationTime,
             decimal decelerationTime,
             decimal startingSpeed,
@@ -39,7 +39,7 @@ namespace Galroza.Services.ForceCell.Model
         /// <param name="runningSpeed">The speed the machine runs at.</param>
         /// <returns>Whether the running speed can be reached, and the total time of the movement.</returns>
         public static (bool canReachSpeed, decimal time) CalculateTimeForSpeed(
-            decimal distance,
+            this decimal distance,
             decimal accelerationTime,
             decimal decelerationTime,
             decimal startingSpeed,

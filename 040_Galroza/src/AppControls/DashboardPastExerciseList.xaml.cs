@@ -22,8 +22,6 @@ namespace Galroza.AppControls
 {
 	public partial class DashboardPastExerciseList
 	{
-		private DashboardPastExerciseList SelfReference;
-
 		public DashboardPastExerciseList()
 		{
 			InitializeComponent();

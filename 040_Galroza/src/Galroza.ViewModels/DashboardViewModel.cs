@@ -21,6 +21,7 @@ using JetBrains.Annotations;
 using Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
+using BindableBase = Prism.Mvvm.BindableBase;
 
 namespace Galroza.ViewModels
 {

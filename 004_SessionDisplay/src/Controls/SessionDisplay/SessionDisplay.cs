@@ -66,6 +66,7 @@ namespace Galroza.Controls.SessionDisplay
             if (newValue != null)
             {
                 AddListeners(newValue);
+                UpdateSourceAndSelection(newValue.Sessions, newValue.CurrentSession);
             }
         }
 
@@ -121,7 +122,30 @@ namespace Galroza.Controls.SessionDisplay
         {
             base.OnApplyTemplate();
 
+            if (_selector != null)
+            {
+                _selector.SelectionChanged -= SelectorSelectionChanged;
+            }
+
             _selector = GetTemplateChild("PART_ComboBox") as Selector;
+            if (_selector != null)
+            {
+                _selector.SelectionChanged += SelectorSelectionChanged;
+            }
+
+            if (SessionManager != null)
+            {
+                UpdateSourceAndSelection(SessionManager.Sessions, SessionManager.CurrentSession);
+            }
+        }
+
+        private void SelectorSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var session = _selector.SelectedItem;
+            if (session != null && session != SessionManager?.CurrentSession && SelectedSessionChangedCommand?.CanExecute(session) == true)
+            {
+                SelectedSessionChangedCommand.Execute(session);
+            }
         }
     }
 }

@@ -15,12 +15,12 @@ namespace Galroza.Services.GameController.Common
                 .TakeUntil(controller.ButtonReleases(buttonType));
         }
 
-        public static IObservable<EventPattern<GamepadButtonEventArgs>> ContinuePressed(IControllerWrapperEvents controller)
+        public static IObservable<EventPattern<GamepadButtonEventArgs>> ContinuePressed(this IControllerWrapperEvents controller)
         {
             return controller.ButtonPresses(ButtonType.A);
         }
 
-        public static IObservable<EventPattern<GamepadButtonEventArgs>> BackPressed(IControllerWrapperEvents controller)
+        public static IObservable<EventPattern<GamepadButtonEventArgs>> BackPressed(this IControllerWrapperEvents controller)
         {
             return controller.ButtonReleases(ButtonType.B);
         }

@@ -8,7 +8,7 @@ namespace Galroza.Services.GameController.Common
 {
     public static class CommonButtonCases
     {
-        public static IDisposable DecreaseSpeed(IControllerWrapperEvents controller, IMotorController motorController, Action action = null)
+        public static IDisposable DecreaseSpeed(this IControllerWrapperEvents controller, IMotorController motorController, Action action = null)
         {
             return ButtonObservables.DecreaseSpeed(controller)
                 .Do(evt =>
@@ -37,7 +37,7 @@ namespace Galroza.Services.GameController.Common
                 }).Subscribe();
         }
 
-        public static IDisposable IncreaseSpeed(IControllerWrapperEvents controller, IMotorController motorController, Action action = null)
+        public static IDisposable IncreaseSpeed(this IControllerWrapperEvents controller, IMotorController motorController, Action action = null)
         {
             return ButtonObservables.IncreaseSpeed(controller)
                 .Do(evt =>
@@ -75,7 +75,7 @@ namespace Galroza.Services.GameController.Common
                 .Subscribe();
         }
 
-        public static IDisposable MoveToPointViaButton(IControllerWrapperEvents controller, IMotorController motorController, ButtonType buttonType, decimal position)
+        public static IDisposable MoveToPointViaButton(this IControllerWrapperEvents controller, IMotorController motorController, ButtonType buttonType, decimal position)
         {
             var ds = new MoveToPointSubscription(controller, motorController, buttonType, position);
             ds.Subscribe();

@@ -54,7 +54,7 @@ namespace Galroza.GraphMode.Parts
         }
 
         public static readonly DependencyProperty DirectionProperty =
-            DependencyProperty.Register("Direction", typeof(Direction), typeof(MaxHighlights), new PropertyMetadata(Direction.None));
+            DependencyProperty.Register("Direction", typeof(Direction), typeof(MaxHighlights), new PropertyMetadata(Direction.NotSetYet));
 
         public Direction Direction
         {
@@ -89,8 +89,8 @@ namespace Galroza.GraphMode.Parts
                 !IsLoaded ||
                 Math.Abs(usableWidth) < 0.0001 ||
                 double.IsNaN(usableWidth) ||
-                Direction == Direction.None ||
-                Direction == Direction.Mixed)
+                Direction == Direction.NotSetYet ||
+                Direction == Direction.Bidirectional)
             {
                 return;
             }

@@ -3,9 +3,9 @@ using System.Linq;
 
 using Galroza.Data.GraphTypes;
 
-namespace Galroza.GraphMode.Extensions
+namespace Galroza.Data.GraphTypes
 {
-    public static class TimeSpanDataPointCollectionExtensions
+    public static partial class TimeSpanDataPointCollectionExtensions
     {
         /// <summary>
         /// Returns the reading latencies of a given collection in milliseconds.

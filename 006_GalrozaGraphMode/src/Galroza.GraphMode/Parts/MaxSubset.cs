@@ -219,7 +219,7 @@ namespace Galroza.GraphMode.Parts
                                                       {
                                                           low = ~low;
 
-                                                          if (low == DataPoints.Count)
+                                                          if (low == pointCollection.Points.Count)
                                                           {
                                                               low -= 1;
                                                           }

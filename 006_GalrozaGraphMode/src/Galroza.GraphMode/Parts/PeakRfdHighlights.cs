@@ -33,7 +33,7 @@ namespace Galroza.GraphMode.Parts
                                                                        }));
             DirectionProperty = DependencyProperty.Register("Direction",
                 typeof(Direction),
-                typeof(PeakRfdHighlights), new PropertyMetadata(Direction.All));
+                typeof(PeakRfdHighlights), new PropertyMetadata(Direction.Bidirectional));
             DefaultStyleKeyProperty.OverrideMetadata(typeof(PeakRfdHighlights),
                 new FrameworkPropertyMetadata(typeof(PeakRfdHighlights)));
         }
@@ -82,7 +82,7 @@ namespace Galroza.GraphMode.Parts
                 _highlightsGrid == null ||
                 !IsLoaded ||
                 Math.Abs(actualWidth) < 0.0001 ||
-                double.IsNaN(actualWidth) || Direction == Direction.All || Direction == Direction.Stationary)
+                double.IsNaN(actualWidth) || Direction == Direction.Bidirectional || Direction == Direction.Static)
             {
                 return;
             }

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Galroza.Common.Annotations;
+using JetBrains.Annotations;
 using Galroza.Data.Domain;
 
 namespace Galroza.Screens.ExerciseScreen.MovementMode

@@ -14,7 +14,7 @@ using Galroza.Util.Wpf.Extensions;
 
 namespace Galroza.Screens.ExerciseScreen.Protocol
 {
-    public class TimeTrialProtocol : ProtocolBase, IAdjustProtocolParameter
+    public class TimeTrialProtocol : ProtocolBase, IProtocol, IAdjustProtocolParameter
     {
         public ProtocolType Type { get; } = ProtocolType.TimeTrial;
 
@@ -51,7 +51,7 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
             
             ForceGraphParts = new ObservableCollection<GraphPartBase>
             {
-                BuildVerticalLine(true, GalrozaColors.GoalLineBrush, ViewModel.SetValues, nameof(ViewModel.SetValues.PreviousTime)),
+                BuildVerticalLine(true, GalrozaColors.GoalLineBrush, ViewModel.SetValues, nameof(ViewModel.SetValues.PreviousTime), 5, 3),
                 parts[DefaultProtocolPart.GhostCarForce],
                 parts[DefaultProtocolPart.RegularForce],
             };
@@ -59,8 +59,8 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
             
             OutputGraphParts = new ObservableCollection<GraphPartBase>
             {                         
-                BuildHorizontalLine(false, GalrozaColors.TheEndBrush, this, nameof(ParameterValue)),
-                BuildVerticalLine(false, GalrozaColors.GoalLineBrush, ViewModel.SetValues, nameof(ViewModel.SetValues.PreviousTime)),   
+                BuildHorizontalLine(false, GalrozaColors.TheEndBrush, this, nameof(ParameterValue), 8, 4),
+                BuildVerticalLine(false, GalrozaColors.GoalLineBrush, ViewModel.SetValues, nameof(ViewModel.SetValues.PreviousTime), 5, 3),   
                 parts[DefaultProtocolPart.GhostCarOutput],
                 parts[DefaultProtocolPart.RegularOutput]
             };

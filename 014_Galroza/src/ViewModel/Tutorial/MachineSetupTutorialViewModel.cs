@@ -8,8 +8,8 @@ namespace Galroza.Screens.ExerciseScreen.Tutorial
     using Galroza.Screens.ExerciseScreen.MovementMode;
     using Galroza.Screens.ExerciseScreen.MovementMode.Static;
     using Galroza.Screens.ExerciseScreen.SetPositions;
-    using Prism.Commands;
-    using Prism.Mvvm;
+    using global::Prism.Commands;
+    using global::Prism.Mvvm;
 
     /// <summary>
     ///     View model dealing with the MachineSetupTutorial.  This tutorial is shown for a select

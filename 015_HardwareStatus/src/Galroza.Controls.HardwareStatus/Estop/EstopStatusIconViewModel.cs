@@ -126,7 +126,7 @@ namespace Galroza.Controls.HardwareStatus.Estop
                 () => ((DelegateCommand) ClickCommand).RaiseCanExecuteChanged());
         }
 
-        public (string regionName, NavigationParameters Parameters) WhereToNavigateTo { get; private set; }
+        public (string, NavigationParameters) WhereToNavigateTo { get; private set; }
 
         public ICommand ClickCommand { get; }
 

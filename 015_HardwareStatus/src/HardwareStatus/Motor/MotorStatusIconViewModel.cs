@@ -17,7 +17,7 @@ namespace Galroza.Controls.HardwareStatus.Motor
     {
         public string Label { get => _label; private set => SetProperty(ref _label, value); }
         public IconStatus Status { get => _status; private set => SetProperty(ref _status, value, () => (ClickCommand as DelegateCommand)?.RaiseCanExecuteChanged()); }
-        public (string Target, NavigationParameters Parameters) WhereToNavigateTo { get; private set; }
+        public (string, NavigationParameters) WhereToNavigateTo { get; private set; }
 
         public ICommand ClickCommand { get; }
 

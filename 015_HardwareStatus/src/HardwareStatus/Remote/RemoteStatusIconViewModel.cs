@@ -13,7 +13,7 @@ namespace Galroza.Controls.HardwareStatus.Remote
     {
         public string Label { get => _label; private set => SetProperty(ref _label, value); }
         public IconStatus Status { get => _status; private set => SetProperty(ref _status, value, () => (ClickCommand as global::Prism.Commands.DelegateCommand)?.RaiseCanExecuteChanged()); }
-        public (string Target, NavigationParameters Parameters) WhereToNavigateTo { get; private set; }
+        public (string, NavigationParameters) WhereToNavigateTo { get; private set; }
 
         public ICommand ClickCommand { get; }
 

@@ -5,7 +5,7 @@ using JetBrains.Annotations;
 
 namespace Galroza.Data.GraphTypes
 {
-    public static class TimeSpanDataPointCollectionExtensions
+    public static partial class TimeSpanDataPointCollectionExtensions
     {
         public static IEnumerable<IEnumerable<TimeSpanDataPoint>> GetRuns(
             [NotNull] this IEnumerable<TimeSpanDataPoint> points, Direction direction)
@@ -35,7 +35,8 @@ namespace Galroza.Data.GraphTypes
                             foundMinPoint = true;
                             foundSection = true;
                         }
-                        lastPoint = point;
+                        else
+                            lastPoint = point;
                     }
 
                     if (foundMinPoint)

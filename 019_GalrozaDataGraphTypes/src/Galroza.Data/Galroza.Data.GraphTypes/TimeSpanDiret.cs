@@ -7,6 +7,8 @@ namespace Galroza.Data.GraphTypes
         NotSetYet,
         Concentric,
         Eccentric,
-        Static
+        Static,
+        Bidirectional,
+        Unknown = NotSetYet
     }
 }

@@ -2,8 +2,8 @@ namespace Galroza.Infrastructure
 {
     using Galroza.Data.Domain;
     using Galroza.Services.ForceCell.Model;
-    using Prism.Commands;
-    using Prism.Events;
+    using global::Prism.Commands;
+    using global::Prism.Events;
     using System.Collections.Generic;
     
     public static class ApplicationCommands
@@ -24,7 +24,7 @@ namespace Galroza.Infrastructure
 
 namespace Galroza.Infrastructure.Extensions
 {
-    using Prism.Events;
+    using global::Prism.Events;
     
     public static class EventAggregatorExtensions
     {
@@ -51,7 +51,7 @@ namespace Galroza.Infrastructure.Events
 {
     using Galroza.Data.Domain;
     using Galroza.Services.ForceCell.Model;
-    using Prism.Events;
+    using global::Prism.Events;
     using System.Collections.Generic;
     
     public class MachineTypeReady : PubSubEvent
@@ -285,6 +285,26 @@ namespace Galroza.Infrastructure
         NotInUse = 4,
 
         Unknown = 5,
+
+        Okay = WorkingAsExpected,
+
+        Ok = WorkingAsExpected,
+
+        Available = WorkingAsExpected,
+
+        Caution = Warning,
+
+        InProgress = Connecting,
+
+        Offline = Connecting,
+
+        NotApplied = Error,
+
+        Unavailable = Error,
+
+        Disconnected = NotInUse,
+
+        Idle = 6,
     }
     
     public static class PrismConstants

@@ -5,6 +5,14 @@ namespace Galroza.Services.ForceCell.HardwareStates
 		Connecting,
 		Connected,
 		ConnectedButWarning,
-		ConnectionError
+		ConnectionError,
+		Available = Connected,
+		Ok = Connected,
+		Broken = ConnectedButWarning,
+		Unable = Connecting,
+		Uninitialized = Connecting,
+		Unused = ConnectionError,
+		ConnectError = ConnectionError,
+		NotConnected
 	}
 }

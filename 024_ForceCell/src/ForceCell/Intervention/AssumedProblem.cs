@@ -20,6 +20,8 @@ namespace Galroza.Services.ForceCell.Intervention
         HomeFindingRequired,
         Rs232MotorControllerNoComPort,
         Rs232MotorControllerUnableToRead,
-        RemoteRequiresComputerRestart
+        RemoteRequiresComputerRestart,
+        ControllerNeedsRestart = RemoteRequiresComputerRestart,
+        ControllerNotConnected = RemoteNotPluggedIn
     }
 }

@@ -7,6 +7,7 @@ namespace Galroza.Services.ForceCell.MotorController
 		AlarmRaised,
 		EstopTriggered,
 		NeedsHomeFinding,
-		HomeFindingError
+		HomeFindingError,
+		NeverHominginOrZeroing = NeedsHomeFinding
 	}
 }

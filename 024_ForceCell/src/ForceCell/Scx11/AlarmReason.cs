@@ -5,6 +5,10 @@ namespace Galroza.Services.ForceCell.Scx11
 		None,
 		PanicStop,
 		DriverAlarm,
-		Unknown
+		Unknown,
+		NoAlarm = None,
+		EStop = PanicStop,
+		ExceededCurrentSafetyThreshold = DriverAlarm,
+		ExceededTensionSafetyThreshold
 	}
 }

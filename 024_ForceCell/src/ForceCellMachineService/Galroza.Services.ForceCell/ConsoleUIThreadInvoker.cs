@@ -19,6 +19,7 @@ namespace Galroza.Services.ForceCell
         public ConsoleUiThreadInvoker()
         {
             _timer = new Timer();
+            _timer.Elapsed += (sender, args) => TimedOut?.Invoke(this, EventArgs.Empty);
         }
 
         public void InvokeOnUiThread(Action callToRun)

@@ -18,7 +18,7 @@ namespace Galroza.Services.ForceCell
             Logger?.AddLog(LogLinePrefix != null ? $"{LogLinePrefix} {message}" : message);
         }
 
-        protected void AddLogLine(string message, ref int numLogged, int maxNumToLog)
+        protected void AddLogLine(string message, ref int numLogged, int maxNumToLog = MaxLogsPerType)
         {
             if (numLogged >= maxNumToLog && !(Logger?.Verbose ?? false)) return;
             AddLogLine(message);

@@ -97,7 +97,7 @@ namespace Galroza.Services.ForceCell.Intervention
         internal static bool ShowExceptionMessage<TDeviceCommunication>(HardwareFindResult<TDeviceCommunication> currentFailureFindResult) where TDeviceCommunication : IReaderIdentifier
         {
             return currentFailureFindResult.FailureReason != null && (currentFailureFindResult.FailureReason.GetType() == typeof(System.Exception) ||
-                   currentFailureFindResult.FailureReason is Util.Exceptions.ShouldNeverHappenException ||
+                   currentFailureFindResult.FailureReason is Galroza.Util.Exceptions.ShouldNeverHappenException ||
                    currentFailureFindResult.FailureReason is InitializationException ||
                    currentFailureFindResult.FailureReason is System.InvalidOperationException);
         }

@@ -147,9 +147,9 @@ namespace Galroza.Services.ForceCell.Scx11
             _tcs.SetResult(completedNaturally);
         }
 
-        protected SequenceBase(IMotorControllerState controllerState, bool treatAsSequence)
+        protected SequenceBase(IMotorControllerState controllerState, bool forceReceive)
         {
-            _treatAsSequence = treatAsSequence;
+            _treatAsSequence = forceReceive;
             MotorControllerState = controllerState;
             _totalCount++;
             RandomId = _totalCount;

@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Globalization;
 using Galroza.Services.ForceCell.Jank;
+using Galroza.Services.ForceCell.LoadCell;
 
 namespace Galroza.Services.ForceCell.Laurel
 {

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Data.Common;
+using NHibernate.Engine;
 using Galroza.Data.Domain;
 using Galroza.Util;
 using Newtonsoft.Json;
@@ -32,9 +34,9 @@ namespace Galroza.Data.CustomType
             return x.GetHashCode();
         }
 
-        public object NullSafeGet(IDataReader rs, string[] names, object owner)
+        public object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
         {
-            var obj = NHibernateUtil.BinaryBlob.NullSafeGet(rs, names[0]);
+            var obj = NHibernateUtil.BinaryBlob.NullSafeGet(rs, names[0], session);
             
             if (obj == null)
             {
@@ -49,7 +51,7 @@ namespace Galroza.Data.CustomType
            return JsonConvert.DeserializeObject<ObservableCollection<RoutineExercise>>(Gzip.Decompress(input));
         }
 
-        public void NullSafeSet(IDbCommand cmd, object value, int index)
+        public void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
         {
             byte[] bestFitRep = null;
             
@@ -58,7 +60,7 @@ namespace Galroza.Data.CustomType
                 bestFitRep = Serialize(exerciseCollection);
             }
 
-            NHibernateUtil.BinaryBlob.NullSafeSet(cmd, bestFitRep, index);
+            NHibernateUtil.BinaryBlob.NullSafeSet(cmd, bestFitRep, index, session);
         }
 
         private static byte[] Serialize(ObservableCollection<RoutineExercise> input)

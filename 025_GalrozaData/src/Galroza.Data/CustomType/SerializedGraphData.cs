@@ -1,6 +1,8 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Data.Common;
+using NHibernate.Engine;
 using Galroza.Data.GraphTypes;
 using Galroza.Util;
 using Newtonsoft.Json;
@@ -31,9 +33,9 @@ namespace Galroza.Data.CustomType
             return x.GetHashCode();
         }
 
-        public object NullSafeGet(IDataReader rs, string[] names, object owner)
+        public object NullSafeGet(DbDataReader rs, string[] names, ISessionImplementor session, object owner)
         {
-            var obj = (byte[]) NHibernate.NHibernateUtil.BinaryBlob.NullSafeGet(rs, names[0]);
+            var obj = (byte[]) NHibernate.NHibernateUtil.BinaryBlob.NullSafeGet(rs, names[0], session);
              
             if (obj == null)
             {
@@ -43,7 +45,7 @@ namespace Galroza.Data.CustomType
             return obj.DeserializeAsGraphData();
         }
 
-        public void NullSafeSet(IDbCommand cmd, object value, int index)
+        public void NullSafeSet(DbCommand cmd, object value, int index, ISessionImplementor session)
         {
             byte[] bestFitRep = null;
             
@@ -52,7 +54,7 @@ namespace Galroza.Data.CustomType
                 bestFitRep = exerciseCollection.Serialize();
             }
              
-            NHibernateUtil.BinaryBlob.NullSafeSet(cmd, bestFitRep, index);
+            NHibernateUtil.BinaryBlob.NullSafeSet(cmd, bestFitRep, index, session);
         }
 
         public object DeepCopy(object value)

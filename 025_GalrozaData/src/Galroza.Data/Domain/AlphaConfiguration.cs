@@ -8,7 +8,7 @@ namespace Galroza.Data.Domain
 
         public bool IsMetronomeHorizontal { get; } = true;
 
-        public AlphaConfiguration(AlphaSeatBackPosition seatBackPosition)
+        public AlphaConfiguration(AlphaSeatBackPosition seatBackPosition = AlphaSeatBackPosition.WhateverIsPreferred)
         {
             SeatBackPosition = seatBackPosition;
             MachineSetupDescription = BuildMachineSetupDescription();
@@ -22,7 +22,7 @@ namespace Galroza.Data.Domain
             };
         }
 
-        public List<(string deviceSettingName, string deviceSettingValue)> MachineSetupDescription { get; }
+        public List<(string, string)> MachineSetupDescription { get; }
 
         public bool ReverseNumbers { get; }
 

@@ -1,5 +1,4 @@
 using Galroza.Services.ForceCell.Model;
-using Galroza.Services.ForceCell.Model.Serialization;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;

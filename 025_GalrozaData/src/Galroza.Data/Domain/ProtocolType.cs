@@ -6,5 +6,11 @@ namespace Galroza.Data.Domain
         Countdown,
         TimeTrial,
         Reps,
+        Time,
+        None,
+        Manual,
+        EnduranceRF,
+        PoundsOnDisplay,
+        Static,
     }
 }

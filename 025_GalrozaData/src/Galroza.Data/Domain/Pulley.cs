@@ -2,6 +2,7 @@ namespace Galroza.Data.Domain
 {
     internal enum Pulley
     {
-        Platform, PlatformWithRowingAttachment, Chest, Tower
+        Platform, PlatformWithRowingAttachment, Chest, Tower,
+        UpperArmsGreenLongRopeAndLightBlueStrap, LargeUpwardPulley, RoundPulleyAboveHip, LowerPulleyWithRopeAndNormalStrap
     }
 }

@@ -80,14 +80,14 @@ namespace Galroza.Data.Extensions
                 exerciseSet => Direction.Bidirectional);
         }
 
-        public static Direction AutoModeDefaultDirection(LoopingRepSequenceData sequenceData, bool positiveIsConcentric)
+        public static Direction AutoModeDefaultDirection(this LoopingRepSequenceData sequenceData, bool positiveIsConcentric)
         {
             return sequenceData == null 
                        ? Direction.Bidirectional 
                        : (sequenceData.StartIsConcentric(positiveIsConcentric) ? Direction.Concentric : Direction.Eccentric);
         }
 
-        public static string AutoModeSpeed(LoopingRepSequenceData data, int defaultSpeed)
+        public static string AutoModeSpeed(this LoopingRepSequenceData data, int defaultSpeed)
         {
             if (data == null)
             {

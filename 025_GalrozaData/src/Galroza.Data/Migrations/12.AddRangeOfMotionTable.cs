@@ -14,8 +14,8 @@ namespace Galroza.Data.Migrations
                 .WithColumn("HardwareRevision".ToUpperInvariant()).AsInt32().WithDefaultValue(0).NotNullable() // HardwareRevision
                 .WithColumn("Exercise".ToUpperInvariant()).AsInt32().NotNullable() // Exercise
                 .WithColumn("User_id".ToUpperInvariant()).AsInt32().ForeignKey("fk_rangeofmotion_user_id", "User", "Id".ToUpperInvariant()) // User_Id
-                .WithColumn("StartPosition".ToUpperInvariant()).AsDecimal(3, 5) // StartPosition
-                .WithColumn("EndPosition".ToUpperInvariant()).AsDecimal(3, 5) // EndPosition
+                .WithColumn("StartPosition".ToUpperInvariant()).AsDecimal(5, 3) // StartPosition
+                .WithColumn("EndPosition".ToUpperInvariant()).AsDecimal(5, 3) // EndPosition
                 .WithColumn("LastUpdate".ToUpperInvariant()).AsDateTime() // LastUpdate
                 .WithColumn("LastCloudUpdate".ToUpperInvariant()).AsDateTime().NotNullable().WithDefaultValue(DateTime.MinValue) // LastCloudUpdate
                 ;

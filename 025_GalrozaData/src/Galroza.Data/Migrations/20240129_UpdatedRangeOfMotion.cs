@@ -16,8 +16,8 @@ namespace Galroza.Data.Migrations
                 .WithColumn("LocationId".ToUpperInvariant()).AsInt32().WithDefaultValue(0).NotNullable()
                 .WithColumn("RangeType".ToUpperInvariant()).AsString(40).WithDefaultValue("Automatic").NotNullable()
                 .WithColumn("Exercise".ToUpperInvariant()).AsInt32().NotNullable()
-                .WithColumn("StartPosition".ToUpperInvariant()).AsDecimal(3, 5)
-                .WithColumn("EndPosition".ToUpperInvariant()).AsDecimal(3, 5)
+                .WithColumn("StartPosition".ToUpperInvariant()).AsDecimal(5, 3)
+                .WithColumn("EndPosition".ToUpperInvariant()).AsDecimal(5, 3)
                 .WithColumn("Confirmed".ToUpperInvariant()).AsInt16().NotNullable()
                 .WithColumn("DateCreated".ToUpperInvariant()).AsDateTime().NotNullable()
                 .WithColumn("DateSynced".ToUpperInvariant()).AsDateTime().NotNullable().WithDefaultValue(DateTime.MinValue);

@@ -22,7 +22,7 @@ namespace Galroza.Data.Extensions
             string indexName,
             params (string columnName, bool ascending)[] columns)
         {
-            var index = migration.Create.Index(indexName.ToUpperInvariant()).OnTable(tableName);
+            ICreateIndexOnColumnSyntax index = migration.Create.Index(indexName.ToUpperInvariant()).OnTable(tableName);
             foreach (var (columnName, ascending) in columns)
             {
                 index = ascending ?

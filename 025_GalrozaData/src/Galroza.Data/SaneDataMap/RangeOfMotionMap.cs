@@ -1,4 +1,5 @@
 using Galroza.Data.Domain;
+using Galroza.Data.Domain.Legacy;
 using FluentNHibernate.Mapping;
 
 namespace Galroza.Data.SaneDataMap

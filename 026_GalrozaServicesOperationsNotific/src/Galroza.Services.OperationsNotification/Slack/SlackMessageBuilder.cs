@@ -114,6 +114,18 @@ namespace Galroza.Services.OperationsNotification.Slack
             return num == 1 ? singular : plural;
         }
 
+        private static readonly TimeSpan LookBackForNewProblems = TimeSpan.FromDays(1);
+
+        public static IBlock[] BuildStatusMessageBlocks(SlackState state, Model.LocationData locationData)
+        {
+            return GenerateBlocksForLocation(state.CountProblems(), locationData, state.MachineInfo)
+                .Concat(state.Categories.Select(category => (IBlock)new SectionBlock
+                {
+                    text = GenerateBlurbForCategory(category.Key, category.Value, LookBackForNewProblems)
+                }))
+                .ToArray();
+        }
+
         public static string BuildStatusMessageText(SlackState state, Model.LocationData locationData)
         {
             var totalProblems = state.CountProblems();

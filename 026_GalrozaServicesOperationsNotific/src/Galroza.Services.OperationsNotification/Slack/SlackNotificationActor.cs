@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Akka.Actor;
-using Akka.DI.Core;
+using Akka.DependencyInjection;
 using Akka.Persistence;
 using Galroza.Config;
 using Galroza.Data;
@@ -208,7 +208,7 @@ namespace Galroza.Services.OperationsNotification.Slack
 
         internal static Props Props(ActorSystem system)
         {
-            return system.DI().Props<SlackNotificationActor>();
+            return DependencyResolver.For(system).Props<SlackNotificationActor>();
         }
     }
 }

@@ -19,8 +19,8 @@ namespace Galroza.Screens.MainShell
     using Galroza.Services.Session.Events;
     using Galroza.Util.Wpf.Extensions;
     using Galroza.Util.Wpf.VisualTreeLinq;
-    using Prism.Events;
-    using Prism.Mvvm;
+    using global::Prism.Events;
+    using global::Prism.Mvvm;
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
@@ -48,7 +48,7 @@ namespace Galroza.Screens.MainShell
             _sessionManager = sessionManager;
             InitializeComponent();
             Transition = "LeftTransition";
-            InstallCommand = new Prism.Commands.DelegateCommand(() => eventAggregator.GetEvent<InstallControllerDriver>().Publish());
+            InstallCommand = new global::Prism.Commands.DelegateCommand(() => eventAggregator.GetEvent<InstallControllerDriver>().Publish());
             Unloaded += (sender, args) =>
                         {
                             if (_controllerDetection != null)

@@ -7,7 +7,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
-using Galroza.Data.Database.Models.EF;
 
 namespace Galroza.Screens.MainShell
 {

@@ -9,7 +9,7 @@ namespace Galroza.Utils.Exercise
 {
 	public static class ExerciseSetTools
 	{
-		public static async Task SaveWithRefreshedData(ExerciseSet set, bool useSavedComparison, IEventAggregator eventAggregator, IExerciseSetDataService dataService)
+		public static async Task SaveWithRefreshedData(this ExerciseSet set, bool useSavedComparison, IEventAggregator eventAggregator, IExerciseSetDataService dataService)
 		{
 			// Get current fields from set to send back into DB
 			var notes = set.Notes;

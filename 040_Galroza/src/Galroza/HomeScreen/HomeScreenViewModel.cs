@@ -20,7 +20,7 @@ public class HomeScreenViewModel : BindableBase
         AutomaticUpdateService updateService,
         IEventAggregator eventAggregator,
         LicenseStatus licenseStatus,
-        IFlashBarViewModel[] flashBars)
+        params IFlashBarViewModel[] flashBars)
     {
         UpdateService = updateService;
         LicenseStatus = licenseStatus;

@@ -3,7 +3,6 @@ using Galroza.Config;
 using Galroza.Util;
 using Galroza.Util.Extensions;
 using Galroza.Util.Wpf.Extensions;
-using Config;
 using Prism.Commands;
 
 namespace Galroza.ViewModels

@@ -8,7 +8,6 @@ using Galroza.Events;
 using Galroza.Model;
 using Galroza.Services.DataExport;
 using Galroza.Services.ForceCell.HardwareStates;
-using Galroza.Services.ForceCell.Model.Commands;
 using Galroza.Services.ForceCell.MotorController;
 using Galroza.Util.Extensions;
 using Galroza.Util.NotifyException;

@@ -21,7 +21,7 @@ namespace Galroza
     internal class Program
     {
         private readonly GalrozaStateMachine _fsm;
-        private readonly Prism.Events.IEventAggregator _eventAggregator;
+        private readonly global::Prism.Events.IEventAggregator _eventAggregator;
         private readonly ExitWrapper _exitWrapper;
         private readonly ISpoolingMailer _mailer;
         private readonly WindowOrchestrationService _windowOrchestrator;
@@ -30,7 +30,7 @@ namespace Galroza
         private readonly ControllerWrapperCheckTask _controllerJob;
         private bool _isClosingAll;
 
-        public Program(CombinedAutomaticUpdateTask updateJob, ControllerWrapperCheckTask controllerJob, AppLifetimeWorkScheduler scheduler, GalrozaStateMachine fsm, Prism.Events.IEventAggregator eventAggregator, ExitWrapper exitWrapper, ISpoolingMailer mailer,
+        public Program(CombinedAutomaticUpdateTask updateJob, ControllerWrapperCheckTask controllerJob, AppLifetimeWorkScheduler scheduler, GalrozaStateMachine fsm, global::Prism.Events.IEventAggregator eventAggregator, ExitWrapper exitWrapper, ISpoolingMailer mailer,
             WindowOrchestrationService windowOrchestrator)
         {
             _updateJob = updateJob;

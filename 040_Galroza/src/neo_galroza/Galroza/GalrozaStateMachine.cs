@@ -62,7 +62,9 @@ using Galroza.Util.NotifyException;
 using Galroza.ViewModels;
 using Galroza.WorkScheduler;
 using Google.Apis.Auth.OAuth2.Requests;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
+using Unity.Lifetime;
 using NHibernate;
 using Newtonsoft.Json;
 using Prism.Events;
@@ -70,6 +72,9 @@ using Serilog;
 using Windows.System;
 using ActionExtensions = Galroza.Util.Wpf.Extensions.ActionExtensions;
 using Extensions = Galroza.Util.Extensions.ExceptionExtensions;
+using FilePaths = Galroza.Services.FilePaths;
+using RangeOfMotion = Galroza.Services.ForceCell.Model.RangeOfMotion;
+using User = Galroza.Data.Domain.User;
 
 namespace Galroza;
 
@@ -136,6 +141,7 @@ public class GalrozaStateMachine
         SubscribeExerciseScreenEvents();
         SubscribeLoginWithClientIdEvents();
         SubscribeSignUpFlowEvents();
+        SubscribeSessionEvents();
 
         _eventAggregator.GetEvent<ReadyForDashboard>().Subscribe(ShowDashboardDlg);
 
@@ -205,6 +211,115 @@ public class GalrozaStateMachine
             SetCurrentSessionUser(user);
             DetermineNextLoginStep();
         });
+    }
+
+    private void SubscribeSessionEvents()
+    {
+        _eventAggregator.GetEvent<RoutineScreenFinished>().Subscribe(routine =>
+        {
+            CurrentSession!.StartRoutine(routine);
+            ContinueRoutine();
+        });
+        _eventAggregator.GetEvent<RoutineNeedsSaving>().Subscribe(routine =>
+        {
+            CurrentSession!.CurrentRoutine = routine;
+            CurrentSession.RoutineEditType = RoutineEditType.EditRoutine;
+        });
+        _eventAggregator.GetEvent<BackFromRoutineScreen>().Subscribe(() =>
+        {
+            if (CurrentSession!.IncludeDashboard)
+            {
+                _eventAggregator.GetEvent<ReadyForDashboard>().Publish();
+                return;
+            }
+
+            _eventAggregator.GetEvent<ReadyForHomeScreen>().Publish();
+        });
+        _eventAggregator.GetEvent<NextAfterExercise>().Subscribe(() =>
+        {
+            if (CurrentSession!.MoveToNextExercise())
+            {
+                ContinueRoutine();
+                return;
+            }
+
+            _eventAggregator.GetEvent<ReadyForWorkoutSummary>().Publish();
+        });
+        _eventAggregator.GetEvent<BackFromExercise>().Subscribe(() =>
+        {
+            if (CurrentSession!.MoveToPreviousExercise())
+            {
+                ContinueRoutine();
+                return;
+            }
+
+            _eventAggregator.GetEvent<BeganEditingRoutine>().Publish();
+        });
+        _eventAggregator.GetEvent<EndedRoutine>().Subscribe(
+            () => _eventAggregator.GetEvent<ReadyForWorkoutSummary>().Publish()
+        );
+        _eventAggregator.GetEvent<CurrentSessionEnded>().Subscribe(() =>
+        {
+            SessionManager.EndCurrentSession();
+            if (CurrentSession is null)
+            {
+                _eventAggregator.GetEvent<ReadyForHomeScreen>().Publish();
+                return;
+            }
+
+            ContinueSession();
+        });
+        _eventAggregator.GetEvent<SessionSwitched>().Subscribe(session =>
+        {
+            if (session is null || session == CurrentSession)
+            {
+                return;
+            }
+
+            _eventAggregator.GetEvent<SessionSwitching>().Publish();
+            SessionManager.UpdateCurrentSession(session);
+            ContinueSession();
+        });
+        _eventAggregator.GetEvent<LogoutAllSessions>().Subscribe(
+            () => _eventAggregator.GetEvent<ReadyForHomeScreen>().Publish()
+        );
+        _eventAggregator.GetEvent<BackToSignupEntryPoint>().Subscribe(() =>
+        {
+            if (SessionManager.SignupEntryPoint == SignupEntryPoint.LocalSignup)
+            {
+                _eventAggregator.GetEvent<ReadyForHomeScreen>().Publish();
+                return;
+            }
+
+            _eventAggregator.GetEvent<WantSingleUserSession>().Publish();
+        });
+        _eventAggregator.GetEvent<NewClientSignUpFinished>().Subscribe(() =>
+        {
+            CurrentSession!.MarkAsNotEditing();
+            _eventAggregator.GetEvent<UserIsLoggedIn>().Publish();
+        });
+    }
+
+    private void ContinueSession()
+    {
+        if (CurrentSession.CurrentRoutine is null || !CurrentSession.CurrentRoutine.IsStarted)
+        {
+            _eventAggregator.GetEvent<ReadyForRoutineScreen>().Publish();
+            return;
+        }
+
+        ContinueRoutine();
+    }
+
+    private void ContinueRoutine()
+    {
+        if (CurrentSession.CurrentRoutine.IsFinished)
+        {
+            _eventAggregator.GetEvent<ReadyForWorkoutSummary>().Publish();
+            return;
+        }
+
+        _eventAggregator.GetEvent<ReadyForExerciseScreen>().Publish(CurrentSession.GetCurrentExerciseBlueprint().Exercise);
     }
 
     private void SubscribePastDataUserSyncEvents()
@@ -367,8 +482,8 @@ public class GalrozaStateMachine
                     MachineOptions
                 ),
                 () => _eventAggregator.GetEvent<MigrationCheckNeeded>().Publish(),
-                heading: "Migrating Data",
-                showImmediately: false
+                title: "Migrating Data",
+                autoFinish: false
             )
         );
         ShowTransitioningContent(times);
@@ -394,8 +509,8 @@ public class GalrozaStateMachine
             new TaskListDisplayViewModel(
                 Container.Resolve<DataFixer>(),
                 () => _eventAggregator.GetEvent<MigrationCheckNeeded>().Publish(),
-                heading: "Updating Data",
-                showImmediately: false
+                title: "Updating Data",
+                autoFinish: false
             )
         );
         ShowTransitioningContent(times);
@@ -414,7 +529,7 @@ public class GalrozaStateMachine
             newSet.ProtocolParameter = routineExercise.ProtocolParameter;
         }
 
-        exerciseService.PreparePreviousExerciseSet(newSet, rememberClientName: false);
+        exerciseService.PreparePreviousExerciseSet(newSet, matchOnProtocol: false);
 
         var stateMachine = Container.Resolve<LoadCellStateMachine>();
 
@@ -546,7 +661,7 @@ public class GalrozaStateMachine
                 Routine.GetRoutinesForMachine(MachineOptions.MachineType),
                 Container.Resolve<ExerciseSelectionService>(),
                 existing,
-                backLabel: CurrentSession.RoutineBackLabel
+                screenBackLabel: CurrentSession.RoutineBackLabel
             )
         );
         ShowTransitioningContent(preferred);
@@ -812,7 +927,7 @@ public class GalrozaStateMachine
 
     private void RunPostExitTool(string commandToRun)
     {
-        RunnableTools.PostExitTool(commandToRun, backup: false);
+        RunnableTools.PostExitTool(commandToRun, requiresAdmin: false);
         ExitTheSoftware();
     }
 
@@ -864,7 +979,7 @@ public class GalrozaStateMachine
         {
             if (!await CheckCloudConnectivity())
             {
-                _eventAggregator.GetEvent<ShowLocalSignUpDisabled>().Publish(SignupDisabledReason.NoInternet);
+                _eventAggregator.GetEvent<ShowLocalSignUpDisabled>().Publish(SignupDisabledReason.ComputerIsOffline);
                 return;
             }
 
@@ -872,7 +987,7 @@ public class GalrozaStateMachine
         }
         else
         {
-            _eventAggregator.GetEvent<ShowLocalSignUpDisabled>().Publish(SignupDisabledReason.NotConfigured);
+            _eventAggregator.GetEvent<ShowLocalSignUpDisabled>().Publish(SignupDisabledReason.CloudNotSetup);
         }
     }
 
@@ -1246,8 +1361,8 @@ public class GalrozaStateMachine
             new TaskListDisplayViewModel(
                 new LoginProcessor(this, response),
                 () => _eventAggregator.GetEvent<UserFinishedSyncing>().Publish(syncType),
-                heading: heading,
-                showImmediately: false
+                title: heading,
+                autoFinish: false
             )
         );
         ShowTransitioningContent(times);

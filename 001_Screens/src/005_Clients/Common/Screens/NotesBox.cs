@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using Galroza.Data.Domain;
 using Galroza.Util.Wpf.VisualTreeLinq;

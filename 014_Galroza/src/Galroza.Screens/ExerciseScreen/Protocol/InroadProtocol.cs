@@ -119,7 +119,7 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
 			return ViewModel.SetValues.Intensity >= ViewModel.SetValues.PreviousIntensity;
 		}
 
-		public ProtocolType Type => ProtocolType.ConstantInroad;
+		public ProtocolType Type => ProtocolType.Inroad;
 
 		public void OnSelected()
 		{
@@ -154,7 +154,7 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
 
 		protected override int DetermineParameterValue(ExerciseSet set)
 		{
-			if (set != null && set.Protocol == ProtocolType.ConstantInroad)
+			if (set != null && set.Protocol == ProtocolType.Inroad)
 				return set.ProtocolParameter;
 
 			return DefaultGreenZone;

@@ -13,7 +13,6 @@ using Galroza.Services.ForceCell.Model;
 using Galroza.Services.ForceCell.MotorController;
 using Galroza.Services.ForceCell.MotorController.EventStream;
 using Galroza.Services.ForceCell.Orchestrator;
-using Galroza.Services.ForceCell.Test;
 using Galroza.Services.GameController;
 using Galroza.Util.Abstractions;
 

@@ -10,7 +10,6 @@ using Galroza.Screens.ExerciseScreen.Protocol;
 using Galroza.Screens.ExerciseScreen.ViewModel.ExerciseProgress;
 using Galroza.Screens.ExerciseScreen.ViewModel.Metronome;
 using Galroza.Services.ForceCell.Statistics;
-using Galroza.Services.ForceCell.Test;
 
 namespace Galroza.Screens.ExerciseScreen.ViewModel {
     public interface IExerciseViewModel : INotifyPropertyChanged {

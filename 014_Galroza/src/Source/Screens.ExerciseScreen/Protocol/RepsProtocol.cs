@@ -57,7 +57,7 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
             object sender, PropertyChangedEventArgs e
         )
         {
-            if (e.PropertyName != nameof(ViewModel.MovementMode))
+            if (e.PropertyName != nameof(MotorControlExerciseViewModel.MovementMode))
             {
                 return;
             }
@@ -327,7 +327,7 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
                 MovementModeData.DecelerationTime,
                 MovementModeData.StartingSpeed.InchesPerSecond,
                 MovementModeData.StartToEndSpeed.InchesPerSecond
-            ).timeInSeconds;
+            ).time;
 
             var doublePassTime = SpeedCalculations.CalculateTimeForSpeed(
                 length,
@@ -335,7 +335,7 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
                 MovementModeData.DecelerationTime,
                 MovementModeData.StartingSpeed.InchesPerSecond,
                 MovementModeData.EndToStartSpeed.InchesPerSecond
-            ).timeInSeconds;
+            ).time;
 
             var estimatedTime = TimeSpan.FromSeconds(
                 (double) ((singlePassTime + doublePassTime +

@@ -44,7 +44,7 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
         {
             switch (args.PropertyName)
             {
-                case nameof(IAdjustProtocolParameter.ParameterValue):
+                case nameof(IProtocol.ParameterValue):
                     OnParameterChanged();
                     break;
             }
@@ -81,7 +81,7 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
             }
 
             // Load from session
-            if (set.Protocol == ProtocolType.CountdownProtocol && !set.IsTransient())
+            if (set.Protocol == ProtocolType.Countdown && !set.IsTransient())
             {
                 return set.ProtocolParameter;
             }
@@ -123,7 +123,7 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
         #endregion
 
         public TimeSpan TimerSecondsAsSpan => TimeSpan.FromSeconds(ParameterValue);
-        public ProtocolType Type => ProtocolType.CountdownProtocol;
+        public ProtocolType Type => ProtocolType.Countdown;
 
         #region IOnSelectedProtocol implementation
         public void OnSelected()
@@ -181,12 +181,12 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
 
             ForceGraphParts = new ObservableCollection<Galroza.GraphMode.Parts.GraphPartBase> {
                 BuildVerticalLine(
-                    isDashed: true,
-                    strokeBrush: GalrozaColors.TheEndBrush,
-                    collectionOwner: this,
-                    dataPropertyName: nameof(TimerSecondsAsSpan),
-                    topMargin: 5,
-                    strokeThickness: 3
+                    true,
+                    GalrozaColors.TheEndBrush,
+                    this,
+                    nameof(TimerSecondsAsSpan),
+                    5,
+                    3
                 ),
                 partList[DefaultProtocolPart.GhostCarForce],
                 partList[DefaultProtocolPart.RegularForce]
@@ -196,21 +196,21 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
             OutputGraphParts = new ObservableCollection<GraphPartBase>
             {
                 BuildVerticalLine(
-                    isDashed: true,
-                    strokeBrush: GalrozaColors.TheEndBrush,
-                    collectionOwner: this,
-                    dataPropertyName: nameof(TimerSecondsAsSpan),
-                    topMargin: 5,
-                    strokeThickness: 3
+                    true,
+                    GalrozaColors.TheEndBrush,
+                    this,
+                    nameof(TimerSecondsAsSpan),
+                    5,
+                    3
                 ),
                 partList[DefaultProtocolPart.GhostCarOutput],
                 BuildHorizontalLine(
-                    isDashed: false,
-                    strokeBrush: GalrozaColors.GoalLineBrush,
-                    viewModel: ViewModel.SetValues,
-                    dataPropertyName: nameof(ISetValues.PreviousOutput),
-                    topMargin: 8,
-                    strokeThickness: 4
+                    false,
+                    GalrozaColors.GoalLineBrush,
+                    ViewModel.SetValues,
+                    nameof(ViewModel.SetValues.PreviousOutput),
+                    8,
+                    4
                 ),
                 partList[DefaultProtocolPart.RegularOutput]
             };

@@ -5,6 +5,7 @@ using Galroza.Data.GraphTypes;
 using Galroza.GraphMode.Parts;
 using Galroza.Model.Wpf;
 using Galroza.Screens.ExerciseScreen.ViewModel;
+using Galroza.Services.ForceCell.Statistics;
 using Galroza.UI.Converters;
 using Galroza.Util.Wpf.Extensions;
 
@@ -31,14 +32,14 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
                     visibilityConverter: visibilityConverter,
                     direction: Direction.Concentric,
                     color: GalrozaColors.Concentric,
-                    visiblePropertyName: nameof(IGraphParams.ConcentricHighlightsVisible)
+                    visiblePropertyName: nameof(viewModel.GraphParams.ConcentricHighlightsVisible)
                 );
                 partList[DefaultProtocolPart.EccentricHighlights] = BuildMaxHighlights(
                     viewModel: viewModel,
                     visibilityConverter: visibilityConverter,
                     direction: Direction.Eccentric,
                     color: GalrozaColors.Eccentric,
-                    visiblePropertyName: nameof(IGraphParams.EccentricHighlightsVisible)
+                    visiblePropertyName: nameof(viewModel.GraphParams.EccentricHighlightsVisible)
                 );
 
                 partList[DefaultProtocolPart.ConcentricInroad] = BuildAutomaticInroadDisplay(

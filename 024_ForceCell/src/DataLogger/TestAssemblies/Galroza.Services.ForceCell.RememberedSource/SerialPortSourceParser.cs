@@ -19,7 +19,7 @@ namespace Galroza.Services.ForceCell.RememberedSource
         {
             if (IsRemembered(deviceArgument))
             {
-                return (true, new SerialPortDataSource(ParseDeviceArgument(deviceArgument)).Wrap());
+                return (true, LoggingDataReadWriteSource.Wrap(new SerialPortDataSource(ParseDeviceArgument(deviceArgument))));
             }
 
             return (false, null);

@@ -59,7 +59,7 @@ namespace Galroza.Services.ForceCell.LoadCell.States
                         if (_context.Logger.IsInteresting)
                         {
                             NotifyExceptionConditionally(() =>
-                                new Util.NotifyException.NotifyExceptionEventArgs(
+                                new Galroza.Util.NotifyException.NotifyExceptionEventArgs(
                                     "Interesting Communications Board Detection",
                                     new Exception(_context.Logger.Log)),
                                 _interestingDetectionOptions);

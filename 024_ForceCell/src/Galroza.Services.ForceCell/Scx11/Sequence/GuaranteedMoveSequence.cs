@@ -81,6 +81,7 @@ namespace Galroza.Services.ForceCell.Scx11
 
                     FinishSequence(true);
                     break;
+                case MotorControllerEventType.EstopTriggered:
                 case MotorControllerEventType.ControlStop:
                 case MotorControllerEventType.Alarm:
                     FinishSequence(false);
@@ -100,6 +101,7 @@ namespace Galroza.Services.ForceCell.Scx11
                     throw new ArgumentOutOfRangeException($"Guaranteed Move Sequence should never get a: {e.EventType} event!");
                 case MotorControllerEventType.SpeedSet:
                 case MotorControllerEventType.GotMaxSpeed:
+                case MotorControllerEventType.BeginRemoteMove:
                     break;
             }
         }

@@ -63,6 +63,7 @@ namespace Galroza.Services.ForceCell.Scx11
         {
             switch (e.EventType)
             {
+                case MotorControllerEventType.EstopTriggered:
                 case MotorControllerEventType.ControlStop:
                     Accumulator.OnEvent(MotorControllerEventType.ControlStop, DateTime.Now);
                     DismantleWaiting();
@@ -92,6 +93,7 @@ namespace Galroza.Services.ForceCell.Scx11
                 case MotorControllerEventType.GotMaxSpeed:
                 case MotorControllerEventType.IndexCalled:
                 case MotorControllerEventType.SpeedSet:
+                case MotorControllerEventType.BeginRemoteMove:
                     break;
             }
         }

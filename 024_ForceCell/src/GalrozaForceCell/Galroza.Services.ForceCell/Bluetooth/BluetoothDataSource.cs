@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using Galroza.Services.ForceCell.DataSource;
 using Galroza.Services.ForceCell.Exceptions;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
@@ -69,7 +70,7 @@ namespace Galroza.Services.ForceCell.Bluetooth
 		}
 
 		/// <inheritdoc />
-		public (bool Success, Exception GenericError) Open()
+		public (bool, Exception) Open()
 		{
 			try
 			{

@@ -55,7 +55,7 @@ namespace Galroza.Services.ForceCell.DataSource
 		}
 
 		/// <inheritdoc/>
-		public (bool Success, Exception GenericError) Open()
+		public (bool, Exception) Open()
 		{
 			return WrappedRun(() =>
 			{

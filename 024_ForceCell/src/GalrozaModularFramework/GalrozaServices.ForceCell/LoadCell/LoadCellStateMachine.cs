@@ -255,7 +255,7 @@ namespace Galroza.Services.ForceCell.LoadCell
     public Task ConnectToDevice(HardwareConnectorSourcePair pair)
     {
       this.ConnectorSourcePair = pair;
-      this.CurrentState = (IHardwareStatus) new ConnectingToDeviceState((ILoadCellState) this);
+      this.CurrentState = (IHardwareStatus) new ConnectingToDeviceState(this);
       return this.CurrentState.ApplyState();
     }
 
@@ -438,7 +438,7 @@ namespace Galroza.Services.ForceCell.LoadCell
       this.Logger.AddLog("MACHINE RECENTLY WOKE...Attempting to re-open communications to hardware...");
       this.MarkNotReady();
       this.Orchestrator.Stop();
-      this.CurrentState = (IHardwareStatus) new ConnectingToDeviceState((ILoadCellState) this);
+      this.CurrentState = (IHardwareStatus) new ConnectingToDeviceState(this);
       this.CurrentState.ApplyState();
     }
 
@@ -475,7 +475,7 @@ namespace Galroza.Services.ForceCell.LoadCell
     {
       this.RememberedSource = (string) null;
       Func<Task> funcDoNext = reconnect ? (Func<Task>) (() => this.BeginConnecting()) : (Func<Task>) (() => this.NullDoNext());
-      this.CurrentState = (IHardwareStatus) new UnpairAllState((IBeginConnecting) this, funcDoNext);
+      this.CurrentState = (IHardwareStatus) new UnpairAllState((IUnpairStateCompatible) this, funcDoNext);
       return this.CurrentState.ApplyState();
     }
 

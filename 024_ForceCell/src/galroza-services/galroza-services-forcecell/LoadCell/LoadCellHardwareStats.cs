@@ -4,7 +4,7 @@ using Galroza.Services.ForceCell.Orchestrator;
 
 namespace Galroza.Services.ForceCell.LoadCell
 {
-    public class LoadCellHardwareStats : IHardwareStats<ForceCellReadResult>, IDisposable
+    public class LoadCellHardwareStats : ILoadCellStats, IHardwareStats<ForceCellReadResult>, IDisposable
     {
         private readonly IForceCellReader _reader;
         private int _numIterations;

@@ -3,7 +3,7 @@ using Galroza.Data.Services;
 using Galroza.Model;
 using System.ComponentModel;
 
-namespace Galroza.Data.Domain
+namespace Galroza.Data.Domain.Legacy
 {
     /// <summary>
     /// A range of motion which has been previously stored for the current user.

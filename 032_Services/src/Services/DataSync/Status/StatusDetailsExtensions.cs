@@ -10,13 +10,13 @@ namespace Galroza.Services.DataSync.Status
 			switch (details.MessageType)
 			{
 				case MessageType.Processing:
-					return Infrastructure.IconStatus.Active;
+					return Infrastructure.IconStatus.Connecting;
 				case MessageType.Running:
-					return Infrastructure.IconStatus.Active;
+					return Infrastructure.IconStatus.Connecting;
 				case MessageType.Failed:
 					return Infrastructure.IconStatus.Error;
 				case MessageType.Complete:
-					return Infrastructure.IconStatus.OK;
+					return Infrastructure.IconStatus.WorkingAsExpected;
 				default:
 					return Infrastructure.IconStatus.Unknown;
 			}

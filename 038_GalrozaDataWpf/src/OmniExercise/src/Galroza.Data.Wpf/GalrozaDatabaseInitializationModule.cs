@@ -3,7 +3,9 @@ using System;
 using Galroza.Data.Domain;
 using Galroza.Services.FilePaths;
 
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
+using Unity.Lifetime;
 
 using NHibernate;
 

@@ -6,7 +6,8 @@ using Galroza.Services.DataSync.RangeOfMotion;
 using Galroza.Util;
 using Galroza.ViewModels;
 using Prism.Modularity;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
 
 namespace Galroza.Prism
 {

@@ -10,7 +10,7 @@ using Galroza.WapMigration;
 using Prism;
 using Prism.Modularity;
 using Prism.Regions;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Galroza.Prism
 {

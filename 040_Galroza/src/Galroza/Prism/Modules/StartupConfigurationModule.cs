@@ -5,7 +5,6 @@ using Galroza.Config;
 using Galroza.HomeScreen;
 using Galroza.Infrastructure;
 using Galroza.Infrastructure.Events;
-using Galroza.Keyboard;
 using Galroza.Model;
 using Galroza.Services;
 using Galroza.Services.ErrorReporting;
@@ -30,7 +29,9 @@ using Galroza.ViewModels;
 using Galroza.WorkScheduler;
 using Prism.Events;
 using Prism.Modularity;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Injection;
+using Unity.Lifetime;
 using Serilog;
 
 namespace Galroza.Prism

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows.Media;
 using Galroza.Util;
 using Prism.Mvvm;
+using BindableBase = Prism.Mvvm.BindableBase;
 
 namespace Galroza.Screens.ExerciseScreen.Protocol
 {

@@ -39,7 +39,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Automatic
 
         public IReadOnlyList<ProtocolType> ProtocolsAllowed { get; } = new ObservableCollection<ProtocolType>
         {
-            ProtocolType.Repetition,
+            ProtocolType.Reps,
             ProtocolType.Time,
             ProtocolType.None
         };
@@ -52,7 +52,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Automatic
             AddPropertyChangedListener(Parent, ParentViewModelOnPropertyChanged);
             NotifyPropertyChanged(nameof(TripPlannerVisible));
             MotorHandler = parent.MotorHandler;
-            SetPositionsViewModel = new SetPositionsViewModel(Parent.MotorControllerState, Parent.ControllerEvents, Parent.PositionSource, Parent.MachineConstraints, Parent.MotorHandler, !Parent.HasExistingRanges(RangeType.Of));
+            SetPositionsViewModel = new SetPositionsViewModel(Parent.MotorControllerState, Parent.ControllerEvents, Parent.PositionSource, Parent.MachineConstraints, Parent.MotorHandler, !Parent.HasExistingRanges(RangeType.Automatic));
         }
 
         private void ParentViewModelOnPropertyChanged(object sender, PropertyChangedEventArgs args)
@@ -167,7 +167,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Automatic
 
         private uint DetermineRepNumber()
         {
-            if (Parent.Protocol.Type == ProtocolType.Repetition)
+            if (Parent.Protocol.Type == ProtocolType.Reps)
             {
                 return (uint)Parent.Protocol.ParameterValue;
             }
@@ -215,7 +215,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Automatic
             }
             else if (!ProtocolsAllowed.Contains(Parent.Protocol.Type))
             {
-                Parent.SetProtocol(ProtocolType.Repetition);
+                Parent.SetProtocol(ProtocolType.Reps);
             }
 
             InitSequenceData(set);
@@ -235,7 +235,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Automatic
         {
             if (Parent.ExerciseState is BeforeExerciseState)
             {
-                if (set.ComparisonSet?.RangeOfMotion2?.RangeType == RangeType.Of.Description())
+                if (set.ComparisonSet?.RangeOfMotion2?.RangeType == RangeType.Automatic.Description())
                 {
                     set.RangeOfMotion2 = set.ComparisonSet.RangeOfMotion2;
                 }
@@ -244,7 +244,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Automatic
                 {
                     if (ActualData.StartPosition.HasValue && ActualData.EndPosition.HasValue)
                     {
-                        var matchingRanges = Parent.MatchingRanges(RangeType.Of, ActualData.StartPosition.Value, ActualData.EndPosition.Value);
+                        var matchingRanges = Parent.MatchingRanges(RangeType.Automatic, ActualData.StartPosition.Value, ActualData.EndPosition.Value);
                         if (matchingRanges.Any())
                         {
                             var range = matchingRanges.First();
@@ -281,14 +281,14 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Automatic
             var confirmPositions = new ChecklistItem(
                 "Confirm Positions",
                 RangeIsConfirmedOrNoRangeAtAll,
-                required: true, 
+                isWarning: true, 
                 ShowSetupPositions);
             checklist.AddItem(confirmPositions);
 
             var setPositions = new ChecklistItem(
                 "Set Positions",
                 IsRangeOfMotionSetup,
-                required: false, 
+                isWarning: false, 
                 ShowSetupPositions);
             checklist.AddItem(setPositions);
         }

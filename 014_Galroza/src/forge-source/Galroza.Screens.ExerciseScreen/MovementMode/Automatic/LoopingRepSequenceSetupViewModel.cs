@@ -1,8 +1,8 @@
 namespace Galroza.Screens.ExerciseScreen.MovementMode.Automatic
 {
 	using System;
-	using Prism.Mvvm;
-	using Prism.Commands;
+	using global::Prism.Mvvm;
+	using global::Prism.Commands;
 	using Galroza.Data.Domain;
 	using System.Globalization;
 	using Galroza.Model;

@@ -1,6 +1,6 @@
 using Galroza.Data.Dao;
 using Galroza.Services.DataFixes.Fixer;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Galroza.Services.DataFixes.Prism
 {

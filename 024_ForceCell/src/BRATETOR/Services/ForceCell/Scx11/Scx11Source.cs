@@ -51,7 +51,7 @@ namespace Galroza.Services.ForceCell.Scx11
 		/// The first time we construct this, the OS Loop might not be running.
 		/// This is the first thing that's *required* to make these things do anything...
 		/// </summary>
-		public CallResult<bool, Exception> Initialize(decimal homePosition, bool useFastConnect, IProgress<(int total, int completed)> progress)
+		public CallResult<bool, Exception> Initialize(decimal homePosition, bool useFastConnect, IProgress<(int Current, int Total)> progress)
 		{
 			var initAction = useFastConnect ? (Action)(() =>
 			{

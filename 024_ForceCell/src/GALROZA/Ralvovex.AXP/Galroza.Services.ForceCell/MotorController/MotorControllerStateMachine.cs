@@ -291,7 +291,7 @@ namespace Galroza.Services.ForceCell.MotorController
             {
                 _timeoutsWhileInitializing++;
 
-                return ConnectToDevice(new HardwareConnectorSourcePair(_discoveredDevicesEnumerator.Current,
+                return ConnectToDevice(new HardwareConnectorSourcePair(result.HardwareConnectorSourcePair.DataSourceIdentifier,
                                                                        HardwarePiece.MotorController,
                                                                        HardwareFormat.Scx11));
             }

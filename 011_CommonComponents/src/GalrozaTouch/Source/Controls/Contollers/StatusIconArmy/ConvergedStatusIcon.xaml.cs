@@ -58,11 +58,11 @@ namespace Galroza.Controls.StatusIcon
             var sb = (Storyboard) FindResource("RotateRefreshIcon");
             if (_viewModel.ShowRefresh)
             {
-                BeginStoryboard(sb);
+                BeginStoryboard(sb, HandoffBehavior.SnapshotAndReplace, true);
             }
             else
             {
-                sb.Stop();
+                sb.Stop(this);
             }
         }
     }

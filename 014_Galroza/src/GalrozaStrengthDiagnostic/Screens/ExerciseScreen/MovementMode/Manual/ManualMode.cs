@@ -17,6 +17,8 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Manual
 {
     public class ManualMode : IMovementMode, IUnderstandsComparisons
     {
+        public const string ModeLabel = "Manual";
+
         private GameControllerHandler _controllerHandler;
 
         private IMovementModeCompatible Parent { get; }

@@ -254,7 +254,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Static
         private StaticModeData CreateInitialStaticData(ExerciseSet set)
         {
             var preExerciseTimer = set.ExerciseConfiguration.PreExerciseTimer ?? 5;
-            return new StaticModeData(preExerciseTimer: preExerciseTimer);
+            return new StaticModeData(null, preExerciseTimer: preExerciseTimer);
         }
 
         public async Task InitDeviceRelatedValues(ExerciseSet set, bool useProtocolFromSet = false)
@@ -274,7 +274,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Static
 
             this.TripPlannerViewModel = new StaticSetupViewModel(this.ActualData, this.ShowSetupPositions);
 
-            this.SetPositionsViewModel = new SetStaticPositionViewModel(this.Parent.MotorControllerState, this.Parent.MotorControllerState.Device, this.Parent.ControllerEvents, this.Parent.PositionSource, Parent.MachineConstraints, !Parent.HasExistingRanges(Galroza.Data.Services.RangeType.Standard));
+            this.SetPositionsViewModel = new SetStaticPositionViewModel(this.Parent.MotorControllerState, this.Parent.MotorControllerState.Device, this.Parent.ControllerEvents, this.Parent.PositionSource, Parent.MachineConstraints, !Parent.HasExistingRanges(Galroza.Data.Services.RangeType.Static));
             this.NotifyPropertyChanged(nameof(this.TripPlannerVisible));
 
             await MovementModeUtils.MoveToPreExercisePosition(set, this.Parent.ExerciseState, this.Parent.PositionSource, this.MotorHandler);
@@ -289,7 +289,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Static
         {
             if (!(this.Parent.ExerciseState is BeforeExerciseState)) return;
 
-            if (set.ComparisonSet?.RangeOfMotion2?.RangeType == RangeType.Standard.Description())
+            if (set.ComparisonSet?.RangeOfMotion2?.RangeType == RangeType.Static.Description())
             {
                 set.RangeOfMotion2 = set.ComparisonSet.RangeOfMotion2;
             }
@@ -302,7 +302,7 @@ namespace Galroza.Screens.ExerciseScreen.MovementMode.Static
             var endPosition = this.ActualData.EndPosition;
             if (endPosition == null) return;
 
-            var existingRanges = this.Parent.MatchingRanges(Galroza.Data.Services.RangeType.Standard, startPosition.Value, endPosition.Value);
+            var existingRanges = this.Parent.MatchingRanges(Galroza.Data.Services.RangeType.Static, startPosition.Value, endPosition.Value);
             if (!existingRanges.Any()) return;
 
 

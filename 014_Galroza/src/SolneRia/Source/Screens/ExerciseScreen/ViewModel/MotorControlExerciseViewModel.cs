@@ -46,9 +46,10 @@ using Galroza.Util.Extensions;
 using Galroza.Util.Wpf;
 using Galroza.Util.Wpf.Extensions;
 using Galroza.Utils.Exercise;
-    using Prism.Commands;
+    using global::Prism.Commands;
 using Prism.Events;
 using Prism.Mvvm;
+using BindableBase = Prism.Mvvm.BindableBase;
 using Galroza.Data.Wpf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -586,7 +587,7 @@ namespace Galroza.Screens.ExerciseScreen.ViewModel
             private set => SetProperty(ref _notifyExceptionAction, value);
         }
 
-        private readonly Prism.Events.IEventAggregator _eventAggregator;
+        private readonly global::Prism.Events.IEventAggregator _eventAggregator;
         private Session _session;
         private MachineOptions _options;
         private readonly IExerciseSetDataService _dataService;

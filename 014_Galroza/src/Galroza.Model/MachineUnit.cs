@@ -1,0 +1,10 @@
+namespace Galroza.Model
+{
+    public enum MachineUnit
+    {
+        Unknown,
+        Imperial,
+        Metric,
+        NewV1
+    }
+}

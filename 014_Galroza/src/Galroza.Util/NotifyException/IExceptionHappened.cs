@@ -1,0 +1,9 @@
+using System;
+
+namespace Galroza.Util.NotifyException
+{
+    public interface IExceptionHappened
+    {
+        event EventHandler<NotifyExceptionEventArgs> OnException;
+    }
+}

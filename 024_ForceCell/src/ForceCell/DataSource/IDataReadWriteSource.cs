@@ -1,0 +1,6 @@
+namespace Galroza.Services.ForceCell.DataSource
+{
+    public interface IDataReadWriteSource : IDataReadSource, IDataWriteSource
+    {
+    }
+}

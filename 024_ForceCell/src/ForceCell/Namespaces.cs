@@ -1,0 +1,2 @@
+namespace Galroza.Services.ForceCell.HardwareTypes { }
+namespace Galroza.Services.ForceCell.ExtensionMethods { }

@@ -1,0 +1,11 @@
+namespace Galroza.Services.DataSync.Revocation
+{
+	public enum RevocationStatus
+	{
+		FullyDeleted,
+		SoftDeleted,
+		SetsSyncPassFailed,
+		RangesSyncPassFailed,
+		FullDeletionFailed
+	}
+}

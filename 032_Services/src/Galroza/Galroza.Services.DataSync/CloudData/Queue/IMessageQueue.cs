@@ -1,0 +1,13 @@
+using Galroza.Services.DataSync.Queue.MessageProcessor;
+
+namespace Galroza.Services.DataSync.Queue
+{
+    public interface IMessageQueue
+    {
+        void Start();
+
+        void Stop();
+
+        void AddProcessor(IMessageProcessor processor);
+    }
+}

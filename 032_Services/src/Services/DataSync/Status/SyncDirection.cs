@@ -1,0 +1,10 @@
+namespace Galroza.Services.DataSync.Status
+{
+	public enum SyncDirection
+	{
+		Upload,
+		Download,
+		DeSync,
+		Delete
+	}
+}

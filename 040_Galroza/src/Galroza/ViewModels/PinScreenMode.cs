@@ -1,0 +1,9 @@
+namespace Galroza.ViewModels
+{
+    public enum PinScreenMode
+    {
+        Login,
+        Create,
+        ConfirmCreate
+    }
+}

@@ -1,0 +1,8 @@
+namespace Galroza.Services.Session
+{
+    public enum RoutineEditType
+    {
+        NewRoutine,
+        EditRoutine
+    }
+}
