@@ -8,13 +8,10 @@ namespace Galroza.Util.Abstractions
 {
 }
 
-namespace Galroza.Model.Json
+namespace Galroza.Util.Wpf.Common
 {
 }
 
-namespace Galroza.Util.Extensions { }
-namespace Galroza.Util.Wpf { }
-namespace Galroza.Util.Wpf.Extensions { }
-namespace Galroza.Util.Wpf.VisualTreeLinq { }
-namespace Galroza.Util.Wpf.Common { }
-namespace Galroza.Util.JsonSerialization { }
+namespace Galroza.Model.Json
+{
+}

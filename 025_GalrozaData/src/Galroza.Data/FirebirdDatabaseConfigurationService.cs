@@ -41,7 +41,8 @@ namespace Galroza.Data
 
                 if (!File.Exists(databasePath))
                 {
-                    FbConnection.CreateDatabase(connectionString);
+                    // Large pages, so that indexes on VARCHAR(255) columns fit their keys in UTF-8.
+                    FbConnection.CreateDatabase(connectionString, pageSize: 16384);
                 }
 
                 MigrateUp(connectionString);
@@ -81,7 +82,7 @@ namespace Galroza.Data
         private static ISessionFactory BuildSessionFactory(string connectionString)
         {
             return Fluently.Configure()
-                           .Database(FirebirdConfiguration.Standard.ConnectionString(connectionString))
+                           .Database(new FirebirdConfiguration().ConnectionString(connectionString))
                            .Mappings(m =>
                            {
                                foreach (var mapType in TypesInNamespaceOf(typeof(UserMap)))
@@ -111,7 +112,20 @@ namespace Galroza.Data
                 types = e.Types;
             }
 
-            return types.Where(t => t != null && t.Namespace == typeInNamespace.Namespace && t.IsClass && !t.IsAbstract);
+            return types.Where(t => t != null && IsInNamespace(t, typeInNamespace.Namespace) && t.IsClass && !t.IsAbstract && !t.IsNested);
+        }
+
+        private static bool IsInNamespace(Type type, string ns)
+        {
+            try
+            {
+                return type.Namespace == ns;
+            }
+            catch (Exception e) when (e is FileNotFoundException || e is TypeLoadException)
+            {
+                // A type nested in a class of an assembly that isn't there.
+                return false;
+            }
         }
 
         private class MigrationsInNamespace : IMigrationSourceItem

@@ -106,6 +106,7 @@ namespace Galroza.Tests.Hardware
         public Dictionary<string, List<string>> Programs { get; } = new Dictionary<string, List<string>>();
         public List<string> Commands { get; } = new List<string>();
         public bool CompleteMoves { get; set; } = true;
+        public bool HomeFindingFails { get; set; }
         public string PendingOutput { get; set; } = string.Empty;
 
         public override void WriteData(string data)
@@ -227,8 +228,10 @@ namespace Galroza.Tests.Hardware
         {
             if (sequence == 1)
             {
-                Vars["M"] = "1";
-                PendingOutput += "{{BEGIN HOME FINDING}}\r\n{{END HOME FINDING}}\r\n";
+                Vars["M"] = HomeFindingFails ? "0" : "1";
+                PendingOutput += HomeFindingFails
+                    ? "{{BEGIN HOME FINDING}}\r\n{{ERROR HOME FINDING}}\r\n"
+                    : "{{BEGIN HOME FINDING}}\r\n{{END HOME FINDING}}\r\n";
             }
 
             if (sequence == 2)

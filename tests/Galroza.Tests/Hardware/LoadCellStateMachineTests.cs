@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Galroza.Config;
+using Galroza.Controls.HardwareStatus.Force;
+using Galroza.Infrastructure;
 using Galroza.Services.ForceCell;
 using Galroza.Services.ForceCell.Calibration;
 using Galroza.Services.ForceCell.DataSource;
@@ -15,6 +17,7 @@ using Xunit;
 
 namespace Galroza.Tests.Hardware
 {
+    [Collection("Hardware state machines")]
     public class LoadCellStateMachineTests
     {
         private static (LoadCellStateMachine Machine, ExerciseMetrics Metrics, DataSourceState Sources) Build(params string[] remembered)
@@ -77,6 +80,22 @@ namespace Galroza.Tests.Hardware
             wizard.NextAction();
             Assert.True(Wait.Until(() => wizard.Title == "Contact GALROZA Support"));
             Assert.Contains("LaurelOnlyNoComPort", wizard.InstructionSteps.Single());
+        }
+
+        [Fact]
+        public void TheForceIconPointsAtTheWizardWhileTheLoadCellNeedsIntervention()
+        {
+            const string remembered = "Serial:COM9:WiredUsb|Level3Rev2Reader:Level3Rev2Parser";
+            var (machine, _, sources) = Build(remembered);
+            var wizard = new SingleSourceInterventionWizard(machine, sources);
+            var icon = new ForceStatusIconViewModel(machine, wizard);
+
+            machine.Initialize(remembered);
+
+            Assert.True(Wait.Until(() => icon.Status == IconStatus.Error));
+            Assert.Equal("InterventionStatus", icon.WhereToNavigateTo.Item1);
+            Assert.Same(wizard, icon.WhereToNavigateTo.Item2["wizard"]);
+            Assert.True(icon.ClickCommand.CanExecute(null));
         }
     }
 }

@@ -1,9 +1,8 @@
 using System;
 using Galroza.Config;
 using Galroza.Services.FilePaths;
-using Galroza.Updater.UI;
 using Prism.Modularity;
-using Microsoft.Practices.Unity;
+using Unity;
 using Windows.Web.Http;
 using Windows.Web.Http.Filters;
 

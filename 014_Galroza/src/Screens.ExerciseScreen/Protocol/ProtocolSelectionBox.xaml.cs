@@ -96,6 +96,13 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
         public ProtocolSelectionBox()
         {
             InitializeComponent();
+            SelectionChanged += (s, e) =>
+            {
+                if (SelectedItem is ProtocolType type && type != SelectedProtocol)
+                {
+                    SelectionChangedCommand?.Execute(type);
+                }
+            };
         }
     }
 }

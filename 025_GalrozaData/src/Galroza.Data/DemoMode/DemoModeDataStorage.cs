@@ -9,5 +9,9 @@ namespace Galroza.Data.DemoMode
     public class DemoModeDataStorage
     {
         public List<RangeOfMotion2> RangesOfMotion { get; } = new List<RangeOfMotion2>();
+
+        public List<ExerciseSet> ExerciseSets { get; } = new List<ExerciseSet>();
+
+        public List<StoredRoutine> StoredRoutines { get; } = new List<StoredRoutine>();
     }
 }

@@ -11,7 +11,7 @@ using Galroza.Services.OperationsNotification.Interfaces;
 using Galroza.Util;
 using Galroza.Util.Extensions;
 using Galroza.Util.NotifyException;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Galroza.Services.DataSync.Downloader
 {

@@ -2,6 +2,7 @@ using System;
 using System.Windows;
 using Galroza.Controls.HardwareStatus.Prism;
 using Galroza.Data.Wpf;
+using Galroza.HomeScreen;
 using Galroza.Internal;
 using Galroza.Prism;
 using Galroza.Screens.MainShell;
@@ -52,6 +53,12 @@ namespace Galroza
 
         protected override void ConfigureModuleCatalog()
         {
+            if (new LegacyAppWapPreparationStatusFlashBar().ShouldShowMigrationOnly)
+            {
+                ModuleCatalog.AddModule(typeof(MigrateToUwpModule));
+                return;
+            }
+
             foreach (var module in ModuleOrder)
             {
                 ModuleCatalog.AddModule(module);

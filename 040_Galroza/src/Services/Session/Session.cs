@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using Galroza.Config;
 using Galroza.Data;
+using Galroza.Data.DemoMode;
 using Galroza.Data.Domain;
 using Galroza.Data.Services;
 using Galroza.Data.Services.Dao;
@@ -47,6 +48,23 @@ namespace Galroza.Services.Session
                 () => new ExerciseSetDaoDataService(sessionWrapper, sessionId, user.Id, options, eventAggregator),
                 () => new RangeOfMotion2DaoDataService(sessionWrapper, user.Id, options, eventAggregator),
                 () => new StoredRoutineDaoDataService(sessionWrapper, user.Id));
+        }
+
+        /// <summary>
+        ///     A session for trying the machine out: an unsaved client whose sets, routines and ranges of motion stay in memory.
+        /// </summary>
+        public static Session FromDemoMode(IEventAggregator eventAggregator, MachineOptions options)
+        {
+            var storage = new DemoModeDataStorage();
+            var user = new User { FirstName = "DEMO", LastName = "MODE", CreateDate = DateTime.Now, Waiver = true };
+            var sessionId = DateTime.Now.Ticks;
+            return new Session(user, false,
+                () => new DemoModeExerciseSetDataService(storage, sessionId, user, options),
+                () => new DemoModeRangeOfMotion2DataService(storage),
+                () => new DemoModeStoredRoutineDataService(storage))
+            {
+                IsDemoMode = true
+            };
         }
 
         public User User { get; }

@@ -12,12 +12,7 @@ namespace Galroza
 
         internal static void PostExitTool(string commandToRun, bool requiresAdmin = false)
         {
-            if (!Capabilities.IsUwp)
-            {
-                return;
-            }
-
-            var pathToTool = Path.GetDirectoryName(Paths.ApplicationPath) + "\\Galroza.PostExitTool\\Galroza.PostExitTool.exe";
+            var pathToTool = Path.Combine(Paths.ApplicationPath, "UpdateTool", "Galroza.PostExitTool.exe");
 
             var startInfo = new ProcessStartInfo
             {

@@ -1137,7 +1137,7 @@ public class GalrozaStateMachine
         catch (Exception e)
         {
             CloudLogging.Work.SetStatus(
-                new SyncCategoryKey(SyncDirection.Upstream, SyncItemType.EstopStatusChange, "MachineWide"),
+                new SyncCategoryKey(SyncDirection.Upload, SyncItemType.EstopEvent, "MachineWide"),
                 StatusDetails.Failed(new Exception("Saw e-stop event but could not save to database!", e)));
         }
     }
@@ -1499,7 +1499,7 @@ public class GalrozaStateMachine
                     FilePaths.Paths.WritablePath,
                     "GALROZA Interesting Activity: " + subjectLine,
                     "Got an exception.  You should check it out:\n\n" + Extensions.NiceLog(exception),
-                    requireDevBox: true
+                    runMailer: true
                 ).ConfigureAwait(false);
         }
     }
@@ -1521,7 +1521,7 @@ public class GalrozaStateMachine
                     FilePaths.Paths.WritablePath,
                     "GALROZA Interesting Activity: " + subjectLine,
                     message,
-                    requireDevBox: true
+                    runMailer: true
                 ).ConfigureAwait(false);
         }
     }

@@ -14,7 +14,7 @@ namespace Galroza.Services.Licensing
         private readonly LicenseStatus _licenseStatus;
 
         internal const string ValidationKey = "VALIDATION_KEY_PLACEHOLDER";
-        private const string LicenseServerUrl = "https://licensing.vendor.example";
+        public string LicenseServerUrl { get; set; } = "https://licensing.vendor.example";
     
 
         public LicenseService(ILicenseCodeStatus codeStatus, MachineOptions options, LicenseStatus licenseStatus)

@@ -30,7 +30,12 @@ namespace Galroza.Services.Licensing
         LicenseServerInvalidMachineCode,
         LicenseServerLeaseNotValid,
         LicenseServerCouldNotUpdateMachineCode,
-        LicenseServerFailCouldNotParseReason
+        LicenseServerFailCouldNotParseReason,
+        AppearsToBeNewInstallation,
+        MachineNotRegistered,
+        DatabaseError,
+        AllOperatingMachinesRetired,
+        ResponseContainsNoMachines
 
     }
     public enum LicenseValidity

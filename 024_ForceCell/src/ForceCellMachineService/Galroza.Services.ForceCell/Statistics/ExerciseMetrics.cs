@@ -87,7 +87,7 @@ namespace Galroza.Services.ForceCell.Statistics
                     p.HasEncoder = true;
                     t.EncoderValue = EncoderPosition;
                     t.HasEncoder = true;
-                    t.Direction = _previousPoint.IsDefault() ? DefaultDirection : t.DetermineDirection(_previousPoint, PositiveIsConcentric);
+                    t.Direction = _previousPoint.IsDefault() ? DefaultDirection : TimeSpanDataPointCollectionExtensions.DetermineDirection(t, _previousPoint, PositiveIsConcentric);
                 }
 
                 if (HasSpeed)

@@ -56,7 +56,7 @@ namespace Galroza.WapMigration
             var runInstaller = new TaskDescription() { Text = "Installing Windows 10 App" };
             Tasks.Add(runInstaller);
             runInstaller.MarkInProgress("In Progress");
-            Process.Start($"ms-appinstaller:?source=http://{_options.UpdateChannel}.dl.example/Galroza.Wap.appinstaller");
+            Process.Start(new ProcessStartInfo($"ms-appinstaller:?source=http://{_options.UpdateChannel}.dl.example/Galroza.Wap.appinstaller") { UseShellExecute = true });
             Application.Current.Shutdown();
             return Task.CompletedTask;
         }

@@ -46,7 +46,7 @@ public class LicenseStatusFlashBar : BindableBase, IFlashBarViewModel
 
     private string BuildLicenseWarningText()
     {
-        var firstSentence = LicenseStatus.Validity == LicenseValidity.Error
+        var firstSentence = LicenseStatus.Validity == LicenseValidity.Invalid
             ? "Your software license check failed."
             : "Your software license needs to update soon.";
         var (includeSecondSentence, secondSentence) = BuildSecondSentence();
@@ -61,25 +61,25 @@ public class LicenseStatusFlashBar : BindableBase, IFlashBarViewModel
     {
         switch (LicenseStatus.FailureReason)
         {
-            case LicenseFailReason.NeedCloudEnabled:
+            case LicenseFailReason.NotSetupForCloudYet:
                 return (true, "Please connect to the internet and press 'Update License'.");
             case LicenseFailReason.AppearsToBeNewInstallation:
                 return (false, "Your software is not set up for the GALROZA cloud yet.  Please e-mail helpdesk@fitness-vendor.example to guide you through this.");
             case LicenseFailReason.MachineNotRegistered:
                 return (true, "Please connect to the internet and press 'Update License'.");
-            case LicenseFailReason.MachineConfigurationFailure:
+            case LicenseFailReason.LicenseServerCouldNotUpdateMachineCode:
                 return (true, "Please contact helpdesk@fitness-vendor.example to help set up this computer.");
-            case LicenseFailReason.WrongTime:
+            case LicenseFailReason.SystemClockIncorrect:
                 return (false, "Please set the windows clock to automatically update or contact helpdesk@fitness-vendor.example for help resolving this.");
-            case LicenseFailReason.ServerFailure:
-            case LicenseFailReason.NeedSubscriptionRenewal:
-            case LicenseFailReason.NetworkError:
+            case LicenseFailReason.LicenseServerCloudDown:
+            case LicenseFailReason.LicenseServerLeaseNotValid:
+            case LicenseFailReason.InternetMayBeDown:
             case LicenseFailReason.DatabaseError:
-            case LicenseFailReason.UnexpectedResponse:
+            case LicenseFailReason.LicenseServerInvalidResponse:
             case LicenseFailReason.AllOperatingMachinesRetired:
             case LicenseFailReason.ResponseContainsNoMachines:
                 return (true, "Please contact helpdesk@fitness-vendor.example to help resolve this.");
-            case LicenseFailReason.Unknown:
+            case LicenseFailReason.LicenseServerFailCouldNotParseReason:
                 return (true, "Please contact helpdesk@fitness-vendor.example");
             default:
                 return (true, $"Please contact helpdesk@fitness-vendor.example.");
@@ -90,9 +90,9 @@ public class LicenseStatusFlashBar : BindableBase, IFlashBarViewModel
 
     public ICommand CloseCommand { get; }
 
-    public Brush Background => LicenseStatus.Validity != LicenseValidity.Error ? GalrozaColors.GalrozaLightYellow : GalrozaColors.GalrozaRed;
+    public Brush Background => LicenseStatus.Validity != LicenseValidity.Invalid ? GalrozaColors.GalrozaLightYellow : GalrozaColors.GalrozaRed;
 
-    public Brush Foreground => LicenseStatus.Validity != LicenseValidity.Error ? GalrozaColors.GalrozaBlack : GalrozaColors.GalrozaWhite;
+    public Brush Foreground => LicenseStatus.Validity != LicenseValidity.Invalid ? GalrozaColors.GalrozaBlack : GalrozaColors.GalrozaWhite;
 
-    public bool CloseVisible => LicenseStatus.Validity == LicenseValidity.Valid || LicenseStatus.Validity == LicenseValidity.Warning;
+    public bool CloseVisible => LicenseStatus.Validity == LicenseValidity.Valid || LicenseStatus.Validity == LicenseValidity.GracePeriod;
 }

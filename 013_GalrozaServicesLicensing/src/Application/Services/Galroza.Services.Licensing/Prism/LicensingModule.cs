@@ -1,5 +1,6 @@
 using Prism.Modularity;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 
 namespace Galroza.Services.Licensing.Prism
 {
@@ -16,6 +17,7 @@ namespace Galroza.Services.Licensing.Prism
         public void Initialize()
         {
             _container.RegisterType<LicenseStatus>(new ContainerControlledLifetimeManager());
+            _container.RegisterType<LicenseService>(new ContainerControlledLifetimeManager());
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 
-using Galroza.Services.DataSync.Versioning;
 
 namespace Galroza.Services.DataSync.Services.Machine
 {

@@ -22,6 +22,7 @@ namespace Galroza.Services.DataSync.Queue
     {
         private readonly SessionWrapper _sessionWrapper;
         private readonly AmazonSQSClient _sqsClient;
+        private readonly string _queueUrl;
         private bool _runLoop;
         private CancellationTokenSource _cancelTokenSource;
         private Thread _thread;
@@ -32,6 +33,7 @@ namespace Galroza.Services.DataSync.Queue
         {
             _sessionWrapper = sessionWrapper;
             _processors = new List<IMessageProcessor>();
+            _queueUrl = config.QueueUrl;
 
             var credentials = new BasicAWSCredentials(config.AccessKey, config.SecretKey);
 
@@ -70,11 +72,11 @@ namespace Galroza.Services.DataSync.Queue
             CloudLogging.Queue.SetStatus(TopLevelCategoryKey.Queue, StatusDetails.Successful("Finished"));
             var response = await WrappedSqsCallAsync(() => 
                                                 _sqsClient.ReceiveMessageAsync(
-                                                            new ReceiveMessageRequest{ MaxNumberOfMessages = 10},
+                                                            new ReceiveMessageRequest{ QueueUrl = _queueUrl, MaxNumberOfMessages = 10},
                                                             _cancelTokenSource.Token),
                                                             "Checking for Notifications");
 
-            if (response.Messages.Count > 0)
+            if (response?.Messages?.Count > 0)
             {
                 var processedMessageCount = 0;
                 var totalMessages = response.Messages.Count;
@@ -106,7 +108,7 @@ namespace Galroza.Services.DataSync.Queue
                     {
                         await WrappedSqsCallAsync(() =>
                                                 _sqsClient.DeleteMessageAsync(
-                                                    new DeleteMessageRequest { ReceiptHandle = localMessage.ReceiptHandle },
+                                                    new DeleteMessageRequest { QueueUrl = _queueUrl, ReceiptHandle = localMessage.ReceiptHandle },
                                                     _cancelTokenSource.Token),
                                                     "Clearing a successfully handled notification");                       
                     }
@@ -116,7 +118,7 @@ namespace Galroza.Services.DataSync.Queue
                     await WrappedSqsCallAsync(() =>
                                             _sqsClient
                                                 .ChangeMessageVisibilityAsync(
-                                                new ChangeMessageVisibilityRequest {ReceiptHandle = localMessage.ReceiptHandle, VisibilityTimeout = 0}, 
+                                                new ChangeMessageVisibilityRequest {QueueUrl = _queueUrl, ReceiptHandle = localMessage.ReceiptHandle, VisibilityTimeout = 0}, 
                                                 _cancelTokenSource.Token),
                                                 "Making a un-processable notification visible again");
                 }
@@ -130,7 +132,7 @@ namespace Galroza.Services.DataSync.Queue
                 await WrappedSqsCallAsync(() =>
                                         _sqsClient
                                             .ChangeMessageVisibilityAsync(
-                                            new ChangeMessageVisibilityRequest { ReceiptHandle = localMessage.ReceiptHandle, VisibilityTimeout = 0 },
+                                            new ChangeMessageVisibilityRequest { QueueUrl = _queueUrl, ReceiptHandle = localMessage.ReceiptHandle, VisibilityTimeout = 0 },
                                             new CancellationToken()),
                                            "Making a un-processable notification visible again");
             }
@@ -172,7 +174,7 @@ namespace Galroza.Services.DataSync.Queue
         {
             var waitSeconds = 1.0;
 
-            while (true)
+            while (_runLoop)
             {
                 try
                 {
@@ -187,13 +189,14 @@ namespace Galroza.Services.DataSync.Queue
                     waitSeconds = Min(waitSeconds * 1.5, 10.0);
                 }
             }
+
+            return default;
         }
 
         public void Stop()
         {
             _runLoop = false;
             _cancelTokenSource.Cancel();
-            _thread.Abort();
             _started = false;
         }
     }

@@ -18,7 +18,8 @@ using Galroza.Services.DataSync.Services.Credentials;
 using Galroza.Services.DataSync.Services.Locations;
 using Galroza.Services.DataSync.Services.Machine;
 using Galroza.Services.DataSync.Services.PastData;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using Prism.Events;
 using System;
 using System.IO;
@@ -34,6 +35,7 @@ using Galroza.Util.NotifyException;
 using Galroza.Data.Domain;
 using Google.Apis.Auth.OAuth2.Responses;
 using SessionWrapper = Galroza.Data.SessionWrapper;
+using Galroza.Services.FilePaths;
 
 namespace Galroza.Services.DataSync.Setup
 {
@@ -79,6 +81,7 @@ namespace Galroza.Services.DataSync.Setup
         {
             var cloudConfig = ReadMachineCloudConfig(configDirectory);
             this.Container.RegisterInstance("machine", cloudConfig);
+            this.Container.RegisterInstance(new MachineRegistrationService(MachineOptions, GetGalrozaVersion(), configDirectory, Paths.WritablePath));
         }
 
         public async Task Initialize()
@@ -302,7 +305,7 @@ namespace Galroza.Services.DataSync.Setup
         {
             var registrations = Container.Registrations;
             // ReSharper disable once RedundantEnumerableCastCall
-            var baseInitializerContainerRegistration = registrations.Cast<ContainerRegistration>()
+            var baseInitializerContainerRegistration = registrations.Cast<IContainerRegistration>()
                 .FirstOrDefault(r => r.RegisteredType == type && r.Name == instanceName);
             baseInitializerContainerRegistration?.LifetimeManager?.RemoveValue();
         }
@@ -340,7 +343,7 @@ namespace Galroza.Services.DataSync.Setup
 
         protected virtual CloudConfig ReadMachineCloudConfig(string configDirectory)
         {
-            using (var fs = new FileStream(configDirectory + @"\arxcredentials.json", FileMode.Open, FileAccess.Read))
+            using (var fs = new FileStream(Path.Combine(configDirectory, "arxcredentials.json"), FileMode.Open, FileAccess.Read))
             {
                 return GalrozaCloudConfig.Load(fs).Config;
             }

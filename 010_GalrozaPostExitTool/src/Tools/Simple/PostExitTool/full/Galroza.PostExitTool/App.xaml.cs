@@ -8,13 +8,16 @@ using System.Threading.Tasks;
 using System.Windows;
 using Galroza.Services.FilePaths;
 using Galroza.SystemUtils;
+using SplashScreen = Galroza.SystemUtils.SplashScreen;
 
 namespace Galroza.PostExitTool
 {
     internal enum ToolPath
     {
         ErrorReport=0,
-        Backup=1
+        Backup=1,
+        InstallDriver=2,
+        CodeSigning=3
     };
 
     /// <summary>
@@ -61,6 +64,16 @@ namespace Galroza.PostExitTool
                 SetSplashSecondLine("An error has occurred\nReporting it to the developer");
                 path = ToolPath.ErrorReport;
             }
+            else if (cmdToDo == "installDriver")
+            {
+                SetSplashSecondLine("Installing the controller driver");
+                path = ToolPath.InstallDriver;
+            }
+            else if (cmdToDo == "codeSigning")
+            {
+                SetSplashSecondLine("Enabling Side Loading");
+                path = ToolPath.CodeSigning;
+            }
             else
             {
                 Console.WriteLine("Unknown command: " + cmdToDo);
@@ -90,6 +103,16 @@ namespace Galroza.PostExitTool
                 case ToolPath.Backup:
                 {
                     await BackUpDatabase(databasePath, "manual");
+                    break;
+                }
+                case ToolPath.InstallDriver:
+                {
+                    await RunToolThenRestart(installationDirectory, "Galroza.Tools.DriverInstaller", args[3]);
+                    break;
+                }
+                case ToolPath.CodeSigning:
+                {
+                    await RunToolThenRestart(installationDirectory, "Galroza.Tools.CodeSigning", args[3]);
                     break;
                 }
             }
@@ -160,6 +183,33 @@ namespace Galroza.PostExitTool
             SetSplashMessage("Waiting for logs...");
             PrepareLogFile(installationDirectory, extractedFormattedDate);
             RunMailer(installationDirectory);
+        }
+
+        private async Task RunToolThenRestart(string installationDirectory, string toolName, string exeToRestart)
+        {
+            SetSplashMessage("Waiting for " + toolName + "...");
+            try
+            {
+                var toolDir = Path.Combine(installationDirectory, "..", toolName);
+                var tool = Process.Start(new ProcessStartInfo
+                {
+                    FileName = Path.Combine(toolDir, toolName + ".exe"),
+                    WorkingDirectory = toolDir,
+                    UseShellExecute = true,
+                    Verb = "runas"
+                });
+                if (tool != null)
+                {
+                    await tool.WaitForExitAsync();
+                }
+
+                SetSplashMessage("Starting the software again...");
+                Process.Start(new ProcessStartInfo { WorkingDirectory = installationDirectory, FileName = Path.Combine(installationDirectory, exeToRestart) });
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not run " + toolName + ": " + ex.Message);
+            }
         }
 
         private static void RunMailer(string installationDirectory)

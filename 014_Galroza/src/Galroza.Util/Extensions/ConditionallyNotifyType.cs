@@ -1,0 +1,7 @@
+namespace Galroza.Util.Extensions
+{
+    public enum ConditionallyNotifyType
+    {
+        OnlyUpTo10TimesPerDayForever
+    }
+}

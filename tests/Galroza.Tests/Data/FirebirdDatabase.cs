@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using Galroza.Data;
+using NHibernate;
+
+namespace Galroza.Tests.Data
+{
+    /// <summary>
+    /// A fresh embedded Firebird database in a temporary folder, opened the way the program opens its own.
+    /// </summary>
+    public sealed class FirebirdDatabase : IDisposable
+    {
+        public FirebirdDatabase()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "galroza-data-" + Guid.NewGuid().ToString("N"));
+            var factory = new FirebirdDatabaseConfigurationService()
+                .InitializeDatabase(Path.Combine(Folder, "Resources"), "db.fdb")
+                .GetAwaiter().GetResult();
+            SessionFactory = factory;
+            Wrapper = new SessionWrapper(new Lazy<ISessionFactory>(() => factory), notifier => notifier.OnException += (s, e) => Exceptions++);
+        }
+
+        public string Folder { get; }
+
+        public ISessionFactory SessionFactory { get; }
+
+        public SessionWrapper Wrapper { get; }
+
+        public int Exceptions { get; private set; }
+
+        public void Dispose()
+        {
+            SessionFactory.Dispose();
+            FirebirdSql.Data.FirebirdClient.FbConnection.ClearAllPools();
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
