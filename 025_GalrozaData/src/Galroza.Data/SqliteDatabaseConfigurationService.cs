@@ -1,10 +1,8 @@
-using System.Data.Common;
+using System.Data.SQLite;
 using FluentNHibernate.Cfg;
 using FluentNHibernate.Cfg.Db;
-using Microsoft.Data.Sqlite;
 using NHibernate;
 using NHibernate.Cfg;
-using NHibernate.Driver;
 
 namespace Galroza.Data
 {
@@ -15,16 +13,15 @@ namespace Galroza.Data
     {
         public Configuration BuildConfiguration(string path, bool readOnly)
         {
-            var connectionString = new SqliteConnectionStringBuilder
+            var connectionString = new SQLiteConnectionStringBuilder
             {
                 DataSource = path,
-                Mode = readOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWrite,
-                // Pooled connections would keep the file open after the migration closes the factory and renames the file.
-                Pooling = false
+                ReadOnly = readOnly,
+                FailIfMissing = true
             }.ToString();
 
             return Fluently.Configure()
-                           .Database(SQLiteConfiguration.Standard.ConnectionString(connectionString).Driver<MicrosoftDataSqliteDriver>())
+                           .Database(SQLiteConfiguration.Standard.ConnectionString(connectionString))
                            .Mappings(m =>
                            {
                                foreach (var mapType in FirebirdDatabaseConfigurationService.TypesInNamespaceOf(typeof(DataMap.UserMap)))
@@ -40,29 +37,5 @@ namespace Galroza.Data
             var factory = configuration.BuildSessionFactory();
             return (factory, factory.OpenSession());
         }
-    }
-
-    /// <summary>
-    /// NHibernate driver for Microsoft.Data.Sqlite, whose native SQLite builds cover x86-64 and Arm64.
-    /// </summary>
-    public class MicrosoftDataSqliteDriver : DriverBase
-    {
-        public override DbConnection CreateConnection() => new SqliteConnection();
-
-        public override DbCommand CreateCommand() => new SqliteCommand();
-
-        public override bool UseNamedPrefixInSql => true;
-
-        public override bool UseNamedPrefixInParameter => true;
-
-        public override string NamedPrefix => "@";
-
-        public override bool SupportsMultipleOpenReaders => false;
-
-        public override bool SupportsMultipleQueries => true;
-
-        public override bool SupportsNullEnlistment => false;
-
-        public override bool HasDelayedDistributedTransactionCompletion => true;
     }
 }

@@ -37,11 +37,17 @@ namespace Galroza.SystemUtils
             if (!File.Exists(Path.Combine(workingDirectory, zipFilename)))
 
             {
-                MessageBox.Show("Ran 7zip, but the zip isn't there!");
+                ShowZipIsMissing();
             }
 
             return zipProcess.ExitCode;
 
+        }
+
+        // Kept out of the async method so that it needs the WPF assemblies only when it shows.
+        private static void ShowZipIsMissing()
+        {
+            MessageBox.Show("Ran 7zip, but the zip isn't there!");
         }
 
         private static string QuoteArgument(string argument)

@@ -5,9 +5,11 @@ using Galroza.Config;
 using Galroza.Data.Dao;
 using Galroza.Data.Domain;
 using Galroza.Data.Events;
+using Galroza.Data.Extensions;
 using Galroza.Data.GraphTypes;
-using Galroza.Data.Services.Dao;
+using Galroza.Data.Services;
 using Galroza.Model;
+using Galroza.Services.Session;
 using Prism.Events;
 using Xunit;
 
@@ -37,7 +39,8 @@ namespace Galroza.Tests.Data
 
         public void Dispose() => _db.Dispose();
 
-        private ExerciseSetDaoDataService NewService() => new ExerciseSetDaoDataService(_db.Wrapper, 99, _user.Id, _options, _events);
+        // The client's data services as the program makes them for a logged-in client.
+        private IExerciseSetDataService NewService() => Session.FromUser(_events, _options, _db.Wrapper, _user, false).ExerciseSetService;
 
         [Fact]
         public void SavesSetsWithMachineIdentityAndReadsThemBackWithTheirGraphData()
@@ -51,6 +54,9 @@ namespace Galroza.Tests.Data
                 set.ExerciseDate = new DateTime(2024, 1, 2, 10, 0, 0);
                 set.LastUpdate = set.ExerciseDate;
                 set.ElapsedSeconds = 42;
+                set.RepScheme = "LoopingRepSequence";
+                set.SerializedRepSchemeData = "{\"Padding\":\"" + new string('r', 2000) + "\"}";
+                set.SerializedEventStreamData = "[" + string.Join(",", Enumerable.Repeat("{\"Type\":26}", 300)) + "]";
                 set.DetailedData = new ObservableCollection<GraphModeDataPoint>
                 {
                     new GraphModeDataPoint { Value = 12.5, Time = set.ExerciseDate },
@@ -58,7 +64,7 @@ namespace Galroza.Tests.Data
                 };
                 service.SaveExerciseSet(set).Wait();
 
-                var bare = new ExerciseSet(99) { Exercise = ExerciseType.PullDown, ExerciseDate = new DateTime(2024, 1, 3), LastUpdate = new DateTime(2024, 1, 3), LocationId = -1 };
+                var bare = new ExerciseSet(set.Session) { Exercise = ExerciseType.PullDown, ExerciseDate = new DateTime(2024, 1, 3), LastUpdate = new DateTime(2024, 1, 3), LocationId = -1 };
                 service.SaveExerciseSet(bare).Wait();
 
                 Assert.Equal(2, saved);
@@ -75,8 +81,10 @@ namespace Galroza.Tests.Data
 
                 var row = service.GetBySetId(all.Single(s => s.Exercise == ExerciseType.Row).Id);
                 Assert.Equal(new[] { 12.5, 30.25 }, row.DetailedData.Select(p => p.Value));
-                Assert.Equal(99, row.Session);
+                Assert.Equal(bare.Session, row.Session);
                 Assert.True(row.IsOriginal);
+                Assert.Equal(2014, row.SerializedRepSchemeData.Length);
+                Assert.Equal(300, row.ReadEventStreamData().Count);
             }
         }
 

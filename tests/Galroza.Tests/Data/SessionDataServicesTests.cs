@@ -3,13 +3,13 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Galroza.Config;
 using Galroza.Data.Dao;
-using Galroza.Data.DemoMode;
 using Galroza.Data.Domain;
 using Galroza.Data.Events;
 using Galroza.Data.Services;
 using Galroza.Data.Services.Dao;
 using Galroza.Model;
 using Galroza.Services.ForceCell.Model;
+using Galroza.Services.Session;
 using Prism.Events;
 using Xunit;
 
@@ -52,7 +52,7 @@ namespace Galroza.Tests.Data
         public void StoredRoutineKeepsItsExerciseListAndIsFoundByStartTime()
         {
             int id;
-            using (var service = new StoredRoutineDaoDataService(_db.Wrapper, _user.Id))
+            using (var service = Session.FromUser(new EventAggregator(), _options, _db.Wrapper, _user, false).RoutineService)
             {
                 var routine = new StoredRoutine
                 {
@@ -68,7 +68,7 @@ namespace Galroza.Tests.Data
                 id = routine.Id;
             }
 
-            using (var service = new StoredRoutineDaoDataService(_db.Wrapper, _user.Id))
+            using (var service = Session.FromUser(new EventAggregator(), _options, _db.Wrapper, _user, false).RoutineService)
             {
                 var loaded = service.GetByRoutineId(id);
                 Assert.Equal(_user.Id, loaded.User.Id);
@@ -87,20 +87,18 @@ namespace Galroza.Tests.Data
             events.GetEvent<RangeOfMotionSaved>().Subscribe(() => saved++);
             var set = new ExerciseSet(1) { Exercise = ExerciseType.Row, MachineGuid = "machine-1", LocationId = 3 };
 
-            using (var service = new RangeOfMotion2DaoDataService(_db.Wrapper, _user.Id, _options, events))
-            {
-                var rom = service.CreateRangeOfMotion(set, RangeType.Automatic, 2.5m, 20.125m, new DateTime(2024, 4, 4));
-                service.SaveRangeOfMotion(rom).Wait();
-                Assert.Equal(1, saved);
+            var service = Session.FromUser(events, _options, _db.Wrapper, _user, false).RangeOfMotionService;
+            var rom = service.CreateRangeOfMotion(set, RangeType.Automatic, 2.5m, 20.125m, new DateTime(2024, 4, 4));
+            service.SaveRangeOfMotion(rom).Wait();
+            Assert.Equal(1, saved);
 
-                Assert.Single(service.GetRangesThatMatchRange(set, RangeType.Automatic, 2.54m, 20.1m));
-                Assert.Single(service.GetRangesThatMatchRange(set, RangeType.Automatic, 20.1m, 2.54m));
-                Assert.Empty(service.GetRangesThatMatchRange(set, RangeType.Automatic, 2.6m, 20.125m));
-                Assert.Empty(service.GetRangesThatMatchRange(set, RangeType.Static, 2.5m, 20.125m));
-                Assert.Equal(20.125m, service.GetRangesOfMotion(set, RangeType.Automatic).Single().EndPosition);
-            }
+            Assert.Single(service.GetRangesThatMatchRange(set, RangeType.Automatic, 2.54m, 20.1m));
+            Assert.Single(service.GetRangesThatMatchRange(set, RangeType.Automatic, 20.1m, 2.54m));
+            Assert.Empty(service.GetRangesThatMatchRange(set, RangeType.Automatic, 2.6m, 20.125m));
+            Assert.Empty(service.GetRangesThatMatchRange(set, RangeType.Static, 2.5m, 20.125m));
+            Assert.Equal(20.125m, service.GetRangesOfMotion(set, RangeType.Automatic).Single().EndPosition);
 
-            var demo = new DemoModeRangeOfMotion2DataService(new DemoModeDataStorage());
+            var demo = Session.FromDemoMode(events, _options).RangeOfMotionService;
             demo.SaveRangeOfMotion(demo.CreateRangeOfMotion(set, RangeType.Static, 1m, 5m, DateTime.Now)).Wait();
             demo.SaveRangeOfMotion(demo.CreateRangeOfMotion(set, RangeType.Static, 2m, 6m, DateTime.Now)).Wait();
             Assert.Equal(2m, demo.GetRangesOfMotion(set, RangeType.Static).Single().StartPosition);

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using Galroza.Config;
@@ -6,7 +7,6 @@ using Galroza.Data.Dao;
 using Galroza.Data.Domain;
 using Galroza.Model;
 using Galroza.Services;
-using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Galroza.Tests.Data
@@ -19,7 +19,7 @@ namespace Galroza.Tests.Data
 
         private static void MakeLegacyDatabase(string path)
         {
-            using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
+            using (var connection = new SQLiteConnection(new SQLiteConnectionStringBuilder { DataSource = path }.ToString()))
             {
                 connection.Open();
                 var command = connection.CreateCommand();

@@ -258,7 +258,7 @@ namespace Galroza.Tests.Hardware
             Device = device;
         }
 
-        public event PropertyChangedEventHandler PropertyChanged;
+        public event PropertyChangedEventHandler PropertyChanged { add { } remove { } }
         public bool IsReady => true;
         public IMotorController Device { get; }
         public bool CanMove => Device.CanMove;
@@ -274,8 +274,8 @@ namespace Galroza.Tests.Hardware
         {
         }
 
-        public event EventHandler GoingToSleep;
-        public event EventHandler RecentlyWoke;
+        public event EventHandler GoingToSleep { add { } remove { } }
+        public event EventHandler RecentlyWoke { add { } remove { } }
     }
 
     /// <summary>A controller whose buttons the test presses, as the keyboard or a gamepad would.</summary>

@@ -23,16 +23,6 @@ namespace Galroza.Tests.Hardware
             return (controller, device);
         }
 
-        private static bool PollUntil(Scx11Source controller, Task task)
-        {
-            for (var i = 0; i < 20 && !task.IsCompleted; i++)
-            {
-                controller.GetPosition();
-            }
-
-            return task.IsCompleted;
-        }
-
         [Fact]
         public void InitializeUploadsTheOnboardProgramsAndAGuaranteedMoveEndsOnTheControllersEvent()
         {
@@ -53,7 +43,8 @@ namespace Galroza.Tests.Hardware
                 controller.EventHappened += (s, e) => events.Add(e.EventType);
                 var move = controller.GuaranteedMove(new FakeMotorState(controller), 2.5m, MovementSpeed.FromPercentage(50, 0.315m));
 
-                Assert.True(PollUntil(controller, move));
+                Assert.True(controller.GetPosition().WasSuccess);
+                Assert.True(move.IsCompleted);
                 Assert.True(move.Result);
                 Assert.Contains("N = 2", device.Commands);
                 Assert.Equal("2.5", device.Vars["POS[3]"]);
@@ -83,7 +74,8 @@ namespace Galroza.Tests.Hardware
                 device.Vars["B"] = "1";
                 device.PendingOutput = "{{ESTOP TRIGGERED}}\r\n";
 
-                Assert.True(PollUntil(controller, move));
+                Assert.True(controller.GetPosition().WasSuccess);
+                Assert.True(move.IsCompleted);
                 Assert.False(move.Result);
                 Assert.Equal(EstopStatus.EstopTriggered, controller.EstopStatus);
                 Assert.False(controller.CanMove);

@@ -13,8 +13,8 @@ namespace Galroza.Data.Migrations
                 .WithDefaultValue(0);
             Create.Column("MotionControllerEnabled".ToUpperInvariant()).OnTable("ExerciseSet").AsInt16().WithDefaultValue(0).NotNullable();
             Create.Column("RepScheme".ToUpperInvariant()).OnTable("ExerciseSet").AsString(80).Nullable();
-            Create.Column("RepSchemeData".ToUpperInvariant()).OnTable("ExerciseSet").AsAnsiString().Nullable(); // Should be large
-            Create.Column("EventStreamData".ToUpperInvariant()).OnTable("ExerciseSet").AsAnsiString().Nullable(); // Should be large.
+            Create.Column("RepSchemeData".ToUpperInvariant()).OnTable("ExerciseSet").AsAnsiString(int.MaxValue).Nullable(); // Should be large
+            Create.Column("EventStreamData".ToUpperInvariant()).OnTable("ExerciseSet").AsAnsiString(int.MaxValue).Nullable(); // Should be large.
         }
 
         public override void Down()

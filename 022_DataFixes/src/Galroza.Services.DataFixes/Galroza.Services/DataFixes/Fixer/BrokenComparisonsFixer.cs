@@ -29,7 +29,7 @@ namespace Galroza.Services.DataFixes.Fixer
 			try
 			{
 				var dao = factory.Get<ExerciseSetDao>();
-				var idsToProcess = GetSetsWithWrongComparisons(dao).Cast<object[]>().Select(res => res[0]).Cast<int>().ToList();
+				var idsToProcess = GetSetsWithWrongComparisons(dao).Cast<int>().ToList();
 
 				dao.HqlUpdate(
 					"UPDATE ExerciseSet SET ComparisonSet = NULL, ComparisonCloudId = NULL, LastUpdate = :now WHERE Id in (:ids)",

@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Galroza.Controls.HardwareStatus.Prism;
+using Galroza.Prism;
+using Galroza.Services;
+using Galroza.Services.Licensing;
+using Galroza.Services.Session;
+using Galroza.WorkScheduler;
+using NHibernate;
+using Prism.Events;
+using Unity;
+using Xunit;
+
+namespace Galroza.Tests.Shell
+{
+    public class StartupTests
+    {
+        /// <summary>
+        ///     The program's Bootstrapper up to its shell: the module catalogue and the container, then the modules
+        ///     that come before the machine's configuration (the ones that need no window and no device).
+        /// </summary>
+        private class WindowlessBootstrapper : Bootstrapper
+        {
+            public IUnityContainer Configure()
+            {
+                ModuleCatalog = CreateModuleCatalog();
+                ConfigureModuleCatalog();
+                Container = CreateContainer();
+                ConfigureContainer();
+                foreach (var module in Modules.TakeWhile(m => m != typeof(StartupConfigurationModule)))
+                {
+                    ((global::Prism.Modularity.IModule)Container.Resolve(module)).Initialize();
+                }
+                return Container;
+            }
+
+            public IEnumerable<Type> Modules => ModuleCatalog.Modules;
+        }
+
+        [Fact]
+        public void TheServicesResolvedInSeveralPlacesAreOneInstanceEach()
+        {
+            var bootstrapper = new WindowlessBootstrapper();
+            var container = bootstrapper.Configure();
+
+            Assert.Same(container.Resolve<IEventAggregator>(), container.Resolve<IEventAggregator>());
+            Assert.Same(container.Resolve<SessionManager>(), container.Resolve<SessionManager>());
+            Assert.Same(container.Resolve<ExitWrapper>(), container.Resolve<ExitWrapper>());
+            Assert.Same(container.Resolve<WindowOrchestrationService>(), container.Resolve<WindowOrchestrationService>());
+            Assert.Same(container.Resolve<AppLifetimeWorkScheduler>(), container.Resolve<AppLifetimeWorkScheduler>());
+            Assert.Same(container.Resolve<LicenseStatus>(), container.Resolve<LicenseStatus>());
+            Assert.Same(container.Resolve<Lazy<ISessionFactory>>(), container.Resolve<Lazy<ISessionFactory>>());
+
+            // The machine's configuration comes before the modules that use it; the hardware starts last.
+            var modules = bootstrapper.Modules.ToList();
+            Assert.True(modules.IndexOf(typeof(StartupConfigurationModule)) < modules.IndexOf(typeof(InitializeExceptionListenersModule)));
+            Assert.True(modules.IndexOf(typeof(StartupConfigurationModule)) < modules.IndexOf(typeof(StartupModule)));
+            Assert.Equal(typeof(HardwareStatusModule), modules.Last());
+        }
+    }
+}
