@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using Galroza.Services.ForceCell;
 using Galroza.Services.ForceCell.Jank;
@@ -100,6 +101,30 @@ namespace Galroza.Tests.Hardware
             Assert.Equal(200, metrics.Force);
             Assert.Equal(200, metrics.Max);
             Assert.Equal(2, metrics.GraphModeData.Count);
+        }
+
+        [Fact]
+        public void ReadingsThatStopArrivingTimeOut()
+        {
+            var source = new ScriptedSource(cmd => "ABCDEFGH.\r\n");
+            var stats = new LoadCellHardwareStats(HardwareFindResultFactory.MakeLaurelCommandReader(source, new InMemoryJankLogger()));
+            var timer = new ConsoleUiThreadInvoker();
+            var orchestrator = new AsyncLoopReadingOrchestrator<ForceCellReadResult>(timer, timer, stats, new InMemoryJankLogger())
+            {
+                TimeoutInterval = TimeSpan.FromMilliseconds(300)
+            };
+            var timedOut = false;
+            orchestrator.TimedOut += (s, e) => timedOut = true;
+
+            orchestrator.Start();
+            try
+            {
+                Assert.True(Wait.Until(() => timedOut, 5000));
+            }
+            finally
+            {
+                orchestrator.Stop();
+            }
         }
     }
 }

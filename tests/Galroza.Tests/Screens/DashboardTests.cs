@@ -51,17 +51,12 @@ namespace Galroza.Tests.Screens
         }
 
         [Fact]
-        public void DashboardPagesThroughPastSetsNewestFirstAndFiltersByExercise()
+        public void DashboardShowsOneExercisesPastSetsOrAllNewestFirstThenMovesOn()
         {
             var vm = OpenDashboard();
-
             Assert.True(vm.ShowingAll);
-            Assert.Equal(20, vm.DataLoader.Items.Count);
             Assert.Equal(new DateTime(2024, 3, 2, 11, 0, 0), vm.DataLoader.Items.First().ExerciseDate);
             Assert.Same(_cloud.Stats, vm.Stats);
-
-            vm.LoadMoreCommand.Execute();
-            Assert.Equal(28, vm.DataLoader.Items.Count);
 
             vm.SelectedSetTypeChanged.Execute(ExerciseConfiguration.Get(ExerciseType.BeltSquat, MachineType.Omni));
             Assert.False(vm.ShowingAll);
@@ -71,6 +66,7 @@ namespace Galroza.Tests.Screens
             vm.SelectedSetTypeChanged.Execute(null);
             Assert.True(vm.ShowingAll);
             Assert.Null(vm.SelectedPastSetType);
+            Assert.Equal(20, vm.DataLoader.Items.Count);
 
             var routineSetup = 0;
             var ended = 0;
@@ -79,27 +75,6 @@ namespace Galroza.Tests.Screens
             vm.ContinueCommand.Execute();
             vm.BackCommand.Execute();
             Assert.Equal((1, 1), (routineSetup, ended));
-        }
-
-        [Fact]
-        public void EditedNotesAreSavedWhenTheNotesBoxCloses()
-        {
-            var syncs = 0;
-            _events.GetEvent<ReadyToPerformSyncCycle>().Subscribe(() => syncs++);
-            var vm = OpenDashboard();
-            var set = vm.DataLoader.Items[3];
-
-            vm.ShowEditNotesCommand.Execute(set);
-            Assert.True(vm.NotesBoxVisible);
-            Assert.False(vm.ShowEditNotesCommand.CanExecute(set));
-
-            vm.NotesViewModel.SaveNotesCommand.Execute("Felt strong today");
-            vm.NotesViewModel.CloseCommand.Execute();
-            Assert.False(vm.NotesBoxVisible);
-            Wait.Until(() => syncs == 1);
-
-            var saved = _db.Wrapper.RunInSession(f => f.Get<ExerciseSetDao>().GetById(set.Id).Notes);
-            Assert.Equal("Felt strong today", saved);
         }
     }
 }

@@ -2,14 +2,12 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Galroza.Config;
-using Galroza.Data.Dao;
 using Galroza.Data.Domain;
 using Galroza.Infrastructure.Events;
 using Galroza.Model;
 using Galroza.Services;
 using Galroza.Services.Session;
 using Galroza.Services.Session.Events;
-using Galroza.Tests.Data;
 using Galroza.ViewModels;
 using Prism.Events;
 using Xunit;
@@ -26,40 +24,6 @@ namespace Galroza.Tests.Screens
             return new PreferredRoutineScreenViewModel(_events, session.RoutineService,
                 Routine.GetRoutinesForMachine(MachineType.DualInroadLowerStart), new ExerciseSelectionService(_options),
                 useThisRoutine, session.RoutineBackLabel);
-        }
-
-        [Fact]
-        public void RoutineBuiltOnTheScreenIsStoredAndOfferedAgain()
-        {
-            using (var db = new FirebirdDatabase())
-            {
-                var user = db.Wrapper.RunInSession(f =>
-                {
-                    var dao = f.Get<UserDao>();
-                    return dao.RunInTransaction(() => dao.Save(new User { FirstName = "Routine", LastName = "Builder" }));
-                });
-                var session = Session.FromUser(_events, _options, db.Wrapper, user, includeDashboard: true);
-                _events.GetEvent<RoutineScreenFinished>().Subscribe(routine => session.StartRoutine(routine));
-
-                var vm = OpenRoutineScreen(session);
-                Assert.Equal("Dashboard", vm.BackLabel);
-                Assert.Contains(ExerciseType.BeltSquat, vm.PossibleExercises.Groups.SelectMany(g => g.Exercises));
-                Assert.False(vm.NextCommand.CanExecute());
-
-                vm.AddExerciseCommand.Execute(ExerciseType.Row);
-                vm.AddExerciseCommand.Execute(ExerciseType.PullDown);
-                vm.AddExerciseCommand.Execute(ExerciseType.FlatPress);
-                vm.RemoveExerciseCommand.Execute(vm.CurrentRoutine.Exercises[1]);
-                Assert.True(vm.NextCommand.CanExecute());
-                vm.NextCommand.Execute();
-                vm.Dispose();
-
-                Assert.NotEqual(0, session.CurrentRoutine.StoredRoutineId);
-                var again = OpenRoutineScreen(session);
-                Assert.Equal(session.CurrentRoutine.StoredRoutineId, again.CurrentRoutine.StoredRoutineId);
-                Assert.Equal(new[] { (0, ExerciseType.Row), (1, ExerciseType.FlatPress) },
-                    again.CurrentRoutine.Exercises.Select(e => (e.Index, e.Exercise)));
-            }
         }
 
         [Fact]

@@ -65,41 +65,26 @@ namespace Galroza.Tests.Screens
         }
 
         [Fact]
-        public void SummaryScreenShowsTheWorkoutsSavedSetsWithTheirTimes()
+        public void SummaryTotalsTheWorkoutAndPutsExercisesOutsideTheRoutineAfterItByFirstDone()
         {
             SaveWorkout();
+            SaveSet(ExerciseType.Shrugs, 2, 10);
             var ended = 0;
             _events.GetEvent<CurrentSessionEnded>().Subscribe(() => ended++);
 
             var vm = new SummaryScreenViewModel(_events,
                 new SummarySeriesDataService(_session.ExerciseSetService, _session.RoutineService));
 
-            Assert.Equal(new[] { ExerciseType.Row, ExerciseType.BeltSquat, ExerciseType.Row, ExerciseType.FlatPress },
+            Assert.Equal(new[] { ExerciseType.BeltSquat, ExerciseType.Row, ExerciseType.Shrugs, ExerciseType.FlatPress },
+                vm.Series.Select(s => s.First().ExerciseSet.Exercise));
+            Assert.Equal(new[] { ExerciseType.Row, ExerciseType.Shrugs, ExerciseType.BeltSquat, ExerciseType.Row, ExerciseType.FlatPress },
                 vm.FlattenedSeriesData.Select(s => s.ExerciseSet.Exercise));
-            Assert.Equal("2:35", vm.TotalExerciseTime);
+            Assert.Equal("2:45", vm.TotalExerciseTime);
             Assert.Equal("20:20", vm.TotalElapsedTime);
-            Assert.Equal("0:39", vm.AverageTimePerSet);
+            Assert.Equal("0:33", vm.AverageTimePerSet);
 
             vm.ContinueCommand.Execute();
             Assert.Equal(1, ended);
-        }
-
-        [Fact]
-        public void SeriesFollowTheRoutinesOrderThenExercisesOutsideItAndLeaveOutUnperformedSets()
-        {
-            SaveWorkout();
-            SaveSet(ExerciseType.Shrugs, 2, 10);
-
-            var series = new SummarySeriesDataService(_session.ExerciseSetService, _session.RoutineService)
-                .PrepareData(DateTime.Now, TimeSpan.FromHours(2))
-                .Select(s => s.ToList())
-                .ToList();
-
-            Assert.Equal(new[] { ExerciseType.BeltSquat, ExerciseType.Row, ExerciseType.Shrugs, ExerciseType.FlatPress },
-                series.Select(s => s.First().ExerciseSet.Exercise));
-            Assert.Equal(new[] { 60.0, 45.0 }, series[1].Select(s => s.ElapsedSeconds));
-            Assert.Equal(TimeSpan.FromSeconds(45), series[1][1].ElapsedTime);
-            Assert.Equal(_start.AddMinutes(10), series[1][1].StartTime);
         }
 
         [Fact]

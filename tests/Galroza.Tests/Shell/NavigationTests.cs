@@ -74,7 +74,7 @@ namespace Galroza.Tests.Shell
         }
 
         private static MachineOptions Options() =>
-            new MachineOptions { MachineType = MachineType.DualInroadLowerStart, MachineUnit = MachineUnit.NewV1, MachineGuid = "machine-1" };
+            new MachineOptions { MachineType = MachineType.Horizontal, MachineUnit = MachineUnit.NewV1, MachineGuid = "machine-1" };
 
         private static Session Client(string first, string last) =>
             Session.FromUser(new EventAggregator(), Options(), null, new User { FirstName = first, LastName = last }, false);
@@ -198,17 +198,17 @@ namespace Galroza.Tests.Shell
 
             Assert.Equal(typeof(ChooseMachineType), Publish(() => _events.GetEvent<CommunicationsInitialized>().Publish()).ScreenEvent);
             Assert.Equal(typeof(MigrationCheckNeeded),
-                Publish(() => _events.GetEvent<MachineTypeChosen>().Publish(MachineType.DualTowerUpperStart)).ScreenEvent);
+                Publish(() => _events.GetEvent<MachineTypeChosen>().Publish(MachineType.Vertical)).ScreenEvent);
             Assert.Equal(MachineUnit.NewV1, options.MachineUnit);
 
             // The runtime configuration is saved in the writable folder as the options change.
             var file = ConfigJsonIO.GetFilename(Services.FilePaths.Paths.WritablePath);
             var deadline = DateTime.Now.AddSeconds(10);
-            while (ReadSavedType(file) != MachineType.DualTowerUpperStart && DateTime.Now < deadline)
+            while (ReadSavedType(file) != MachineType.Vertical && DateTime.Now < deadline)
             {
                 Thread.Sleep(50);
             }
-            Assert.Equal(MachineType.DualTowerUpperStart, ReadSavedType(file));
+            Assert.Equal(MachineType.Vertical, ReadSavedType(file));
             Assert.Equal(typeof(MigrationCheckNeeded), Publish(() => _events.GetEvent<CommunicationsInitialized>().Publish()).ScreenEvent);
             GC.KeepAlive(stateMachine);
         }

@@ -22,7 +22,7 @@ namespace Galroza.Tests.Shell
     {
         private readonly FirebirdDatabase _db = new FirebirdDatabase();
         private readonly IEventAggregator _events = new EventAggregator();
-        private readonly MachineOptions _options = new MachineOptions { MachineType = MachineType.DualInroadLowerStart, MachineGuid = "machine-1", LocationId = 3 };
+        private readonly MachineOptions _options = new MachineOptions { MachineType = MachineType.Horizontal, MachineGuid = "machine-1", LocationId = 3 };
 
         public void Dispose() => _db.Dispose();
 

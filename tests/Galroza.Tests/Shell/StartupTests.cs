@@ -17,15 +17,18 @@ namespace Galroza.Tests.Shell
     public class StartupTests
     {
         /// <summary>
-        ///     The program's Bootstrapper up to its shell: the module catalogue and the container, then the modules
-        ///     that come before the machine's configuration (the ones that need no window and no device).
+        ///     The program's Bootstrapper up to its shell: the modules of a normal start and the container, then the
+        ///     modules that come before the machine's configuration (the ones that need no window and no device).
         /// </summary>
         private class WindowlessBootstrapper : Bootstrapper
         {
             public IUnityContainer Configure()
             {
                 ModuleCatalog = CreateModuleCatalog();
-                ConfigureModuleCatalog();
+                foreach (var module in ModuleOrder)
+                {
+                    ModuleCatalog.AddModule(module);
+                }
                 Container = CreateContainer();
                 ConfigureContainer();
                 foreach (var module in Modules.TakeWhile(m => m != typeof(StartupConfigurationModule)))

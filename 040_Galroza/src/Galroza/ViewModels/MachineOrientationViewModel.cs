@@ -9,16 +9,16 @@ using Prism.Mvvm;
 namespace Galroza.ViewModels
 {
     /// <summary>
-    ///     Asks which machine this is: the motor-driven machines whose ranges of motion the program knows,
-    ///     or the machine orientations that have preset routines.
+    ///     Asks which machine this is, among those the exercise selection knows: the motor-driven one, or the
+    ///     orientations of the load-cell machine.
     /// </summary>
     public class MachineOrientationViewModel : BindableBase
     {
         public MachineOrientationViewModel(IEventAggregator eventAggregator, MachineOptions options)
         {
             MachineTypes = options.MotionControllerEnabled
-                ? new[] { MachineType.Omni, MachineType.AirLegs, MachineType.Trunk, MachineType.ArmPull, MachineType.ArmPush }
-                : new[] { MachineType.DualInroadLowerStart, MachineType.DualInroadUpperStart, MachineType.DualTowerUpperStart, MachineType.Inroad3 };
+                ? new[] { MachineType.Omni }
+                : new[] { MachineType.Horizontal, MachineType.Vertical, MachineType.Core };
 
             ChooseCommand = new DelegateCommand<MachineType?>(
                 machineType => eventAggregator.GetEvent<MachineTypeChosen>().Publish(machineType.Value),

@@ -41,14 +41,13 @@ namespace Galroza
         };
 
         /// <summary>
-        ///     The services that are resolved in several places and must be one instance.
+        ///     The services that are resolved in several places and must be one instance (the shell is registered as it is made).
         /// </summary>
         public static void RegisterSingletons(IUnityContainer container)
         {
             container.RegisterType<SessionManager>(new ContainerControlledLifetimeManager());
             container.RegisterType<ExitWrapper>(new ContainerControlledLifetimeManager());
             container.RegisterType<WindowOrchestrationService>(new ContainerControlledLifetimeManager());
-            container.RegisterType<MainShell>(new ContainerControlledLifetimeManager());
         }
 
         protected override void ConfigureModuleCatalog()
@@ -74,9 +73,11 @@ namespace Galroza
         protected override object CreateShell()
         {
             ScalingInitializationService.InitializeScaling();
+            var mainShell = Container.Resolve<MainShell>();
+            Container.RegisterInstance(mainShell);
             return new Window
             {
-                Content = Container.Resolve<MainShell>(),
+                Content = mainShell,
                 WindowState = WindowState.Maximized
             };
         }

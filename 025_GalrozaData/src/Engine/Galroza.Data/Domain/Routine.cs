@@ -270,7 +270,11 @@ namespace Galroza.Data.Domain
         public static ObservableCollection<Routine> GetRoutinesForMachine(MachineType type)
         {
             var retval = new ObservableCollection<Routine>();
-            foreach (var routine in RoutinesForMachines[type])
+            if (!RoutinesForMachines.TryGetValue(type, out var presets))
+            {
+                return retval;
+            }
+            foreach (var routine in presets)
             {
                 retval.Add((Routine)routine.Clone());
             }
