@@ -119,7 +119,7 @@ namespace Galroza.Tests.Cloud
             Assert.Equal(42, _machine.Server.Cloud.Users.Single().Sets.Count);
             Assert.Equal(new[] { 10, 2 }, _machine.Server.Cloud.SetUploads);
             Assert.All(LocalSets(user), set => Assert.True(set.CloudId != null && set.LastCloudUpdate >= set.LastUpdate));
-            Assert.Empty(_machine.Exceptions);
+            Assert.StartsWith("Users downloaded on startup: 1", Assert.Single(_machine.Exceptions));
         }
 
         [Fact]
@@ -134,7 +134,7 @@ namespace Galroza.Tests.Cloud
 
             await CloudMachine.Eventually(() => LocalUser(cloudUser.Uuid) == null);
             Assert.Equal(2, _machine.Server.Cloud.Users.Single().Sets.Count);
-            Assert.Empty(_machine.Exceptions);
+            Assert.StartsWith("Users downloaded on startup: 1", Assert.Single(_machine.Exceptions));
         }
 
         [Fact]
