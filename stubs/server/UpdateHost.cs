@@ -2,6 +2,7 @@
 // .appinstaller) from a folder, answering HEAD and byte-range requests.
 
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http.Headers;
@@ -18,6 +19,9 @@ namespace Galroza.StandInServer
         /// <summary>The folder whose files are served under /updates/.</summary>
         public string Directory { get; set; }
 
+        /// <summary>Each request so far, as "METHOD file".</summary>
+        public List<string> Requests { get; } = new List<string>();
+
         internal void AddRoutes(StandInServer server)
         {
             server.Route("GET", "/updates/(?<file>.+)", Serve);
@@ -26,6 +30,11 @@ namespace Galroza.StandInServer
         private Response Serve(Request request)
         {
             var relative = request["file"];
+            lock (Requests)
+            {
+                Requests.Add(request.Method + " " + relative);
+            }
+
             var path = Path.GetFullPath(Path.Combine(Directory, relative));
             if (!path.StartsWith(Path.GetFullPath(Directory)) || !File.Exists(path))
             {

@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Galroza.Tests.Data
 {
+    [Collection("Paths")]
     public class DatabaseInitializationTests
     {
         [Fact]

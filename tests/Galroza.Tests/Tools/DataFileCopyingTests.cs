@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Galroza.Tests.Tools
 {
+    [Collection("Paths")]
     public class DataFileCopyingTests
     {
         private static void SetPath(string field, string value)

@@ -34,6 +34,7 @@ namespace Galroza.Services.DataSync.OAuth.Flow
 
         protected async Task<NewUserResponseUrl> ReceiveUserAsync(AuthorizationCodeRequestUrl request, CancellationToken token)
         {
+            request.RedirectUri = RedirectUri;
             var response = await ReceiveCodeAsync(request, token).ConfigureAwait(false);
             if (response.Error != null)
             {

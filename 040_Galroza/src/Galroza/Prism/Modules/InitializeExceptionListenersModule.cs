@@ -3,6 +3,7 @@ using Galroza.Services.DataSync.Downloader;
 using Galroza.Services.DataSync.ExerciseSets;
 using Galroza.Services.DataSync.OAuth.Flow;
 using Galroza.Services.DataSync.RangeOfMotion;
+using Galroza.Services.DataSync.Revocation;
 using Galroza.Util;
 using Galroza.ViewModels;
 using Prism.Modularity;
@@ -43,6 +44,13 @@ namespace Galroza.Prism
                 var fullUserDataDownloader = new FullUserDataDownloader(c.Resolve<UserProfileDownloader>(), c.Resolve<UserRangeOfMotionDownloader>(), c.Resolve<UserSetsDownloader>());
                 fsm.AttachNotifyExceptionListener(fullUserDataDownloader);
                 return fullUserDataDownloader;
+            }));
+
+            _container.RegisterType<UserDataDeleter>(new InjectionFactory(c =>
+            {
+                var userDataDeleter = new UserDataDeleter();
+                fsm.AttachNotifyExceptionListener(userDataDeleter);
+                return userDataDeleter;
             }));
 
             _container.RegisterType<BrowserViewModel>(new InjectionFactory(c =>

@@ -84,6 +84,8 @@ namespace Galroza.Prism
 
             var combinedTask = Container.Resolve<CombinedAutomaticUpdateTask>();
 
+            Container.Resolve<OpsNotificationInitializer>().SubscribeToInitOpsNotification();
+
             var scheduler = Container.Resolve<AppLifetimeWorkScheduler>();
             Container.RegisterInstance(scheduler);
 

@@ -180,6 +180,7 @@ namespace Galroza.Services.DataSync.Setup
                 Container.RegisterInstance(Container.Resolve<UserConsentRevoker>());
                 RegisterExceptionListener(setSyncHelper);
                 RegisterExceptionListener(romSyncer);
+                RegisterExceptionListener(estopSyncer);
                 RegisterNotifyingMessageProcessor<UserRevokedConsentProcessor>();
                 RegisterNotifyingMessageProcessor<UserDeletedProcessor>();
                 _userMessageProcessorsSetUp = true;
