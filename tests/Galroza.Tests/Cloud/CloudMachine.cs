@@ -43,7 +43,7 @@ namespace Galroza.Tests.Cloud
 
             Folder = Path.Combine(Path.GetTempPath(), "galroza-cloud-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
-            UsePaths(Folder, Folder);
+            _paths = UsePaths(Folder, Folder);
             File.WriteAllText(Path.Combine(Folder, "arxcredentials.json"), JsonConvert.SerializeObject(new
             {
                 installed = new
@@ -67,6 +67,8 @@ namespace Galroza.Tests.Cloud
             Events.GetEvent<AllCloudServicesRegistered>().Subscribe(() => AllServicesRegistered = true);
         }
 
+        private readonly IDisposable _paths;
+
         public StandInServer.StandInServer Server { get; }
         public Galroza.StandInServer.Cloud.Location Location { get; }
         public string Folder { get; }
@@ -83,10 +85,19 @@ namespace Galroza.Tests.Cloud
 
         public SessionWrapper Wrapper => Database.Wrapper;
 
-        public static void UsePaths(string applicationPath, string writablePath)
+        /// <summary>Points the program's paths at the given folders until the result is disposed.</summary>
+        public static IDisposable UsePaths(string applicationPath, string writablePath)
         {
-            typeof(Paths).GetField("_applicationPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, applicationPath);
-            typeof(Paths).GetField("_writablePath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, writablePath);
+            var application = typeof(Paths).GetField("_applicationPath", BindingFlags.NonPublic | BindingFlags.Static);
+            var writable = typeof(Paths).GetField("_writablePath", BindingFlags.NonPublic | BindingFlags.Static);
+            var before = (application.GetValue(null), writable.GetValue(null));
+            application.SetValue(null, applicationPath);
+            writable.SetValue(null, writablePath);
+            return System.Reactive.Disposables.Disposable.Create(() =>
+            {
+                application.SetValue(null, before.Item1);
+                writable.SetValue(null, before.Item2);
+            });
         }
 
         /// <summary>
@@ -126,6 +137,7 @@ namespace Galroza.Tests.Cloud
             {
                 Server.Dispose();
                 Database.Dispose();
+                _paths.Dispose();
             }
         }
     }

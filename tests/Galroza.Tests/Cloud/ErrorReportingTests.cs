@@ -63,7 +63,7 @@ namespace Galroza.Tests.Cloud
             var mailerPath = Path.Combine(program, "Mailer", "Galroza.Mailer.exe");
             File.Copy(RepositoryFile(Path.Combine("stubs", "mailer", "Galroza.Mailer")), mailerPath);
             File.SetUnixFileMode(mailerPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            CloudMachine.UsePaths(program, data);
+            using var paths = CloudMachine.UsePaths(program, data);
 
             await MailerTools.MailOutStragglingMessages(CancellationToken.None);
             Assert.False(Directory.Exists(Path.Combine(data, "sent")));

@@ -47,7 +47,7 @@ namespace Galroza.Tests.Cloud
             var program = Path.Combine(Path.GetTempPath(), "galroza-ops-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(program);
             File.WriteAllText(Path.Combine(program, "slack.json"), JsonConvert.SerializeObject(new { token = server.Slack.Token, url = server.SlackApiUrl }));
-            CloudMachine.UsePaths(program, program);
+            using var paths = CloudMachine.UsePaths(program, program);
             var container = new UnityContainer();
             container.RegisterInstance<IRetrieveLocationData>(new KnownLocations());
             var events = new EventAggregator();

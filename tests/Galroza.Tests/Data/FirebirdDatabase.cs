@@ -32,13 +32,18 @@ namespace Galroza.Tests.Data
         {
             SessionFactory.Dispose();
             FirebirdSql.Data.FirebirdClient.FbConnection.ClearAllPools();
-            try
+            // Deleted when the run ends: the engine knows a database by its file's inode, and a new database
+            // created on a freed inode while another test still works would be taken for the old one.
+            AppDomain.CurrentDomain.ProcessExit += (sender, args) =>
             {
-                Directory.Delete(Folder, true);
-            }
-            catch (IOException)
-            {
-            }
+                try
+                {
+                    Directory.Delete(Folder, true);
+                }
+                catch (IOException)
+                {
+                }
+            };
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Galroza.GraphMode.Strategy;
 using Galroza.Screens.ExerciseScreen.ViewModel.ExerciseProgress;
 using Xunit;
@@ -20,7 +21,7 @@ namespace Galroza.Tests.Exercise
         }
 
         [Fact]
-        public void ASetGoesFromStartToStopToASaveBeforeTheResultSound()
+        public async Task ASetGoesFromStartToStopToASaveBeforeTheResultSound()
         {
             var (screen, before, during, after) = Build();
             screen.CanGoBack = true;
@@ -37,7 +38,7 @@ namespace Galroza.Tests.Exercise
             during.FinishExercise();
             Assert.Same(after, screen.ExerciseState);
 
-            after.ApplyState();
+            await Task.Run(after.ApplyState);
             Assert.Equal(new[] { "OnStop", "SaveExerciseSetDetails" }, screen.Calls.FindAll(c => c is "OnStop" or "SaveExerciseSetDetails" or "PlayAfterSetSound"));
         }
 
