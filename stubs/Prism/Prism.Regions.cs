@@ -7,6 +7,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using System.Windows.Controls;
 using Unity;
 
 namespace Prism.Regions
@@ -197,9 +198,43 @@ namespace Prism.Regions
         private readonly Dictionary<string, Region> _regions = new Dictionary<string, Region>();
         private readonly Dictionary<string, List<Type>> _registeredViews = new Dictionary<string, List<Type>>();
 
+        public static readonly DependencyProperty RegionNameProperty = DependencyProperty.RegisterAttached(
+            "RegionName", typeof(string), typeof(RegionManager), new PropertyMetadata(null, HandleRegionNameChanged));
+
+        private static readonly List<ContentControl> RegionHosts = new List<ContentControl>();
+        private static RegionManager _hostingManager;
+
         public RegionManager(IUnityContainer container)
         {
             _container = container;
+            _hostingManager = this;
+            RegionHosts.ForEach(Host);
+        }
+
+        public static void SetRegionName(DependencyObject element, string value)
+        {
+            element.SetValue(RegionNameProperty, value);
+        }
+
+        public static string GetRegionName(DependencyObject element)
+        {
+            return (string)element.GetValue(RegionNameProperty);
+        }
+
+        private static void HandleRegionNameChanged(DependencyObject element, DependencyPropertyChangedEventArgs e)
+        {
+            if (element is ContentControl host)
+            {
+                RegionHosts.Add(host);
+                _hostingManager?.Host(host);
+            }
+        }
+
+        private void Host(ContentControl host)
+        {
+            var region = GetRegion(GetRegionName(host));
+            region.ActiveViews.CollectionChanged += (s, e) => host.Content = region.ActiveViews.FirstOrDefault();
+            host.Content = region.ActiveViews.FirstOrDefault();
         }
 
         public IRegionCollection Regions => this;

@@ -150,11 +150,7 @@ namespace Galroza.Tests.Cloud
             Assert.Equal("Hopper", LocalUser(signUp.Guid).LastName);
             Assert.Equal(signUp.GalrozaCode, LocalUser(signUp.Guid).TokenCode);
 
-            var pastUser = _machine.Wrapper.RunInSession(f =>
-            {
-                var dao = f.Get<UserDao>();
-                return dao.RunInTransaction(() => dao.Save(new User { FirstName = "Alan", LastName = "Turing", ClientId = "AT-1" }));
-            });
+            var pastUser = _machine.Database.SaveUser(new User { FirstName = "Alan", LastName = "Turing", ClientId = "AT-1" });
             var hookup = await new PastDataUserHookupCodeReceiver(url => _machine.Browser.GetAsync(url))
                 .ReceiveCodeAsync(new PastDataUserHookupUrl(authUri)
                 {

@@ -32,11 +32,7 @@ namespace Galroza.Tests.Data
             return dao.RunInTransaction(() => call(dao));
         });
 
-        private User NewUser(string name) => _db.Wrapper.RunInSession(f =>
-        {
-            var dao = f.Get<UserDao>();
-            return dao.RunInTransaction(() => dao.Save(new User { FirstName = name, LastName = "Fix" }));
-        });
+        private User NewUser(string name) => _db.SaveUser(new User { FirstName = name, LastName = "Fix" });
 
         private ExerciseSet NewSet(User user, string guid, int location, HardwareRevision revision, bool? isOriginal, string cloudId = null, ExerciseSet comparison = null)
         {

@@ -30,11 +30,7 @@ namespace Galroza.Tests.Data
 
         public ExerciseSetDataTests()
         {
-            _user = _db.Wrapper.RunInSession(f =>
-            {
-                var dao = f.Get<UserDao>();
-                return dao.RunInTransaction(() => dao.Save(new User { FirstName = "Set", LastName = "Owner", CloudId = "user-cloud" }));
-            });
+            _user = _db.SaveUser(new User { FirstName = "Set", LastName = "Owner", CloudId = "user-cloud" });
         }
 
         public void Dispose() => _db.Dispose();

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using Galroza.Data;
+using Galroza.Data.Dao;
+using Galroza.Data.Domain;
 using NHibernate;
 
 namespace Galroza.Tests.Data
@@ -27,6 +29,15 @@ namespace Galroza.Tests.Data
         public SessionWrapper Wrapper { get; }
 
         public int Exceptions { get; private set; }
+
+        public User SaveUser(User user)
+        {
+            return Wrapper.RunInSession(f =>
+            {
+                var dao = f.Get<UserDao>();
+                return dao.RunInTransaction(() => dao.Save(user));
+            });
+        }
 
         public void Dispose()
         {

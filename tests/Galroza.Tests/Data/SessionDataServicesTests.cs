@@ -23,11 +23,7 @@ namespace Galroza.Tests.Data
 
         public SessionDataServicesTests()
         {
-            _user = _db.Wrapper.RunInSession(f =>
-            {
-                var dao = f.Get<UserDao>();
-                return dao.RunInTransaction(() => dao.Save(new User { FirstName = "Data", LastName = "User" }));
-            });
+            _user = _db.SaveUser(new User { FirstName = "Data", LastName = "User" });
         }
 
         public void Dispose() => _db.Dispose();

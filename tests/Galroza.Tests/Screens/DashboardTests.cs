@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Galroza.Config;
-using Galroza.Data.Dao;
 using Galroza.Data.Domain;
 using Galroza.Infrastructure.Events;
 using Galroza.Model;
@@ -22,11 +21,7 @@ namespace Galroza.Tests.Screens
 
         public DashboardTests()
         {
-            var user = _db.Wrapper.RunInSession(f =>
-            {
-                var dao = f.Get<UserDao>();
-                return dao.RunInTransaction(() => dao.Save(new User { FirstName = "Dash", LastName = "Board" }));
-            });
+            var user = _db.SaveUser(new User { FirstName = "Dash", LastName = "Board" });
             var options = new MachineOptions { MachineType = MachineType.Omni, MachineGuid = "machine-1" };
             _session = Session.FromUser(_events, options, _db.Wrapper, user, includeDashboard: true);
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Galroza.Config;
-using Galroza.Data.Dao;
 using Galroza.Data.Domain;
 using Galroza.Infrastructure.Events;
 using Galroza.Model;
@@ -26,11 +25,7 @@ namespace Galroza.Tests.Screens
         {
             var started = DateTime.Now.AddMinutes(-50);
             _start = new DateTime(started.Year, started.Month, started.Day, started.Hour, started.Minute, 0);
-            var user = _db.Wrapper.RunInSession(f =>
-            {
-                var dao = f.Get<UserDao>();
-                return dao.RunInTransaction(() => dao.Save(new User { FirstName = "Summary", LastName = "Client" }));
-            });
+            var user = _db.SaveUser(new User { FirstName = "Summary", LastName = "Client" });
             var options = new MachineOptions { MachineType = MachineType.Omni, MachineGuid = "machine-1" };
             _session = Session.FromUser(_events, options, _db.Wrapper, user, includeDashboard: true);
         }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using Galroza.Config;
-using Galroza.Data.Dao;
 using Galroza.Data.Domain;
 using Galroza.Infrastructure.Events;
 using Galroza.Model;
@@ -27,11 +26,7 @@ namespace Galroza.Tests.Shell
         public RoutineAndSummaryTests()
         {
             GloballyAvailableMachineOptions.MachineOptions = _options;
-            var user = _db.Wrapper.RunInSession(f =>
-            {
-                var dao = f.Get<UserDao>();
-                return dao.RunInTransaction(() => dao.Save(new User { FirstName = "Ann", LastName = "Smith", CreateDate = DateTime.Now }));
-            });
+            var user = _db.SaveUser(new User { FirstName = "Ann", LastName = "Smith", CreateDate = DateTime.Now });
             _session = Session.FromUser(_events, _options, _db.Wrapper, user, includeDashboard: true);
         }
 

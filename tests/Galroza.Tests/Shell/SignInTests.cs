@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Galroza.Config;
-using Galroza.Data.Dao;
 using Galroza.Data.Domain;
 using Galroza.Events;
 using Galroza.Infrastructure.Events;
@@ -28,11 +27,7 @@ namespace Galroza.Tests.Shell
 
         private User AddUser(string first, string last)
         {
-            return _db.Wrapper.RunInSession(f =>
-            {
-                var dao = f.Get<UserDao>();
-                return dao.RunInTransaction(() => dao.Save(new User { FirstName = first, LastName = last, CreateDate = DateTime.Now }));
-            });
+            return _db.SaveUser(new User { FirstName = first, LastName = last, CreateDate = DateTime.Now });
         }
 
         [Fact]

@@ -1,31 +1,25 @@
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
 using Galroza.Data;
-using Galroza.Data.Dao;
 using Galroza.Data.Domain;
 using Galroza.Infrastructure.Events;
 using Galroza.Services.Licensing;
 using Prism.Commands;
 using Prism.Events;
-using Prism.Mvvm;
 
 namespace Galroza.ViewModels
 {
     /// <summary>
     ///     Signs in several clients at once: each name entered adds a client, and logging in starts a session for each.
     /// </summary>
-    public class MultiUserLoginViewModel : BindableBase
+    public class MultiUserLoginViewModel : ClientPickerViewModel
     {
         private readonly IEventAggregator _eventAggregator;
-        private string _enteredClientName;
-        private IList<string> _clientsWithName;
         private SubscriptionToken _selectedListener;
 
         public MultiUserLoginViewModel(SessionWrapper sessionWrapper, IEventAggregator eventAggregator, LicenseStatus licenseStatus)
+            : base(sessionWrapper)
         {
             _eventAggregator = eventAggregator;
-            SessionWrapper = sessionWrapper;
             LicenseStatus = licenseStatus;
 
             AddUserCommand = new DelegateCommand(HandleAddUser, CanAddUser);
@@ -46,43 +40,15 @@ namespace Galroza.ViewModels
             EnteredClientName = "";
         }
 
-        private SessionWrapper SessionWrapper { get; }
-
         public LicenseStatus LicenseStatus { get; }
-
-        public ObservableCollection<User> SelectedUsers { get; } = new ObservableCollection<User>();
-
-        public DelegateCommand AddUserCommand { get; }
-
-        public DelegateCommand<User> RemoveUserCommand { get; }
 
         public DelegateCommand LoginCommand { get; }
 
         public DelegateCommand BackCommand { get; }
 
-        public string EnteredClientName
-        {
-            get => _enteredClientName;
-            set
-            {
-                _enteredClientName = value;
-                RaisePropertyChanged();
-                AddUserCommand.RaiseCanExecuteChanged();
-                ClientsWithName = !string.IsNullOrEmpty(_enteredClientName)
-                    ? new List<string>(RunWrapped(dao => dao.GetUsersThatNameStartsWith(_enteredClientName).Select(u => u.Name).Distinct()))
-                    : new List<string>();
-            }
-        }
-
-        public IList<string> ClientsWithName
-        {
-            get => _clientsWithName;
-            set => SetProperty(ref _clientsWithName, value);
-        }
-
         private void HandleAddUser()
         {
-            var users = RunWrapped(dao => dao.GetUsersWithName(_enteredClientName));
+            var users = RunWrapped(dao => dao.GetUsersWithName(EnteredClientName));
             if (users == null || users.Count == 0)
             {
                 return;
@@ -102,7 +68,7 @@ namespace Galroza.ViewModels
                     AddUser(user);
                 });
             }
-            _eventAggregator.GetEvent<MultipleUsersExistWithSameName>().Publish(_enteredClientName);
+            _eventAggregator.GetEvent<MultipleUsersExistWithSameName>().Publish(EnteredClientName);
         }
 
         private void AddUser(User user)
@@ -124,22 +90,13 @@ namespace Galroza.ViewModels
 
         private bool CanAddUser()
         {
-            if (string.IsNullOrEmpty(_enteredClientName))
+            if (string.IsNullOrEmpty(EnteredClientName))
             {
                 return false;
             }
 
-            var users = RunWrapped(dao => dao.GetUsersWithName(_enteredClientName));
-            return users != null && users.Count > SelectedUsers.Count(u => u.Name == _enteredClientName);
-        }
-
-        private T RunWrapped<T>(System.Func<UserDao, T> callToRun)
-        {
-            return SessionWrapper.RunInSession(factory =>
-            {
-                var dao = factory.Get<UserDao>();
-                return dao.RunInTransaction(() => callToRun(dao));
-            });
+            var users = RunWrapped(dao => dao.GetUsersWithName(EnteredClientName));
+            return users != null && users.Count > SelectedUsers.Count(u => u.Name == EnteredClientName);
         }
     }
 }

@@ -6,7 +6,6 @@ using Galroza.Config;
 using Galroza.Data.DemoMode;
 using Galroza.Data.Domain;
 using Galroza.Model;
-using Galroza.Util;
 
 namespace Galroza.Data.Services.Dao
 {
@@ -109,18 +108,7 @@ namespace Galroza.Data.Services.Dao
         /// <inheritdoc/>
         public ExerciseSet CreateNewSet(ExerciseType exercise)
         {
-            return new ExerciseSet(_sessionId)
-            {
-                Exercise = exercise,
-                User = User,
-                MachineType = Options.MachineType,
-                MachineGuid = Options.MachineGuid,
-                LocationId = Options.LocationId,
-                HardwareRevision = Options.HardwareRevision,
-                MotionControllerEnabled = Options.MotionControllerEnabled,
-                IsOriginal = true,
-                CloudId = GuidUtil.CreateGuid()
-            };
+            return ExerciseSetDaoDataService.CreateNewSet(_sessionId, User, Options, exercise);
         }
 
         /// <inheritdoc/>

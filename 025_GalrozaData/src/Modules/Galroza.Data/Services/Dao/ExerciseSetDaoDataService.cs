@@ -122,15 +122,20 @@ namespace Galroza.Data.Services.Dao
         /// <inheritdoc />
         public ExerciseSet CreateNewSet(ExerciseType exercise)
         {
-            return new ExerciseSet(SessionId)
+            return CreateNewSet(SessionId, User, Options, exercise);
+        }
+
+        internal static ExerciseSet CreateNewSet(long sessionId, User user, MachineOptions options, ExerciseType exercise)
+        {
+            return new ExerciseSet(sessionId)
             {
                 Exercise = exercise,
-                User = User,
-                MachineType = Options.MachineType,
-                MachineGuid = Options.MachineGuid,
-                LocationId = Options.LocationId,
-                HardwareRevision = Options.HardwareRevision,
-                MotionControllerEnabled = Options.MotionControllerEnabled,
+                User = user,
+                MachineType = options.MachineType,
+                MachineGuid = options.MachineGuid,
+                LocationId = options.LocationId,
+                HardwareRevision = options.HardwareRevision,
+                MotionControllerEnabled = options.MotionControllerEnabled,
                 IsOriginal = true,
                 CloudId = GuidUtil.CreateGuid()
             };
