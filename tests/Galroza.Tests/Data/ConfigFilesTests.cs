@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using Galroza.Config;
 using Galroza.Model;
+using Galroza.Services.FilePaths;
+using Galroza.Tests.Cloud;
 using Galroza.Util.Exceptions;
 using Xunit;
 
@@ -60,6 +62,21 @@ namespace Galroza.Tests.Data
             File.WriteAllText(Path.Combine(empty, "config.json"), "");
             Assert.Equal("backup", MachineConfigurationService.LoadConfiguration(empty, fallbackDirectory: _dir).Options.MachineGuid);
             Assert.Throws<ShouldNeverHappenException>(() => MachineConfigurationService.LoadConfiguration(empty));
+        }
+
+        [Fact]
+        public void FirstStartLoadsTheShippedConfigWithTheMachineTypeNotSet()
+        {
+            var application = Directory.CreateDirectory(Path.Combine(_dir, "application")).FullName;
+            var writable = Directory.CreateDirectory(Path.Combine(_dir, "writable")).FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "config.json"), Path.Combine(application, "config.json"));
+
+            using (CloudMachine.UsePaths(application, writable))
+            {
+                var options = MachineConfigurationService.LoadConfiguration(Paths.WritablePath, Paths.ApplicationPath).Options;
+                Assert.False(options.IsMachineTypeSet());
+                Assert.False(options.IsMachineUnitSet());
+            }
         }
 
         [Fact]
