@@ -27,6 +27,14 @@ namespace Galroza.Data
             return dao;
         }
 
+        /// <summary>
+        /// Writes what the call saved outside a transaction of its own.
+        /// </summary>
+        public void Flush()
+        {
+            _session.Flush();
+        }
+
         public void CloseSession()
         {
             if (_session.IsOpen)

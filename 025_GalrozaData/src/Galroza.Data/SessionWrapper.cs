@@ -22,7 +22,7 @@ namespace Galroza.Data
         /// <summary>
         /// Opens a session whose DAOs live until <see cref="IDaoFactory.CloseSession"/> is called.
         /// </summary>
-        internal IDaoFactory OpenDaoFactory()
+        internal SessionDaoFactory OpenDaoFactory()
         {
             return new SessionDaoFactory(_sessionFactory.Value.OpenSession(), _attachExceptionListener);
         }
@@ -32,7 +32,9 @@ namespace Galroza.Data
             var factory = OpenDaoFactory();
             try
             {
-                return callToRun(factory);
+                var result = callToRun(factory);
+                factory.Flush();
+                return result;
             }
             finally
             {
@@ -54,7 +56,9 @@ namespace Galroza.Data
             var factory = OpenDaoFactory();
             try
             {
-                return await callToRun(factory);
+                var result = await callToRun(factory);
+                factory.Flush();
+                return result;
             }
             finally
             {

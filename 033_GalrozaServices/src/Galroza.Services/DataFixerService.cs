@@ -74,7 +74,7 @@ namespace Galroza.Services
                         typeMapping[ExerciseType.LegPress] = ExerciseType.AlphaLegPress;
                         break;
                     case MachineType.Vertical:
-                        typeMapping[ExerciseType.Pulldown] = ExerciseType.VerticalPulldown;
+                        typeMapping[ExerciseType.PullDown] = ExerciseType.VerticalPulldown;
                         typeMapping[ExerciseType.Row] = ExerciseType.VerticalRow;
                         typeMapping[ExerciseType.ChestPress] = ExerciseType.VerticalChestPress;
                         typeMapping[ExerciseType.OverheadPress] = ExerciseType.VerticalOverheadPress;

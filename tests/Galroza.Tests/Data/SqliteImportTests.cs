@@ -30,7 +30,7 @@ CREATE TABLE Workout (Id INTEGER PRIMARY KEY, Date DATETIME, MaxLoad DOUBLE, Avg
 CREATE TABLE WorkoutNote (Id INTEGER PRIMARY KEY, Date DATETIME, Notes TEXT, User INT);
 CREATE TABLE PinAuth (Id INTEGER PRIMARY KEY, Pin TEXT, User INT);
 INSERT INTO User VALUES (7, '2015-03-04 05:06:07', '2014-01-02 03:04:05', '0007', 'Legacy', 'Lifter', 'F', 1, 170, '1980-05-06 00:00:00');
-INSERT INTO Workout VALUES (3, '2015-03-04 10:00:00', 120.5, 80.25, 1, 55, 95.5, NULL, 40, 'old notes', '2015-03-04 10:02:00', NULL, 0, 7);
+INSERT INTO Workout VALUES (3, '2015-03-04 10:00:00', 120.5, 80.25, 4, 55, 95.5, NULL, 40, 'old notes', '2015-03-04 10:02:00', NULL, 0, 7);
 INSERT INTO WorkoutNote VALUES (4, '2015-03-04 00:00:00', 'slept badly', 7);
 INSERT INTO PinAuth VALUES (5, '9876', 7);";
                 command.ExecuteNonQuery();
@@ -43,7 +43,8 @@ INSERT INTO PinAuth VALUES (5, '9876', 7);";
             var legacyPath = Path.Combine(_db.Folder, "Resources", "db.s3db");
             MakeLegacyDatabase(legacyPath);
 
-            var migration = new MigrateFromSqliteService(_db.Wrapper, legacyPath, new MachineOptions { MachineType = MachineType.Omni });
+            // On a Vertical machine the old exercise identifiers are fixed to the machine's own before the import.
+            var migration = new MigrateFromSqliteService(_db.Wrapper, legacyPath, new MachineOptions { MachineType = MachineType.Vertical });
             migration.Execute().Wait();
 
             Assert.True(migration.Finished);
@@ -59,7 +60,7 @@ INSERT INTO PinAuth VALUES (5, '9876', 7);";
                 Assert.Equal(new DateTime(2014, 1, 2, 3, 4, 5), user.CreateDate);
 
                 var set = Assert.Single(f.Get<ExerciseSetDao>().GetAll());
-                Assert.Equal((user.Id, ExerciseType.LegPress, ProtocolType.Inroad, 40, 80.25, 55L, "old notes"),
+                Assert.Equal((user.Id, ExerciseType.VerticalPulldown, ProtocolType.Inroad, 40, 80.25, 55L, "old notes"),
                     (set.User.Id, set.Exercise, set.Protocol, set.ProtocolParameter, set.Intensity, set.Session, set.Notes));
 
                 Assert.Equal("slept badly", Assert.Single(f.Get<WorkoutNoteDao>().GetAll()).Notes);

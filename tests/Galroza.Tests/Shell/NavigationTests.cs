@@ -4,12 +4,15 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Galroza.Config;
+using Galroza.Data.Dao;
 using Galroza.Data.Domain;
 using Galroza.Events;
 using Galroza.Infrastructure.Events;
 using Galroza.Model;
+using Galroza.Services.ForceCell.Model;
 using Galroza.Services.Session;
 using Galroza.Services.Session.Events;
+using Galroza.Tests.Data;
 using NHibernate;
 using Prism.Events;
 using Unity;
@@ -58,12 +61,12 @@ namespace Galroza.Tests.Shell
 
         private Reached Publish(Action publish) => Assert.Throws<Reached>(publish);
 
-        private GalrozaStateMachine StartStateMachine(MachineOptions options)
+        private GalrozaStateMachine StartStateMachine(MachineOptions options, FirebirdDatabase database = null)
         {
             var container = new UnityContainer();
             container.RegisterInstance(_events);
             container.RegisterInstance(_sessions);
-            container.RegisterInstance(new Lazy<ISessionFactory>(() => throw new InvalidOperationException("No database in this test.")));
+            container.RegisterInstance(new Lazy<ISessionFactory>(() => database?.SessionFactory ?? throw new InvalidOperationException("No database in this test.")));
             container.RegisterInstance(options);
             container.RegisterInstance(new RuntimeConfiguration { Options = options });
             container.RegisterInstance<IReleaseNotesStatus>(new ReleaseNotesStatus());
@@ -211,6 +214,30 @@ namespace Galroza.Tests.Shell
             Assert.Equal(MachineType.Vertical, ReadSavedType(file));
             Assert.Equal(typeof(MigrationCheckNeeded), Publish(() => _events.GetEvent<CommunicationsInitialized>().Publish()).ScreenEvent);
             GC.KeepAlive(stateMachine);
+        }
+
+        [Fact]
+        public void EstopStatusChangesAreStoredWithTheirContextInAndOutOfARoutine()
+        {
+            using (var database = new FirebirdDatabase())
+            {
+                var stateMachine = StartStateMachine(Options(), database);
+                _events.GetEvent<EstopStatusChanged>().Publish(EstopStatus.EstopTriggered);
+
+                var ann = Client("Ann", "Smith");
+                _sessions.UpdateCurrentSession(ann);
+                ann.CurrentRoutine = TwoExercises();
+                _events.GetEvent<EstopStatusChanged>().Publish(EstopStatus.NeedsAllClear);
+
+                var stored = database.Wrapper.RunInSession(f => f.Get<EstopStatusEventDao>().GetEventsThatNeedSyncing());
+                Assert.Equal(new[] { EstopStatus.EstopTriggered, EstopStatus.NeedsAllClear }, stored.Select(e => e.Status));
+                Assert.Contains("NotInSession", stored[0].Context);
+                Assert.Contains("UserSession", stored[1].Context);
+                Assert.Contains("CurrentRoutine", stored[1].Context);
+                Assert.True(stored[1].Context.Length > 255);
+                Assert.All(stored, e => Assert.Equal("machine-1", e.MachineGuid));
+                GC.KeepAlive(stateMachine);
+            }
         }
 
         private static MachineType? ReadSavedType(string file)

@@ -14,7 +14,7 @@ namespace Galroza.Data.Migrations
                   .WithColumn("MachineGuid".ToUpperInvariant()).AsString(255).NotNullable()
                   .WithColumn("DateCreated".ToUpperInvariant()).AsDateTime().NotNullable()
                   .WithColumn("DateSynced".ToUpperInvariant()).AsDateTime().NotNullable().WithDefaultValue(DateTime.MinValue)
-                  .WithColumn("Context".ToUpperInvariant()).AsAnsiString().NotNullable()
+                  .WithColumn("Context".ToUpperInvariant()).AsAnsiString(int.MaxValue).NotNullable()
                   .WithColumn("Status".ToUpperInvariant()).AsInt32().NotNullable();
 
             Create.Sequence("estopstatusevent_id".ToUpperInvariant());

@@ -45,7 +45,7 @@ namespace Galroza.Services.DataFixes.Fixer
 				{
 					{ ExerciseType.BicepsCurlUsingPulley, ExerciseType.BicepsCurlEzBar },
 					{ ExerciseType.ChestPress, ExerciseType.BenchPress },
-					{ ExerciseType.ShoulderPress, ExerciseType.OverHeadPress },
+					{ ExerciseType.ShoulderPress, ExerciseType.OverheadPress },
 					{ ExerciseType.UprightRow, ExerciseType.HelmetParallelGripLatPulldownCenteredTo180 },
 					{ ExerciseType.ReverseButFly, ExerciseType.RearDeltFly },
 					{ ExerciseType.Bench, ExerciseType.LegCurl },
