@@ -57,6 +57,7 @@ namespace Galroza.Tests.Cloud
 
             Database = new FirebirdDatabase();
             Options = new MachineOptions { MachineType = MachineType.Omni, UpdateChannel = "stable", HardwareRevision = HardwareRevision.Scx11 };
+            GloballyAvailableMachineOptions.MachineOptions = Options;
             Container.RegisterInstance(Options);
             Container.RegisterInstance<IEventAggregator>(Events);
             Container.RegisterInstance(Database.Wrapper);

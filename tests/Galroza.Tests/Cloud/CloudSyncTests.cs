@@ -123,6 +123,25 @@ namespace Galroza.Tests.Cloud
         }
 
         [Fact]
+        public async Task ALocalOnlyClientsSetsDoNotStopTheCloudClientsSetUpload()
+        {
+            var localOnly = _machine.Database.SaveUser(new User { FirstName = "Lou", LastName = "Local" });
+            var cloudUser = _machine.Server.Cloud.AddUser("Ada", "Lovelace", new DateTime(1985, 12, 10), _machine.Location.Id);
+            await _machine.SetUpAndInitialize();
+            var user = LocalUser(cloudUser.Uuid);
+            Assert.True(localOnly.Id < user.Id);
+            SaveLocalSets(localOnly, 2);
+            SaveLocalSets(user, 3);
+
+            await _machine.CloudSupport.SyncEverything();
+
+            Assert.Equal(3, _machine.Server.Cloud.Users.Single().Sets.Count);
+            Assert.All(LocalSets(user), set => Assert.NotNull(set.CloudId));
+            Assert.All(LocalSets(localOnly), set => Assert.Null(set.CloudId));
+            Assert.StartsWith("Users downloaded on startup: 1", Assert.Single(_machine.Exceptions));
+        }
+
+        [Fact]
         public async Task ARevokedUsersNewSetsArePushedBeforeTheirDataIsWiped()
         {
             var cloudUser = _machine.Server.Cloud.AddUser("Ada", "Lovelace", new DateTime(1985, 12, 10), _machine.Location.Id);
