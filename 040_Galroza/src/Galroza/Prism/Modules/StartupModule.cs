@@ -60,7 +60,9 @@ namespace Galroza.Prism
             // kickoff state machine
             var fsm = Container.Resolve<GalrozaStateMachine>();
             var options = Container.Resolve<MachineOptions>();
-            var windowsController = new Galroza.Services.GameController.MotionInJoyDirectInputControllerWrapper();
+            var windowsController = options.IsDevBox()
+                ? (ControllerWrapperBase)new KeyboardControllerWrapper()
+                : new Galroza.Services.GameController.MotionInJoyDirectInputControllerWrapper();
             Container.RegisterInstance<IControllerWrapperCheck>(windowsController);
             Container.RegisterInstance<IControllerWrapperEvents>(windowsController);
             Container.RegisterType<ControllerDetectionHandler>(
