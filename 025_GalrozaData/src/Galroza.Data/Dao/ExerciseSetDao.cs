@@ -258,7 +258,7 @@ namespace Galroza.Data.Dao
 
         public ExerciseSet[] GetSetsThatNeedSyncing(int count)
         {
-            var retVal = LinqQuery().Where(s => s.NeedsSyncing)
+            var retVal = LinqQuery().Where(s => s.NeedsSyncing && s.User.CloudId != null)
                 .OrderBy(s => s.User).ThenBy(s => s.ComparisonSet).ThenBy(s => s.Id)
                 .Take(count).ToArray();
 

@@ -12,15 +12,7 @@ namespace Galroza.Services.DataSync.ExerciseSets
         public ILookup<User, ExerciseSet> FindItemsToSync(IDaoFactory factory)
         {
             var setDao = factory.Get<ExerciseSetDao>();
-            // Only the sets of clients linked to the cloud: a local-only client's data goes up through the past-data hookup.
-            return setDao.RunInTransaction(() =>
-                {
-                    var sets = setDao.LinqQuery().Where(s => s.NeedsSyncing && s.User.CloudId != null)
-                        .OrderBy(s => s.User).ThenBy(s => s.ComparisonSet).ThenBy(s => s.Id)
-                        .Take(SetsPerPass).ToArray();
-                    setDao.EnsureMaxes(sets);
-                    return sets;
-                })
+            return setDao.RunInTransaction(() => setDao.GetSetsThatNeedSyncing(SetsPerPass))
                 .ToLookup(s => s.User, s => s);
         }
     }
