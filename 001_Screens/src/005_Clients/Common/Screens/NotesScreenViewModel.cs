@@ -29,7 +29,7 @@ namespace Galroza.Screens.Notes {
                     return;
                 }
                 var isChanged = IsChanged(notes);
-                _changedNotesSets[SelectedSet] = isChanged;
+                _changedNotesSets[SelectedSet] = isChanged || (_changedNotesSets.TryGetValue(SelectedSet, out var wasChanged) && wasChanged);
                 if (isChanged) {
                     SelectedSet.Notes = notes;
                     if (!SelectedSet.IsTransient()) {
