@@ -188,6 +188,12 @@ namespace Galroza.Controls.GraphContainer
                     foreach (var item in e.OldItems.Cast<ColoredExerciseSet>())
                         RemoveGraphLine(item);
                     break;
+                case NotifyCollectionChangedAction.Replace:
+                    foreach (var item in e.OldItems.Cast<ColoredExerciseSet>())
+                        RemoveGraphLine(item);
+                    foreach (var item in e.NewItems.Cast<ColoredExerciseSet>())
+                        AddGraphLine(item);
+                    break;
                 case NotifyCollectionChangedAction.Reset:
                     RemoveAllLines();
                     break;
