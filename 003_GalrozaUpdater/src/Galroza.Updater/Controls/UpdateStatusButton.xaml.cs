@@ -22,7 +22,7 @@ namespace Galroza.Updater.Controls
 
 			if (e.OldValue != null)
 			{
-				button.UpdateService.PropertyChanged -= button.UpdateServiceOnPropertyChanged;
+				((AutomaticUpdateService)e.OldValue).PropertyChanged -= button.UpdateServiceOnPropertyChanged;
 			}
 			
 			if (e.NewValue != null)
