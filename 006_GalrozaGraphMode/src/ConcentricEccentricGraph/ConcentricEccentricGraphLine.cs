@@ -235,7 +235,7 @@ namespace Galroza.GraphMode.Parts
 				{
 					subSegment.Color = StrokeColor;
 				}
-				else if (subSegment.Points.Count >= 2)
+				else if (subSegment.Points.Count >= 1)
 				{
 					var startOffset = ((SceneSegment)subSegment).PointCollectionStartOffset;
 					var endOffset = startOffset + subSegment.Points.Count;
@@ -394,10 +394,10 @@ namespace Galroza.GraphMode.Parts
 				CollectionChangedEventManager.RemoveHandler(DataPoints, HandleGraphDataChanges);
 			}
 
-			_segments.CollectionChanged -= OnSegmentsCollectionChanged;
 			CallOnAllSegments(seg => { seg.Scene.Dispose(); });
 			ResetAllSegmentVariables();
 			_segments.Clear();
+			_segments.CollectionChanged -= OnSegmentsCollectionChanged;
 			_disposed = true;
 		}
 
