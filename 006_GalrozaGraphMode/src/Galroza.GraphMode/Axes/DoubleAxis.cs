@@ -113,6 +113,15 @@ namespace Galroza.GraphMode.Axes
 
         public DoubleAxis()
         {
+            Loaded += (s, e) =>
+            {
+                if (ImportantValues != null)
+                {
+                    ImportantValues.CollectionChanged -= HandleImportantValuesChanged;
+                    ImportantValues.CollectionChanged += HandleImportantValuesChanged;
+                }
+            };
+
             Unloaded += (s, e) =>
             {
                 if (ImportantValues != null)
@@ -135,7 +144,7 @@ namespace Galroza.GraphMode.Axes
 
             double offsetFromStart = (coordinate / visibleLength) * span;
 
-            return StartingValue - offsetFromStart;
+            return StartingValue + span - offsetFromStart;
         }
 
         public double ValueToCoordinate(double value, double visibleSpan)
@@ -181,7 +190,7 @@ namespace Galroza.GraphMode.Axes
             double nextIncrement = NextIncrement(highestValue);
             double coordinate = ValueToCoordinate(highestValue, nextIncrement);
 
-            while (coordinate < 50 && highestValue > 0 && VisibleCoordinateLength > 0)
+            while (coordinate < 50 && highestValue > 0 && VisibleCoordinateLength > 50)
             {
                 nextIncrement = NextIncrement(nextIncrement);
                 coordinate = ValueToCoordinate(highestValue, nextIncrement);
