@@ -87,6 +87,7 @@ namespace Galroza.GraphMode.Axes
 
         private VirtualizingStackPanel _labelRoot;
         private ScrollViewer _scroller;
+        private Graph _unloadedParentGraph;
 
         /// <summary>
         /// WPF update callback
@@ -209,7 +210,23 @@ namespace Galroza.GraphMode.Axes
                     ImportantValues.CollectionChanged -= HandleImportantValuesChanged;
                 }
 
+                _unloadedParentGraph = ParentGraph;
                 ParentGraph = null;
+            };
+            Loaded += (s, e) =>
+            {
+                if (ImportantValues != null)
+                {
+                    ImportantValues.CollectionChanged -= HandleImportantValuesChanged;
+                    ImportantValues.CollectionChanged += HandleImportantValuesChanged;
+                }
+
+                if (ParentGraph == null)
+                {
+                    ParentGraph = _unloadedParentGraph;
+                }
+                _unloadedParentGraph = null;
+                DrawXAxisLabels();
             };
         }
 
