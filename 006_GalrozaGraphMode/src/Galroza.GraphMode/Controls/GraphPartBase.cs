@@ -18,6 +18,16 @@ namespace Galroza.GraphMode.Parts
             _randomName = GuidUtil.CreateGuid();
             Unloaded += OnUnloaded;
             Loaded += OnLoaded;
+            Loaded += ReattachGraphWidthChangedListener;
+        }
+
+        private void ReattachGraphWidthChangedListener(object sender, RoutedEventArgs e)
+        {
+            if (ParentGraph != null)
+            {
+                RemoveGraphWidthChangedListener();
+                ParentGraph.GraphWidthChanged += HandleGraphWidthChanged;
+            }
         }
 
         protected virtual void OnLoaded(object sender, RoutedEventArgs e)
