@@ -91,7 +91,7 @@ namespace Galroza.GraphMode.Parts
             }
 
             // Get the "visual" max
-            var visibleMax = Max[0] > 0 ? Max[0] : Max[1];
+            var visibleMax = Max.Count == 0 ? 0 : (Max[0] > 0 || Max.Count < 2 ? Max[0] : Max[1]);
             if (Math.Abs(visibleMax) < 0.001)
             {
                 visibleMax = ParentGraph.YAxis.VisibleSpan * 0.9;
