@@ -101,6 +101,7 @@ namespace Galroza.GraphMode.Parts
             var benchmark = new Stopwatch();
 
             // Get values
+            ClearHighlightGrid();
             if (DataPoints == null || DataPoints.Count == 0)
             {
                 return;
