@@ -239,14 +239,14 @@ namespace Galroza.GraphMode.Parts
             ClearHighlightGrid();
 
             if (indexPairs.Count == 0 ||
-                !indexPairs.Any(pair => pair.Value.Item2 > 0 && pair.Value.Item1 > 0))
+                !indexPairs.Any(pair => pair.Value.Item2 > 0 && pair.Value.Item1 >= 0))
             {
                 return;
             }
 
             timer.Restart();
 
-            var maxPoints = indexPairs.Where(indexPair => indexPair.Value.Item2 > 0 && indexPair.Value.Item1 > 0)
+            var maxPoints = indexPairs.Where(indexPair => indexPair.Value.Item2 > 0 && indexPair.Value.Item1 >= 0)
                                       .ToDictionary(pair => pair.Key,
                                                     indexPair =>
                                                     {
