@@ -299,8 +299,14 @@ namespace Galroza.GraphMode
         private void Graph_Loaded(object sender, RoutedEventArgs e)
         {
             _graphLoaded = true;
-            AddXAxisListeners(this, XAxis);
-            AddYAxisListeners(this, YAxis);
+            if (XAxis != null)
+            {
+                AddXAxisListeners(this, XAxis);
+            }
+            if (YAxis != null)
+            {
+                AddYAxisListeners(this, YAxis);
+            }
 
             UpdateVertical();
             UpdateHorizontal();
