@@ -70,6 +70,24 @@ namespace Galroza.GraphMode
                     }
                     break;
 
+                case NotifyCollectionChangedAction.Remove:
+                    foreach (UIElement element in e.OldItems)
+                    {
+                        Children.Remove(element);
+                    }
+                    break;
+
+                case NotifyCollectionChangedAction.Replace:
+                    foreach (UIElement element in e.OldItems)
+                    {
+                        Children.Remove(element);
+                    }
+                    foreach (UIElement element in e.NewItems)
+                    {
+                        Children.Add(element);
+                    }
+                    break;
+
                 case NotifyCollectionChangedAction.Reset:
                     // If the entire list is cleared out
                     // clear our panel
