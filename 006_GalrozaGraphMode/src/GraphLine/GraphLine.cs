@@ -73,6 +73,8 @@ namespace Galroza.GraphMode.Parts
 				oldPoints.CollectionChanged -= HandleGraphDataChanges;
 			}
 
+			_line?.Points?.Clear();
+
 			if (newPoints != null)
 			{
 				newPoints.CollectionChanged += HandleGraphDataChanges;
@@ -161,12 +163,17 @@ namespace Galroza.GraphMode.Parts
 			}
 			else
 			{
-				MessageBox.Show("Got a " + e.Action + " action, but not doing anything about it!");
+				HandleGraphReset();
 			}
 		}
 
 		private void HandleGraphReset()
 		{
+			if (_line is null)
+			{
+				return;
+			}
+
 			_line.Points.Clear();
 			AddItemsToGraphLine(DataPoints);
 		}
@@ -178,7 +185,8 @@ namespace Galroza.GraphMode.Parts
 
 		private void AddItemsToGraphLine(IEnumerable<TimeSpanDataPoint> list)
 		{
-			if (ParentGraph is null)
+			if (ParentGraph is null ||
+			    _line is null)
 			{
 				return;
 			}
