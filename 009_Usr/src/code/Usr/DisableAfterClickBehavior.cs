@@ -36,6 +36,7 @@ namespace Galroza.Behaviors
 
         private static void AddButton(Button btn)
         {
+            btn.Loaded -= HandleButtonLoaded;
             btn.Click += DisableAfterClick;
             btn.Unloaded += HandleButtonUnloaded;
             CurrentButtons.Add(btn);
@@ -57,6 +58,17 @@ namespace Galroza.Behaviors
             }
 
             RemoveButton(btn);
+            btn.Loaded += HandleButtonLoaded;
+        }
+
+        private static void HandleButtonLoaded(object sender, RoutedEventArgs e)
+        {
+            var btn = (Button)sender;
+            btn.Loaded -= HandleButtonLoaded;
+            if (GetEnabled(btn))
+            {
+                AddButton(btn);
+            }
         }
 
         private static void DisableAfterClick(object sender, RoutedEventArgs e)
