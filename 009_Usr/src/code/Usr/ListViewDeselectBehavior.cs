@@ -115,12 +115,20 @@ namespace Galroza.Behaviors
 		private static void ProcessSelectionSwitch(ListView listView, SelectionChangedEventArgs e)
 		{
 			var newSelectedItem = e.AddedItems[0];
-			foreach (var item in new ArrayList(listView.SelectedItems))
+			listView.SelectionChanged -= OnSelectionChanged;
+			try
 			{
-				if (item != newSelectedItem)
+				foreach (var item in new ArrayList(listView.SelectedItems))
 				{
-					listView.SelectedItems.Remove(item);
+					if (item != newSelectedItem)
+					{
+						listView.SelectedItems.Remove(item);
+					}
 				}
+			}
+			finally
+			{
+				listView.SelectionChanged += OnSelectionChanged;
 			}
 		}
 
