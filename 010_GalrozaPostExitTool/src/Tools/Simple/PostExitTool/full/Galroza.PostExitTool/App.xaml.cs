@@ -27,6 +27,7 @@ namespace Galroza.PostExitTool
     {
         SplashScreen? _mainWindow;
         private string? _splashSecondLine = null;
+        private bool _processDidNotExit;
         
         private void App_OnStartup(object sender, StartupEventArgs e)
         {
@@ -92,6 +93,7 @@ namespace Galroza.PostExitTool
             timer.Start();
             await WaitForProcessToExit(pidArg);
             timer.Stop();
+            if (_processDidNotExit) return;
             
             switch (path)
             {
@@ -157,6 +159,7 @@ namespace Galroza.PostExitTool
                     if (!exited)
                     {
                         MessageBox.Show("Software didn't exit after much nudging.");
+                        _processDidNotExit = true;
                         Shutdown();
                         return;
                     }
