@@ -19,6 +19,17 @@ namespace Galroza.Controls.StatusIcon
             InitializeComponent();
 
             this.DataContextChanged += OnDataContextChanged;
+            this.Loaded += (s, e) =>
+            {
+                this.DataContextChanged -= OnDataContextChanged;
+                this.DataContextChanged += OnDataContextChanged;
+                if (_viewModel != null)
+                {
+                    _viewModel.PropertyChanged -= ViewModelPropertyChanged;
+                    _viewModel.PropertyChanged += ViewModelPropertyChanged;
+                    new Action(PlayOrStopAnimation).RunOnDispatcherAsync(false);
+                }
+            };
             this.Unloaded += (s, e) => 
             {
                 this.DataContextChanged -= OnDataContextChanged;
