@@ -323,6 +323,10 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
             }
             
             var headPoint = ghostCarPoints[savedIndex];
+            if (savedIndex == 0)
+            {
+                return headPoint.Time;
+            }
             --savedIndex; //there might be other points at the same X value, so we'll look at the earliest next time.
             var tailPoint = ghostCarPoints[savedIndex];
             var valueDiffToOurValue = latestWork - tailPoint.Value;
