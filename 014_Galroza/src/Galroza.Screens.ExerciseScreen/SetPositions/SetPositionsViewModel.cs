@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reactive;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Galroza.Data.Domain;
@@ -81,6 +82,7 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
         private bool _shouldAutoplay;
         private string _confirmationText;
         private string _warning;
+        private CancellationTokenSource _testRepCancellation;
 
         public SetPositionsViewModel(IMotorControllerState motorControllerState, IControllerWrapperEvents gameController, IPositionSource positionSource, RangeOfMotion machineConstraints, MotorHandler motorHandler, bool shouldAutoplay)
         {
@@ -407,8 +409,11 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
             TestRepOnSecondStep = false;
             TestRepOnThirdStep = false;
             IsInTestRep = true;
+            var cancellation = new CancellationTokenSource();
+            _testRepCancellation = cancellation;
             _testRepAction = () =>
             {
+                cancellation.Cancel();
                 IsInTestRep = false;
                 _motorController.SoftStop();
                 onFinished();
@@ -439,6 +444,7 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
 
         private async Task PerformTestRep(RangeOfMotion range, Action onFinished)
         {
+            var cancellation = _testRepCancellation;
             try
             {
                 var fullDistance = SpeedCalculations.CalculateDistance(range.StartPosition, range.EndPosition);
@@ -449,7 +455,7 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
                 if (Math.Abs((decimal) _positionSource.Position - range.StartPosition) > 0.001m)
                 {
                     TestRepOnFirstStep = true;
-                    await Task.Delay(1000);
+                    await Task.Delay(1000, cancellation.Token);
                     if (await _motorController.GuaranteedMove(_motorControllerState, range.StartPosition, speedToMove) ==
                         false)
                     {
@@ -463,7 +469,7 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
                 TestRepOnFirstStep = false;
                 TestRepOnSecondStep = true;
                 TestRepFirstStepFinished = true;
-                await Task.Delay(1000);
+                await Task.Delay(1000, cancellation.Token);
                 if (await _motorController.GuaranteedMove(_motorControllerState, range.EndPosition, speedToMove) == false)
                 {
                     PromptStatusText = "";
@@ -475,7 +481,7 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
                 TestRepOnSecondStep = false;
                 TestRepOnThirdStep = true;
                 TestRepSecondStepFinished = true;
-                await Task.Delay(1000);
+                await Task.Delay(1000, cancellation.Token);
                 if (await _motorController.GuaranteedMove(_motorControllerState, range.StartPosition, speedToMove) == false)
                 {
                     PromptStatusText = "";
@@ -486,7 +492,7 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
 
                 TestRepOnThirdStep = false;
                 TestRepThirdStepFinished = true;
-                await Task.Delay(500);
+                await Task.Delay(500, cancellation.Token);
                 PromptStatusText = "";
                 PromptSubText = "";
 
@@ -494,6 +500,7 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
             }
             catch (TaskCanceledException)
             {
+                if (cancellation.IsCancellationRequested) return;
                 PromptStatusText = "";
                 PromptSubText = "";
                 onFinished();
