@@ -17,6 +17,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -196,8 +197,11 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
             ClearContinueButtonSubscription();
             ClearBackButtonSubscription();
             IsInTestRep = true;
+            _testRepCts = new CancellationTokenSource();
+            var testRepCts = _testRepCts;
             _testRepAction = () =>
             {
+                testRepCts.Cancel();
                 IsInTestRep = false;
                 _motorController.SoftStop();
                 onFinished();
@@ -227,9 +231,11 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
         private bool _testRepFirstStepFinished;
         private bool _testRepSecondStepFinished;
         private string _secondStepText;
+        private CancellationTokenSource _testRepCts;
 
         private async Task PerformTestRep(decimal positionToTest, Action onFinished)
         {
+            var token = _testRepCts.Token;
             SecondStepText = "Exert";
 
             void GracefulStop()
@@ -251,8 +257,9 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
                     var speedToMove = (Galroza.Screens.ExerciseScreen.MovementMode.MovementModeUtils.CalculateSpeedToMove(distance, 6.0M, _motorController.MaxInchesPerSecond));
 
                     TestRepOnFirstStep = true;
-                    await Task.Delay(1000);
+                    await Task.Delay(1000, token);
                     var movedSuccessfully = await _motorController.GuaranteedMove(_motorControllerState, positionToTest, speedToMove);
+                    if (token.IsCancellationRequested) { return; }
                     if (!movedSuccessfully)
                     {
                         GracefulStop();
@@ -264,30 +271,30 @@ namespace Galroza.Screens.ExerciseScreen.SetPositions
                 TestRepOnSecondStep = true;
                 TestRepFirstStepFinished = true;
                 SecondStepText = "Exert for 5 Seconds";
-                await Task.Delay(1000);
+                await Task.Delay(1000, token);
 
                 SecondStepText = "Exert for 4 Seconds";
-                await Task.Delay(1000);
+                await Task.Delay(1000, token);
 
                 SecondStepText = "Exert for 3 Seconds";
-                await Task.Delay(1000);
+                await Task.Delay(1000, token);
 
                 SecondStepText = "Exert for 2 Seconds";
-                await Task.Delay(1000);
+                await Task.Delay(1000, token);
 
                 SecondStepText = "Exert for 1 Second";
-                await Task.Delay(1000);
+                await Task.Delay(1000, token);
 
                 SecondStepText = "Exert: Done";
                 TestRepSecondStepFinished = true;
 
                 TestRepOnSecondStep = false;
 
-                await Task.Delay(500);
+                await Task.Delay(500, token);
 
                 GracefulStop();
             }
-            catch (TaskCanceledException) { GracefulStop(); }
+            catch (TaskCanceledException) { if (!token.IsCancellationRequested) { GracefulStop(); } }
         }
 
 
