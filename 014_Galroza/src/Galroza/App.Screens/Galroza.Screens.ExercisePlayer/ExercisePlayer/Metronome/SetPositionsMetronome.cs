@@ -356,7 +356,7 @@ namespace Galroza.Screens.ExerciseScreen.Metronome
                 var maxCoord = Math.Max(StartPositionCoordinate, EndPositionCoordinate);
                 var minCoord = Math.Min(StartPositionCoordinate, EndPositionCoordinate);
                 InnerRangeSize = maxCoord - minCoord;
-                InnerRangeCoordinate = (minCoord + maxCoord) / 2.0;
+                InnerRangeCoordinate = minCoord;
                 SetupInnerRangeBar();
 
                 OuterRangeBrush = FullRangeBrush;
