@@ -108,8 +108,8 @@ namespace Galroza.Screens.ExerciseScreen.Calibration.Auto {
                 LoadedBehavior = MediaState.Manual
             };
             media.MediaFailed += (sender, args) => {
-                board.Stop();
-                board.Remove();
+                board.Stop(this);
+                board.Remove(this);
                 PerformCountdown(true);
             };
             media.ApplyBindings(new Dictionary<string, BindingBase> {
