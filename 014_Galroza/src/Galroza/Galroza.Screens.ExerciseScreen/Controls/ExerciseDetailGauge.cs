@@ -137,7 +137,7 @@ namespace Galroza.Screens.ExerciseScreen.Controls
                     }
                     else if (Math.Abs(x - y) > .0001)
                     {
-                        diff = ((x - y) / x) * 100;
+                        diff = Math.Abs(y) < .0001 ? 100.0 : ((x - y) / y) * 100;
                     }
 
                     Difference = diff;
