@@ -29,7 +29,7 @@ namespace Galroza.Screens.ExerciseScreen.Converters
 
             defaultToUse = defaultToUse ?? this.DefaultBrush;
 
-            var higherDetected = (returnPositivesAsHigher ? value <= 0 : value >= 0);
+            var higherDetected = (returnPositivesAsHigher ? value >= 0 : value <= 0);
 
             if (!listGainMode || (!pointIsInFuture && !(showBrushForHigherLowerFlagToFalse && higherDetected)) || !value.HasValue)
             {
