@@ -253,7 +253,10 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
                 if (_movementMode != null)
                 {
                     _movementMode.PropertyChanged -= MovementModeOnPropertyChanged;
-                    MovementModeData.PropertyChanged -= MovementModeDataOnPropertyChanged;
+                    if (MovementModeData != null)
+                    {
+                        MovementModeData.PropertyChanged -= MovementModeDataOnPropertyChanged;
+                    }
                 }
 
                 _movementMode = value;
