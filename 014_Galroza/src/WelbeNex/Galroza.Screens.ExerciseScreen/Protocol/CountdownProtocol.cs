@@ -147,12 +147,12 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
             if (intValue > 0 && percentOver)
             {
                 // If we are between the smalladjustment, don't add more than is needed
-                return success && ParameterValue < MaxAllowedTime;
+                return success && ParameterValue - ParameterValue % SmallAdjustment + intValue <= MaxAllowedTime;
             }
             else if (intValue < 0 && percentOver)
             {
                 // If we are between the smalladjustment, don't add more than is needed
-                return success && ParameterValue > MinAllowedTime;
+                return success && ParameterValue - ParameterValue % SmallAdjustment + intValue >= MinAllowedTime;
             }
 
             return success && ParameterValue + intValue <= MaxAllowedTime && !(ParameterValue + intValue < MinAllowedTime);
