@@ -87,7 +87,7 @@ namespace Galroza.Controls.HardwareStatus
                 return;
             }
 
-            var firstWarning = IconViews.FirstOrDefault(i => i.Status == IconStatus.Connecting);
+            var firstWarning = IconViews.FirstOrDefault(i => i.Status == IconStatus.Warning || i.Status == IconStatus.Connecting);
 
             if (firstWarning != null)
             {
