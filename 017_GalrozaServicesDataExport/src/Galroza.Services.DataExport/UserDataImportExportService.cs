@@ -18,45 +18,57 @@ namespace Galroza.Services.DataExport
 
         public async void ExportUserData(string filePath)
         {
-            var fileWriter = new StreamWriter(filePath);
-            var csvWriter = new CsvWriter(fileWriter);
-            csvWriter.Configuration.QuoteAllFields = true;
-            csvWriter.Configuration.RegisterClassMap<UserDataExportRecordMap>();
-
-            string message = await _sessionWrapper.RunInSessionAsync(factory =>
+            StreamWriter fileWriter = null;
+            try
             {
-                var userDao = factory.Get<UserDao>();
-                var exerciseSetDao = factory.Get<ExerciseSetDao>();
+                fileWriter = new StreamWriter(filePath);
+                var csvWriter = new CsvWriter(fileWriter);
+                csvWriter.Configuration.QuoteAllFields = true;
+                csvWriter.Configuration.RegisterClassMap<UserDataExportRecordMap>();
 
-                var users = userDao.GetAll();
-
-                csvWriter.WriteHeader<UserDataExportRecord>();
-                csvWriter.NextRecord();
-                foreach (var user in users)
+                string message = await _sessionWrapper.RunInSessionAsync(factory =>
                 {
-                    var latestExerciseTime =
-                        exerciseSetDao.GetLatestExerciseTime(user);
-                    string lastWorkout = latestExerciseTime.Ticks == 0 ? "Never" : latestExerciseTime.ToShortDateString();
+                    var userDao = factory.Get<UserDao>();
+                    var exerciseSetDao = factory.Get<ExerciseSetDao>();
 
-                    var record = new UserDataExportRecord
-                    {
-                        Id = user.Id,
-                        ClientNumber = user.ClientId,
-                        FirstName = user.FirstName,
-                        LastName = user.LastName,
-                        Gender = user.Gender,
-                        BirthDate = user.BirthDate == DateTime.MinValue ? "" : user.BirthDate.ToShortDateString(),
-                        LastWorkout = lastWorkout
-                    };
-                    csvWriter.WriteRecord(record);
+                    var users = userDao.GetAll();
+
+                    csvWriter.WriteHeader<UserDataExportRecord>();
                     csvWriter.NextRecord();
-                }
+                    foreach (var user in users)
+                    {
+                        var latestExerciseTime =
+                            exerciseSetDao.GetLatestExerciseTime(user);
+                        string lastWorkout = latestExerciseTime.Ticks == 0 ? "Never" : latestExerciseTime.ToShortDateString();
 
-                return System.Threading.Tasks.Task.FromResult($"Exported {users.Count} users to {filePath}");
-            });
+                        var record = new UserDataExportRecord
+                        {
+                            Id = user.Id,
+                            ClientNumber = user.ClientId,
+                            FirstName = user.FirstName,
+                            LastName = user.LastName,
+                            Gender = user.Gender,
+                            BirthDate = user.BirthDate == DateTime.MinValue ? "" : user.BirthDate.ToShortDateString(),
+                            LastWorkout = lastWorkout
+                        };
+                        csvWriter.WriteRecord(record);
+                        csvWriter.NextRecord();
+                    }
 
-            fileWriter.Close();
-            MessageBox.Show(message);
+                    return System.Threading.Tasks.Task.FromResult($"Exported {users.Count} users to {filePath}");
+                });
+
+                fileWriter.Close();
+                MessageBox.Show(message);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"There was a problem when trying to export the data: {ex.Message}");
+            }
+            finally
+            {
+                fileWriter?.Close();
+            }
         }
 
         public void ImportUserData(string filePath)
@@ -90,7 +102,7 @@ namespace Galroza.Services.DataExport
                                 {
                                     MessageBox.Show($"The record for Client Number: {userRecord.ClientNumber} will be skipped because it doesn't match up with the database.  Perhaps you imported the wrong file?");
                                     numSkipped++;
-                                    break;
+                                    continue;
                                 }
 
                                 if (!string.IsNullOrEmpty(userRecord.FirstName) 
