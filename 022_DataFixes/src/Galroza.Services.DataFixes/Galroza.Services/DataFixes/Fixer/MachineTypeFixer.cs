@@ -50,7 +50,7 @@ namespace Galroza.Services.DataFixes.Fixer
 					{ ExerciseType.ReverseButFly, ExerciseType.RearDeltFly },
 					{ ExerciseType.Bench, ExerciseType.LegCurl },
 					{ ExerciseType.UnilateralRightLegPressCenteredTo90, ExerciseType.SeatedUnilateralLegPress },
-					{ ExerciseType.UnilateralLeftLegPressCenteredTo90, ExerciseType.TricepsDipUsingSpotterHandles },
+					{ ExerciseType.UnilateralLeftLegPressCenteredTo90, ExerciseType.SeatedUnilateralLegPress },
 					{ ExerciseType.TricepsDipUsingFramework, ExerciseType.TricepsDipUsingSpotterHandles },
 				};
 
