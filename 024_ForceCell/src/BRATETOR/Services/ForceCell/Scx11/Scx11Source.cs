@@ -57,6 +57,7 @@ namespace Galroza.Services.ForceCell.Scx11
 			{
 				EnsureNotEditingSequence();
 				EnableVerboseDisableEcho();
+				UserUnit ??= ReadUserUnits(); //User units only available in verbose
 				InitializeSpeed();
 
 				CheckForAlarm();
@@ -560,6 +561,8 @@ namespace Galroza.Services.ForceCell.Scx11
 			=> WrappedRun(() =>
 					{
 						DisableEvents();
+						try
+						{
 						DisableVerbose();
 						string searchCommand = "ALM";
 
@@ -580,7 +583,11 @@ namespace Galroza.Services.ForceCell.Scx11
 							OnAlarmStatusChanged(alarmCode != "00", alarmCode);
 						}
 
-						EnableEvents();
+						}
+						finally
+						{
+							EnableEvents();
+						}
 					}, "check for alarms");
 
 		#endregion
