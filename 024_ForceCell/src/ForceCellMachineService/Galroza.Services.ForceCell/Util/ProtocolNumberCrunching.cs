@@ -36,6 +36,11 @@ namespace Galroza.Services.ForceCell.Util
                 return ghostCarPoints[savedIndex].Value;
             }
 
+            if (savedIndex == 0)
+            {
+                return ghostCarPoints[0].Value;
+            }
+
             var before = ghostCarPoints[savedIndex - 1];
             if (before.Time.Ticks == thisTimeSpan.Ticks)
             {
