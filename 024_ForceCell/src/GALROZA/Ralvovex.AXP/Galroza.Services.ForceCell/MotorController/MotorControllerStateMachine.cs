@@ -277,7 +277,7 @@ namespace Galroza.Services.ForceCell.MotorController
                                                                                        GCCollectionMode.Forced);
                                                                             GC.WaitForPendingFinalizers();
                                                                             return CurrentState.ApplyState();
-                                                                        });
+                                                                        }).Unwrap();
             }
             else
             {
