@@ -88,7 +88,7 @@ namespace Galroza.Services.ForceCell.SerialPort
             catch (Exception e)
             {
                 LastError = $"{e.GetType().FullName} {e.Message}";
-                if (_port.IsOpen)
+                if (_port?.IsOpen ?? false)
                 {
                     _port.Close();
                 }
