@@ -162,7 +162,7 @@ namespace Galroza.Services.ForceCell.Level3
                     $"Read {BytesPerTransmission} bytes and none of them were a '{TransmissionSeparator}'!  Read this in: '{firstBytes}'", ref _nonSeparatorLogs,
                     MaxLogsPerType);
                 MarkLogInteresting();
-                _leftoversFromLastRead = allDataRead;
+                _leftoversFromLastRead = allDataRead.Substring(BytesPerTransmission);
                 return LoadCell.LoadCellReadResult.FromError(LoadCell.ReadError.InvalidDataWasRead,
                     $"Read {BytesPerTransmission} bytes and none of them were a '{TransmissionSeparator}'!  Read this in: '{firstBytes}'"
                 );
