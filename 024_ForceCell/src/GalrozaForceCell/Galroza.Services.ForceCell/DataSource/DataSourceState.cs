@@ -52,7 +52,7 @@ namespace Galroza.Services.ForceCell.DataSource
 							sourcesToMarkAsReadyToTryNowThatTheyExist[kvp.Key] = DataSourceStatus.AvailableToTry;
 						}
 					}
-					else
+					else if (kvp.Value == DataSourceStatus.AvailableToTry)
 					{
 						sourcesThatNoLongerExist.Add(kvp.Key);
 					}
@@ -105,6 +105,12 @@ namespace Galroza.Services.ForceCell.DataSource
 				}
 
 				status = _dataSourceStatuses[sourceIdentifier];
+				if (status == DataSourceStatus.AvailableToTry)
+				{
+					_dataSourceStatuses[sourceIdentifier] = hwPiece == HardwarePiece.LoadCell
+						? DataSourceStatus.InUseByLoadCell
+						: DataSourceStatus.InUseByMotorController;
+				}
 			}
 
 			switch (status)
