@@ -421,7 +421,7 @@ namespace Galroza.Services.ForceCell.LoadCell
     {
       this.Logger.AddLog("MACHINE IS GOING TO SLEEP!");
       this.MarkNotReady();
-      this.Orchestrator.Stop();
+      this.Orchestrator?.Stop();
       this.CloseConnectedSource();
     }
 
@@ -437,7 +437,7 @@ namespace Galroza.Services.ForceCell.LoadCell
     {
       this.Logger.AddLog("MACHINE RECENTLY WOKE...Attempting to re-open communications to hardware...");
       this.MarkNotReady();
-      this.Orchestrator.Stop();
+      this.Orchestrator?.Stop();
       this.CurrentState = (IHardwareStatus) new ConnectingToDeviceState(this);
       this.CurrentState.ApplyState();
     }
