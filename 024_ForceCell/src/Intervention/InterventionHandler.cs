@@ -146,7 +146,7 @@ namespace Galroza.Services.ForceCell.Intervention
 
         private Task HandleMotorControllerFailure(HardwareFindResult<TDeviceCommunication> failure)
         {
-            if (failure.Status == ConnectivityAttemptStatus.CouldNotOpen)
+            if (failure.Status == ConnectivityAttemptStatus.CouldNotOpen && failure.DataSource?.SourceIdentifier != null)
             {
                 var expectedComPort = ParseComPort(failure.DataSource?.SourceIdentifier);
                 if (!ComPortExists(expectedComPort))
