@@ -18,6 +18,7 @@ namespace Galroza.Services.ForceCell.Orchestrator
     {
         private CancellationTokenSource _cancelSource;
         private Thread _runningThread;
+        private readonly object _readLock = new object();
 
         public AsyncLoopReadingOrchestrator(IUiThreadInvoker uiThreadInvoker, IForceTimer timer, IHardwareStats<TResult> hwStats, IJankLogger logger) : base(uiThreadInvoker, timer, hwStats, logger)
         {
@@ -49,6 +50,8 @@ namespace Galroza.Services.ForceCell.Orchestrator
         {
             while (true)
             {
+                lock (_readLock)
+                {
                 try
                 {
                     if (cancellationToken.IsCancellationRequested)
@@ -79,6 +82,7 @@ namespace Galroza.Services.ForceCell.Orchestrator
                     // most likely I2C error; we're not going to get any reading at all from now on, so just quit out
                     Stop();
                     break;
+                }
                 }
             }
         }
