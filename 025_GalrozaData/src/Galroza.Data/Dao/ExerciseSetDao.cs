@@ -146,6 +146,7 @@ namespace Galroza.Data.Dao
             }
 
             EnsureMaxes(retVal);
+            retVal.Reverse();
 
             return retVal;
         }
