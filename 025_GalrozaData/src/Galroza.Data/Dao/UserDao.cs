@@ -106,8 +106,8 @@ namespace Galroza.Data.Dao
 
         public int CountUsersWithClientIdOnly()
         {
-            return LinqQuery().Count(u => (u.ClientId != null && u.ClientId != "") && (u.FirstName == null && u.LastName == null) ||
-                                   u.FirstName == "" && u.LastName == "");
+            return LinqQuery().Count(u => (u.ClientId != null && u.ClientId != "") && ((u.FirstName == null && u.LastName == null) ||
+                                   (u.FirstName == "" && u.LastName == "")));
         }
 
         /// <summary>
