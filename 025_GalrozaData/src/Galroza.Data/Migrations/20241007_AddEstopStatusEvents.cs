@@ -23,6 +23,7 @@ namespace Galroza.Data.Migrations
         public override void Down()
         {
             Delete.Table("EstopStatusEvent");
+            Delete.Sequence("estopstatusevent_id".ToUpperInvariant());
         }
     }
 }
