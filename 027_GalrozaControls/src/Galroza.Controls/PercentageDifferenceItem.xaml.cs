@@ -75,7 +75,7 @@ namespace Galroza.Controls
         private void UpdateDifference()
         {
             double difference = 0.0;
-            if (Math.Abs(CurrentValue - PreviousValue) > 0.0001)
+            if (Math.Abs(CurrentValue - PreviousValue) > 0.0001 && PreviousValue != 0.0)
             {
                 difference = ((CurrentValue - PreviousValue) / PreviousValue) * 100.0;
             }
