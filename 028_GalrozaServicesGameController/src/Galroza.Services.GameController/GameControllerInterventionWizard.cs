@@ -34,7 +34,7 @@ namespace Galroza.Services.GameController
                 NextActionVisible = true;
             }
             
-            if (Controller.IsNeeded && !Controller.IsPluggedIn)
+            else if (Controller.IsNeeded && !Controller.IsPluggedIn)
             {
                 Title = "Connect GALROZA Remote";
                 var result = _steps.StepsFor(AssumedProblem.ControllerNotConnected, 1);
