@@ -122,6 +122,12 @@ namespace Galroza.Services.ForceCell.Model
                 startingSpeed: startingSpeed,
                 expectedTime: nextAmount);
 
+            if (speed == null)
+            {
+                // The requested time is too short to accelerate and decelerate, so keep the reachable speed.
+                return currentSpeed.InchesPerSecond;
+            }
+
             if (speed.Value > currentSpeed.MaxInchesPerSecond)
             {
                 throw new Exception($"Impossible circumstances!  Slower speed is somehow faster than max speed? Max Speed: {currentSpeed.MaxInchesPerSecond:F2}, Speed we would have set: {speed.Value:F2}");
