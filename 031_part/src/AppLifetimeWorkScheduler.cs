@@ -45,7 +45,7 @@ namespace Galroza.WorkScheduler
             {
                 await job.Start(tokenSource.Token);
             }
-            catch (TaskCanceledException)
+            catch (OperationCanceledException)
             {
 
             }
