@@ -39,7 +39,7 @@ namespace Galroza.Services.DataSync.Services.Locations
 
 		public bool MatchesUser(User user)
 		{
-			return FirstName.Trim().ToUpperInvariant() == user.FirstName.Trim().ToUpperInvariant() ||
+			return FirstName.Trim().ToUpperInvariant() == user.FirstName.Trim().ToUpperInvariant() &&
 					LastName.Trim().ToUpperInvariant() == user.LastName.Trim().ToUpperInvariant();
 		}
 	}
