@@ -26,7 +26,7 @@ namespace Galroza.Services.DataSync.ExerciseSets.Notification
             SetsDownloader = setsDownloader;
         }
 
-        public override Task<bool> ProcessMessage(Message message)
+        public override async Task<bool> ProcessMessage(Message message)
         {
             switch (message.Type)
             {
@@ -36,17 +36,17 @@ namespace Galroza.Services.DataSync.ExerciseSets.Notification
                     try
                     {
                         CloudLogging.Queue.SetStatus(categoryKey, StatusDetails.Processing(0, 1));
-                        return ProcessContents(contents, categoryKey);
+                        return await ProcessContents(contents, categoryKey);
                     }
                     catch (Exception e)
                     {
                         CloudLogging.Queue.SetStatus(categoryKey, StatusDetails.Failed(e));
                         NotifyFailedMessageProcessing(message, e);
-                        return Task.FromResult(false);
+                        return false;
                     }
 
                 default:
-                    return Task.FromResult(false);
+                    return false;
             }
         }
 
