@@ -25,6 +25,7 @@ namespace Galroza.Services.DataSync.Services.PastData
 		private readonly PastDataSynchronizationService _syncService;
 		private readonly SyncCategoryKey _categoryKey;
 		private readonly ConditionallyNotifyOptions _badSyncErrorsSentOptions = new ConditionallyNotifyOptions(5);
+		private bool _batchFailed;
 
 		public PastDataSynchronizationHelper(SessionWrapper sessionWrapper, PastDataSynchronizationService syncService)
 		{
@@ -77,6 +78,7 @@ namespace Galroza.Services.DataSync.Services.PastData
 		public async Task SyncData()
 		{
 			CloudLogging.Work.SetStatus(_categoryKey, StatusDetails.Processing(0, 0));
+			_batchFailed = false;
 			var usersToSync = GetDataToSync();
 			int usersSynced = 0;
 			var currentRequestUsers = new PastDataUser[5];
@@ -91,7 +93,10 @@ namespace Galroza.Services.DataSync.Services.PastData
 					Array.Clear(currentRequestUsers, 0, usersInRequest);
 					usersSynced += usersInRequest;
 					usersInRequest = 0;
-					CloudLogging.Work.SetStatus(_categoryKey, StatusDetails.Processing(usersSynced, 0));
+					if (!_batchFailed)
+					{
+						CloudLogging.Work.SetStatus(_categoryKey, StatusDetails.Processing(usersSynced, 0));
+					}
 				}
 			}
 
@@ -99,10 +104,16 @@ namespace Galroza.Services.DataSync.Services.PastData
 			{
 				await SyncToServerAndDatabase(currentRequestUsers);
 				usersSynced += usersInRequest;
-				CloudLogging.Work.SetStatus(_categoryKey, StatusDetails.Processing(usersSynced, 0));
+				if (!_batchFailed)
+				{
+					CloudLogging.Work.SetStatus(_categoryKey, StatusDetails.Processing(usersSynced, 0));
+				}
 			}
 
-			CloudLogging.Work.SetStatus(_categoryKey, StatusDetails.Successful("Finished"));
+			if (!_batchFailed)
+			{
+				CloudLogging.Work.SetStatus(_categoryKey, StatusDetails.Successful("Finished"));
+			}
 		}
 
 		private Task SyncToServerAndDatabase(IEnumerable<PastDataUser> pastDataUsers)
@@ -115,6 +126,7 @@ namespace Galroza.Services.DataSync.Services.PastData
 					var syncResult = await _syncService.Sync(pastDataUsers).ExecuteAsync();
 					if (!syncResult.Contains("OK"))
 					{
+						_batchFailed = true;
 						CloudLogging.Work.SetStatus(_categoryKey, StatusDetails.Failed(new Exception("Got an unexpected response from the server when trying to sync past data " +
 																								"users: " + syncResult)));
 						return;
@@ -137,6 +149,7 @@ namespace Galroza.Services.DataSync.Services.PastData
 				}
 				catch (Exception ex)
 				{
+					_batchFailed = true;
 					CloudLogging.Work.SetStatus(_categoryKey, StatusDetails.Failed(ex));
 					OnException.RaiseConditionally(this, () => new NotifyExceptionEventArgs("Past Data Syncing Error",
 						new Exception("Past Data Syncing Error for: " + JsonConvert.SerializeObject(pastDataUsers, Formatting.Indented), ex)), _badSyncErrorsSentOptions);
