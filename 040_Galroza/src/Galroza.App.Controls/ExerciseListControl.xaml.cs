@@ -54,6 +54,11 @@ namespace Galroza.AppControls
         {
             ActualItemGroups.Clear();
 
+            if (list == null)
+            {
+                return;
+            }
+
             foreach (var exerciseGroup in list.Groups)
             {
                 ActualItemGroups.Add(exerciseGroup);
