@@ -131,7 +131,14 @@ namespace Galroza.ViewModels
                 .AsTask()
                 .ContinueWith(task => Stats = task.Result);
 
-            await Task.WhenAll(exercisesPerformedTask, statsTask);
+            try
+            {
+                await Task.WhenAll(exercisesPerformedTask, statsTask);
+            }
+            catch (Exception)
+            {
+                // The dashboard stays usable without past data or stats when loading them fails
+            }
         }
 
         private static List<List<ExerciseConfiguration>> ToExercisesPerformedList(
