@@ -7,9 +7,6 @@ namespace Galroza.WapMigration
         internal PreviousVersion(string uninstallKeyName)
         {
             UninstallKeyName = uninstallKeyName;
-            UninstallString = (string)Registry.CurrentUser
-                .OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + UninstallKeyName)
-                ?.GetValue("QuietUninstallString");
         }
 
         private string UninstallKeyName { get; }
@@ -19,6 +16,8 @@ namespace Galroza.WapMigration
             return UninstallString != null;
         }
 
-        internal string UninstallString { get; }
+        internal string UninstallString => (string)Registry.CurrentUser
+            .OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + UninstallKeyName)
+            ?.GetValue("QuietUninstallString");
     }
 }
