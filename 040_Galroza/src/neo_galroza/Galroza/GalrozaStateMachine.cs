@@ -712,13 +712,25 @@ public class GalrozaStateMachine
         if (!_isSyncing)
         {
             _isSyncing = true;
-            await Task.Run(EnsureCloudSupportInitialized);
-            var cloudSupport = Container.Resolve<GalrozaCloudSupport>();
-            await Task.Run(() =>
+            try
             {
-                return cloudSupport.SyncEverything();
-            }).ConfigureAwait(true);
-            _isSyncing = false;
+                await Task.Run(EnsureCloudSupportInitialized);
+                var cloudSupport = Container.Resolve<GalrozaCloudSupport>();
+                await Task.Run(() =>
+                {
+                    return cloudSupport.SyncEverything();
+                }).ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                CloudLogging.Work.SetStatus(
+                    new SyncCategoryKey(SyncDirection.Upload, SyncItemType.AllUserData, "MachineWide"),
+                    StatusDetails.Failed(new Exception("Cloud sync cycle failed", ex)));
+            }
+            finally
+            {
+                _isSyncing = false;
+            }
         }
     }
 
@@ -1030,7 +1042,11 @@ public class GalrozaStateMachine
     {
         try
         {
-            System.Diagnostics.Process.Start(@"http://vendor.example/release-notes");
+            System.Diagnostics.Process.Start(new ProcessStartInfo
+            {
+                FileName = @"http://vendor.example/release-notes",
+                UseShellExecute = true
+            });
         }
         catch (Exception ex)
         {
@@ -1452,7 +1468,7 @@ public class GalrozaStateMachine
 
         if (Container.IsRegistered<LocationsService>())
         {
-            return Container.Resolve<IRetrieveLocationData>();
+            return new LocationDataRetriever(locationService: Container.Resolve<LocationsService>());
         }
 
         return new LocationDataRetriever(locationService: null);
