@@ -20,7 +20,7 @@ namespace Galroza.Services.DataSync.Status
 			Direction = direction;
 			ItemType = itemType;
 			UserCloudId = user.CloudId;
-			UsersName = $"{user.FirstName?[0]} {user.LastName?[0]}";
+			UsersName = $"{user.FirstName?.Substring(0, Math.Min(1, user.FirstName.Length))} {user.LastName?.Substring(0, Math.Min(1, user.LastName.Length))}";
 			Name = BuildName();
 			PersistenceId = BuildPersistenceId();
 		}
