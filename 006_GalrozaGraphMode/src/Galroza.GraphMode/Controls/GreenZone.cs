@@ -25,6 +25,17 @@ namespace Galroza.GraphMode.Parts
             RemoveMaxCollectionListener();
         }
 
+        protected override void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            base.OnLoaded(sender, e);
+            if (Max != null)
+            {
+                Max.CollectionChanged -= OnMaxChanged;
+                Max.CollectionChanged += OnMaxChanged;
+                UpdateVertical();
+            }
+        }
+
         private void RemoveMaxCollectionListener()
         {
             if (Max != null)
