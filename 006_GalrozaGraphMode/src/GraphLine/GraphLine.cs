@@ -96,6 +96,17 @@ namespace Galroza.GraphMode.Parts
 			}
 		}
 
+		protected override void OnLoaded(object sender, RoutedEventArgs e)
+		{
+			base.OnLoaded(sender, e);
+			if (DataPoints != null)
+			{
+				DataPoints.CollectionChanged -= HandleGraphDataChanges;
+				DataPoints.CollectionChanged += HandleGraphDataChanges;
+				HandleGraphReset();
+			}
+		}
+
 		public static readonly DependencyProperty DataPointsProperty =
 			DependencyProperty.Register(
 				nameof(DataPoints),
