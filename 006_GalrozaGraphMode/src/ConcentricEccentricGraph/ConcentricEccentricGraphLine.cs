@@ -409,6 +409,12 @@ namespace Galroza.GraphMode.Parts
 
 			if (_disposed)
 			{
+				if (DataPoints != null)
+				{
+					CollectionChangedEventManager.RemoveHandler(DataPoints, HandleGraphDataChanges);
+					CollectionChangedEventManager.AddHandler(DataPoints, HandleGraphDataChanges);
+				}
+
 				ResetDrawnPoints();
 				RedrawAllPoints();
 				_disposed = false;
@@ -484,8 +490,8 @@ namespace Galroza.GraphMode.Parts
 					break;
 
 				default:
-					MessageBox.Show(
-						$"Got a {e.Action} action, but not doing anything about it!");
+					ResetDrawnPoints();
+					RedrawAllPoints();
 					break;
 			}
 		}
