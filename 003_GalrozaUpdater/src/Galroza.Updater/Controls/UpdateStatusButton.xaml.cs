@@ -59,6 +59,16 @@ namespace Galroza.Updater.Controls
 			InitializeComponent();
 			Visibility = Visibility.Collapsed;
 
+			Loaded += (sender, args) =>
+			            {
+				            if (UpdateService != null)
+				            {
+					            UpdateService.PropertyChanged -= UpdateServiceOnPropertyChanged;
+					            UpdateService.PropertyChanged += UpdateServiceOnPropertyChanged;
+					            UpdateVisibilites();
+				            }
+			            };
+
 			Unloaded += (sender, args) =>
 			            {
 				            if (UpdateService != null)
