@@ -26,6 +26,7 @@ namespace Galroza.GraphMode.Parts
                                                              typeof(MaxSubset), new PropertyMetadata(null, (o, args) =>
                                                                                                            {
                                                                                                                MaxSubset s = (MaxSubset)o;
+                                                                                                               s.ClearHighlightGrid();
                                                                                                                s.Redraw();
                                                                                                            }));
             LeftMostPointProperty = DependencyProperty.Register("LeftMostPoint",
