@@ -91,6 +91,7 @@ namespace Galroza.GraphMode.Parts
 
             var timer = new Stopwatch();
 
+            ClearHighlightGrid();
             if (DataPoints == null || DataPoints.Count == 0)
             {
                 return;
