@@ -130,8 +130,8 @@ namespace Galroza.Screens.ExerciseScreen.Controls
             };
             mediaElement.MediaFailed += (sender, args) =>
             {
-                _runningStoryboard.Stop();
-                _runningStoryboard.Remove();
+                _runningStoryboard.Stop(this);
+                _runningStoryboard.Remove(this);
                 if (!_playedAlready)
                 {
                     PerformCountdown(true);
