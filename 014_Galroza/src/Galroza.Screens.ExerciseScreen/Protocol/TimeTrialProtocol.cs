@@ -172,13 +172,13 @@ namespace Galroza.Screens.ExerciseScreen.Protocol
              //mod'ing, going up
             if (seconds > 0 && isParameterMod)
             {
-                return secondsWorked && ParameterValue < MaxAllowedOutput;
+                return secondsWorked && ParameterValue - ParameterValue % SmallAdjustment + seconds <= MaxAllowedOutput;
             }
             
             // going down, mod
             if(seconds < 0 && isParameterMod)
             {
-                return secondsWorked && ParameterValue > MinAllowedOutput;
+                return secondsWorked && ParameterValue - ParameterValue % SmallAdjustment + seconds >= MinAllowedOutput;
             }
 
             return secondsWorked && ParameterValue + (int)seconds <= MaxAllowedOutput && ParameterValue + (int)seconds >= MinAllowedOutput;
