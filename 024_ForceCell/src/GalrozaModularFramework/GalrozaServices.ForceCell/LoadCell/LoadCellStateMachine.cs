@@ -200,7 +200,7 @@ namespace Galroza.Services.ForceCell.LoadCell
         GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);
         GC.WaitForPendingFinalizers();
         return this.CurrentState.ApplyState();
-      }));
+      })).Unwrap();
     }
 
     public void CloseReadSources()
