@@ -33,27 +33,39 @@ namespace Galroza.Services.DataExport
 
         private void InternalExportUsers(IStatelessSession session, IEnumerable<User> users, string fileName, IProgress<(char, int, int, int)> progress)
         {
-            var streamWriter = new StreamWriter(fileName);
-            var writer = new CsvWriter(streamWriter);
-            writer.Configuration.RegisterClassMap<ExerciseSetRecordMap>();
-            writer.Configuration.QuoteAllFields = true;
-            writer.WriteHeader<ExerciseSetRecord>();
-            writer.NextRecord();
-
-            int numUsers = 0;
-            int numExercisesTotal = 0;
-            foreach (var user in users)
+            StreamWriter streamWriter = null;
+            try
             {
-                var clientName = string.IsNullOrEmpty(user.FirstName) ? $"Client Number: {user.ClientId}" : user.Name;
+                streamWriter = new StreamWriter(fileName);
+                var writer = new CsvWriter(streamWriter);
+                writer.Configuration.RegisterClassMap<ExerciseSetRecordMap>();
+                writer.Configuration.QuoteAllFields = true;
+                writer.WriteHeader<ExerciseSetRecord>();
+                writer.NextRecord();
 
-                numUsers++;
+                int numUsers = 0;
+                int numExercisesTotal = 0;
+                foreach (var user in users)
+                {
+                    var clientName = string.IsNullOrEmpty(user.FirstName) ? $"Client Number: {user.ClientId}" : user.Name;
 
-                numExercisesTotal += WriteUserData(session, user, clientName, writer, numUsers, progress);
-                streamWriter.Flush();
+                    numUsers++;
+
+                    numExercisesTotal += WriteUserData(session, user, clientName, writer, numUsers, progress);
+                    streamWriter.Flush();
+                }
+                streamWriter.Close();
+
+                MessageBox.Show($"Wrote: {numUsers} users with a total of {numExercisesTotal} exercises!\r\n\r\nWritten to: {fileName}");
             }
-            streamWriter.Close();
-
-            MessageBox.Show($"Wrote: {numUsers} users with a total of {numExercisesTotal} exercises!\r\n\r\nWritten to: {fileName}");
+            catch (Exception ex)
+            {
+                MessageBox.Show($"There was a problem when trying to export the data: {ex.Message}");
+            }
+            finally
+            {
+                streamWriter?.Close();
+            }
         }
 
         public void ExportAll(string fileName, IProgress<(char, int, int, int)> progress)
