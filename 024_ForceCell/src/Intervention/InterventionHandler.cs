@@ -232,7 +232,7 @@ namespace Galroza.Services.ForceCell.Intervention
             var stepNumber = 1;
 
             var buttons = new System.Collections.ObjectModel.ObservableCollection<ButtonDescription>{
-                new ButtonDescription("Open Device Manager", () => Task.Run(() => { Process.Start("devmgmt.msc"); }))
+                new ButtonDescription("Open Device Manager", () => Task.Run(() => { Process.Start(new ProcessStartInfo("devmgmt.msc") { UseShellExecute = true }); }))
             };
 
             if (useMotorComConfusionAdvice)
@@ -315,7 +315,7 @@ namespace Galroza.Services.ForceCell.Intervention
                     steps += $"{stepNumber}. " +
                              OpenDeviceManagerCheckUsbConnectionsLine + $"  If {comCount} COM ports are displayed, " +
                              "press 'Try Connecting Again'.\n\n";
-                    buttons.Add(new ButtonDescription("Open Device Manager", () => Task.Run(() => { Process.Start("devmgmt.msc"); })));
+                    buttons.Add(new ButtonDescription("Open Device Manager", () => Task.Run(() => { Process.Start(new ProcessStartInfo("devmgmt.msc") { UseShellExecute = true }); })));
                 }
                 else
                 {
@@ -335,7 +335,7 @@ namespace Galroza.Services.ForceCell.Intervention
                     steps += $"{stepNumber}. Bluetooth is turned off.  Press the " +
                              "'Open Bluetooth Settings' button to open up the Bluetooth settings and turn it back on.  " +
                              "Then, press the 'Try Connecting Again' button.\n\n";
-                    buttons.Add(new ButtonDescription("Open Bluetooth Settings", () => Task.Run(() => { Process.Start("ms-settings:bluetooth"); })));
+                    buttons.Add(new ButtonDescription("Open Bluetooth Settings", () => Task.Run(() => { Process.Start(new ProcessStartInfo("ms-settings:bluetooth") { UseShellExecute = true }); })));
                     stepNumber++;
                 }
 
