@@ -11,6 +11,7 @@ using Galroza.Services.DataSync.OAuth.Flow.NewUser;
 using Galroza.Services.DataSync.OAuth.Flow.PastDataUserHookup;
 using Galroza.Services.DataSync.Queue;
 using Galroza.Services.DataSync.Setup;
+using Galroza.Services.DataSync.Services.Locations;
 using Google;
 using Newtonsoft.Json;
 using Unity;
@@ -181,6 +182,15 @@ namespace Galroza.Tests.Cloud
             await CloudMachine.Eventually(() => LocalUser(hookup.Guid) != null);
             Assert.Equal(pastUser.Id, LocalUser(hookup.Guid).Id);
             Assert.Empty(_machine.Exceptions);
+        }
+
+        [Fact]
+        public void APastDataUserMatchesOnlyALocalUserWithBothNames()
+        {
+            var pastUser = new PastDataUserResponse { FirstName = "Alan ", LastName = "Turing" };
+
+            Assert.True(pastUser.MatchesUser(new User { FirstName = "alan", LastName = "TURING" }));
+            Assert.False(pastUser.MatchesUser(new User { FirstName = "Alan", LastName = "Kay" }));
         }
 
         [Fact]

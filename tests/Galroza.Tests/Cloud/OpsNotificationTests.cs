@@ -110,6 +110,17 @@ namespace Galroza.Tests.Cloud
         }
 
         [Fact]
+        public void AUsersSyncStatusIsNamedEvenWhenOneOfTheirNamesIsEmpty()
+        {
+            var user = new Galroza.Data.Domain.User { FirstName = "", LastName = "Smith", CloudId = "u-1" };
+
+            var key = new SyncCategoryKey(SyncDirection.Download, SyncItemType.Sets, user);
+
+            Assert.Equal("Downloading Exercise Sets for  S", key.Name);
+            Assert.Equal("sync-Download-Sets-u-1", key.PersistenceId);
+        }
+
+        [Fact]
         public void TheCircularLogKeepsItsLastEntriesOldestFirst()
         {
             var log = new CircularLog<int>(3);

@@ -106,6 +106,19 @@ namespace Galroza.Tests.Exercise
         }
 
         [Fact]
+        public void SavingTheSameNoteAgainKeepsTheSetChanged()
+        {
+            var set = StoredSet(4, "old note", new DateTime(2024, 2, 3));
+            var notes = new NotesScreenViewModel(new[] { set }, new OneLocation(), () => Task.FromResult(false));
+            notes.SelectedSet = set;
+
+            notes.SaveNotesCommand.Execute("new note");
+            notes.SaveNotesCommand.Execute("new note");
+
+            Assert.Equal(new[] { set }, notes.GetChangedNoteSets());
+        }
+
+        [Fact]
         public async Task SelectingASetShowsWhereItWasDone()
         {
             var set = StoredSet(3, "n", DateTime.Today);

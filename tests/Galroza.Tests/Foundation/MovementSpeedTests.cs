@@ -1,6 +1,7 @@
 using Galroza.Data.Domain;
 using Galroza.Data.Extensions;
 using Galroza.Model;
+using Galroza.Services.ForceCell.Model;
 using Newtonsoft.Json;
 using Xunit;
 
@@ -42,6 +43,16 @@ namespace Galroza.Tests.Foundation
             Assert.Equal(0m, speed.Percentage);
             Assert.False(speed.IsAccurate);
             Assert.Equal(0m, MovementSpeed.FromPercentage(50, 0m).InchesPerSecond);
+        }
+
+        [Fact]
+        public void ANextMoveTooShortToSpeedUpAndSlowDownKeepsTheCurrentSpeed()
+        {
+            // 10 in at 10 in/s with 1 s to speed up and 1 s to slow down takes 2 s; one second less leaves no time to run.
+            var next = SpeedCalculations.CalculateNextSpeed(10m, -1m, MovementSpeed.FromPercentage(100, 10m),
+                accelerationTime: 1m, decelerationTime: 1m, startingSpeed: 0m, maxTimePerSide: 30m);
+
+            Assert.Equal(10m, next);
         }
 
         [Fact]

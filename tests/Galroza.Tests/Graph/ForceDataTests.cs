@@ -148,6 +148,15 @@ namespace Galroza.Tests.Graph
         }
 
         [Fact]
+        public void OutputBeforeTheFirstPointIsTheFirstPointsValue()
+        {
+            var points = new ObservableCollection<TimeSpanDataPoint> { P(1000, 5), P(2000, 10) };
+            var index = 0;
+
+            Assert.Equal(5.0, ProtocolNumberCrunching.CalculateOutputAtThisTime(points, TimeSpan.FromMilliseconds(500), ref index));
+        }
+
+        [Fact]
         public void ReadingLatenciesAndTheirSpread()
         {
             var points = new[] { P(0, 1), P(10, 1), P(25, 1), P(30, 1) };

@@ -59,6 +59,22 @@ namespace Galroza.Tests.Hardware
         }
 
         [Fact]
+        public void Level3ReaderDropsThirteenCharactersWithoutASeparatorAndLinesUpOnTheNextFrame()
+        {
+            var source = new ScriptedSource();
+            var reader = HardwareFindResultFactory.MakeLevel3Rev2Reader(source, new InMemoryJankLogger());
+
+            source.Feed("0123456789ABC");
+            var garbage = reader.ReadForce(CancellationToken.None);
+            source.Feed("0100,0200,03;");
+            var reading = reader.ReadForce(CancellationToken.None);
+
+            Assert.False(garbage.DidRead);
+            Assert.True(reading.DidRead);
+            Assert.Equal(0x100, reading.ForceValue);
+        }
+
+        [Fact]
         public void LaurelReaderSwitchesToCarriageReturnAndReportsGarbageAsHardwareError()
         {
             var crOnly = new ScriptedSource(cmd => " +0012.50\r");

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Galroza.Config;
+using Galroza.Data;
 using Galroza.Data.Domain;
 using Galroza.Infrastructure.Events;
 using Galroza.Model;
@@ -38,6 +40,12 @@ namespace Galroza.Tests.Screens
 
         public void Dispose() => _db.Dispose();
 
+        private sealed class UnreachableUserData : IRetrieveUserData
+        {
+            public ValueTask<UserExerciseSetsStats> RetrieveExerciseSetsStats(User user) =>
+                new ValueTask<UserExerciseSetsStats>(Task.FromException<UserExerciseSetsStats>(new TimeoutException("Cloud unreachable")));
+        }
+
         private DashboardViewModel OpenDashboard()
         {
             var vm = new DashboardViewModel(_events, _session, _session.ExerciseSetService, _cloud, _cloud);
@@ -70,6 +78,16 @@ namespace Galroza.Tests.Screens
             vm.ContinueCommand.Execute();
             vm.BackCommand.Execute();
             Assert.Equal((1, 1), (routineSetup, ended));
+        }
+
+        [Fact]
+        public void DashboardStillShowsThePastSetsWhenTheStatsCannotBeRead()
+        {
+            var vm = new DashboardViewModel(_events, _session, _session.ExerciseSetService, _cloud, new UnreachableUserData());
+            Wait.Until(() => vm.ExercisesPerformed != null);
+
+            Assert.True(vm.ShowingAll);
+            Assert.Null(vm.Stats);
         }
     }
 }

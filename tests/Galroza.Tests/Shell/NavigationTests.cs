@@ -9,10 +9,13 @@ using Galroza.Data.Domain;
 using Galroza.Events;
 using Galroza.Infrastructure.Events;
 using Galroza.Model;
+using Galroza.Services.DataSync.Status;
 using Galroza.Services.ForceCell.Model;
+using Galroza.Services.OperationsNotification.Interfaces;
 using Galroza.Services.Session;
 using Galroza.Services.Session.Events;
 using Galroza.Tests.Data;
+using Galroza.Tests.Hardware;
 using NHibernate;
 using Prism.Events;
 using Unity;
@@ -237,6 +240,50 @@ namespace Galroza.Tests.Shell
                 Assert.True(stored[1].Context.Length > 255);
                 Assert.All(stored, e => Assert.Equal("machine-1", e.MachineGuid));
                 GC.KeepAlive(stateMachine);
+            }
+        }
+
+        private sealed class StatusLog : IOpsLogger
+        {
+            public List<(ICategoryKey Key, IStatusDetails Details)> Statuses { get; } = new List<(ICategoryKey, IStatusDetails)>();
+
+            public void LogStatusImpl(string component, ICategoryKey key, IStatusDetails details)
+            {
+                lock (Statuses) Statuses.Add((key, details));
+            }
+
+            public void RegisterComponentImpl(string component)
+            {
+            }
+        }
+
+        [Fact]
+        public void EachEstopsCloudSyncCycleReportsThatItFailed()
+        {
+            var log = new StatusLog();
+            var syncCycle = new SyncCategoryKey(SyncDirection.Upload, SyncItemType.AllUserData, "MachineWide");
+            int FailedCycles()
+            {
+                lock (log.Statuses) return log.Statuses.Count(s => syncCycle.Equals(s.Key) && s.Details.MessageType == MessageType.Failed);
+            }
+
+            OpsLogging.UseLogger(log);
+            try
+            {
+                using (var database = new FirebirdDatabase())
+                {
+                    var stateMachine = StartStateMachine(Options(), database);
+                    _events.GetEvent<EstopStatusChanged>().Publish(EstopStatus.EstopTriggered);
+                    Assert.True(Wait.Until(() => FailedCycles() >= 1));
+
+                    _events.GetEvent<EstopStatusChanged>().Publish(EstopStatus.NeedsAllClear);
+                    Assert.True(Wait.Until(() => FailedCycles() >= 2));
+                    GC.KeepAlive(stateMachine);
+                }
+            }
+            finally
+            {
+                OpsLogging.UseLogger(null);
             }
         }
 

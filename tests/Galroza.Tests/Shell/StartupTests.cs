@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Galroza.Controls.HardwareStatus.Prism;
 using Galroza.Prism;
 using Galroza.Services;
@@ -60,6 +62,45 @@ namespace Galroza.Tests.Shell
             Assert.True(modules.IndexOf(typeof(StartupConfigurationModule)) < modules.IndexOf(typeof(InitializeExceptionListenersModule)));
             Assert.True(modules.IndexOf(typeof(StartupConfigurationModule)) < modules.IndexOf(typeof(StartupModule)));
             Assert.Equal(typeof(HardwareStatusModule), modules.Last());
+        }
+
+        /// <summary>
+        ///     Runs what is posted to it at once and keeps what it throws: where an async void method's exception goes.
+        /// </summary>
+        private sealed class CatchingContext : SynchronizationContext
+        {
+            public List<Exception> Caught { get; } = new List<Exception>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                try
+                {
+                    callback(state);
+                }
+                catch (Exception e)
+                {
+                    Caught.Add(e);
+                }
+            }
+        }
+
+        [Fact]
+        public void AJobStoppedByAnOperationCanceledExceptionEndsQuietly()
+        {
+            var context = new CatchingContext();
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                new AppLifetimeWorkScheduler().RunJob(new TaskLoopRunningJob(
+                    _ => Task.FromException(new OperationCanceledException()), TimeSpan.FromSeconds(1)));
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+
+            Assert.Empty(context.Caught);
         }
     }
 }
