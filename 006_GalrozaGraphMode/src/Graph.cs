@@ -11,8 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
-using DependencyProperties = System.Windows.DependencyProperty;
-using PropertyMetadata = System.Windows.PropertyMetadata;
 
 namespace Galroza.GraphMode
 {
@@ -25,7 +23,7 @@ namespace Galroza.GraphMode
     [TemplatePart(Name = "PART_GraphCanvas", Type = typeof(Canvas))]
     public class Graph : Control, INotifyPropertyChanged
     {
-        public static readonly DependencyProperty YAxisProperty = DependencyProperties.Register("YAxis", typeof(DoubleAxis), typeof(Graph),
+        public static readonly DependencyProperty YAxisProperty = DependencyProperty.Register("YAxis", typeof(DoubleAxis), typeof(Graph),
             new PropertyMetadata(null, YAxisProperty_Changed));
 
         public event EventHandler GraphWidthChanged;
@@ -91,12 +89,12 @@ namespace Galroza.GraphMode
             set { SetValue(YAxisProperty, value); }
         }
 
-        public static readonly DependencyProperty XAxisProperty = DependencyProperties.Register("XAxis", typeof(TimeSpanAxis), typeof(Graph),
+        public static readonly DependencyProperty XAxisProperty = DependencyProperty.Register("XAxis", typeof(TimeSpanAxis), typeof(Graph),
             new PropertyMetadata(null, XAxisProperty_Changed));
 
-        public static readonly DependencyProperty XAxisHeightProperty = DependencyProperties.Register("XAxisHeight", typeof(GridLength), typeof(Graph), new PropertyMetadata());
+        public static readonly DependencyProperty XAxisHeightProperty = DependencyProperty.Register("XAxisHeight", typeof(GridLength), typeof(Graph), new PropertyMetadata());
 
-        public static readonly DependencyProperty YAxisWidthProperty = DependencyProperties.Register("YAxisWidth", typeof(GridLength), typeof(Graph), new PropertyMetadata());
+        public static readonly DependencyProperty YAxisWidthProperty = DependencyProperty.Register("YAxisWidth", typeof(GridLength), typeof(Graph), new PropertyMetadata());
 
         // Dependencypropertychanged event handler for XAxisProperty
         private static void XAxisProperty_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -183,7 +181,7 @@ namespace Galroza.GraphMode
             set { SetValue(XAxisProperty, value); }
         }
 
-        public static readonly DependencyProperty ScrollingStrategyProperty = DependencyProperties.Register("ScrollingStrategy",
+        public static readonly DependencyProperty ScrollingStrategyProperty = DependencyProperty.Register("ScrollingStrategy",
             typeof(IScrollingStrategy), typeof(Graph),
             new PropertyMetadata(new PreExerciseScrollingStrategy(), ScrollingStrategyProperty_Changed));
 
@@ -200,10 +198,10 @@ namespace Galroza.GraphMode
             set { SetValue(ScrollingStrategyProperty, value); }
         }
 
-        public static readonly DependencyProperty PartsProperty = DependencyProperties.Register("Parts", typeof(ObservableCollection<GraphPartBase>), typeof(Graph),
+        public static readonly DependencyProperty PartsProperty = DependencyProperty.Register("Parts", typeof(ObservableCollection<GraphPartBase>), typeof(Graph),
             new PropertyMetadata(null, (d, e) => ((Graph)d).OnPartsChanged((ObservableCollection<GraphPartBase>)e.OldValue, (ObservableCollection<GraphPartBase>)e.NewValue)));
 
-        public static readonly DependencyProperty WidthStrategyProperty = DependencyProperties.Register("WidthStrategy", typeof(IWidthStrategy), typeof(Graph),
+        public static readonly DependencyProperty WidthStrategyProperty = DependencyProperty.Register("WidthStrategy", typeof(IWidthStrategy), typeof(Graph),
             new PropertyMetadata(null, WidthStrategyProperty_Changed));
 
         private static void WidthStrategyProperty_Changed(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -228,7 +226,7 @@ namespace Galroza.GraphMode
             set { SetValue(PartsProperty, value); }
         }
 
-        public static readonly DependencyProperty OverlaysProperty = DependencyProperties.Register("Overlays",
+        public static readonly DependencyProperty OverlaysProperty = DependencyProperty.Register("Overlays",
             typeof(ObservableCollection<UIElement>), typeof(Graph), new PropertyMetadata(null));
 
         public ObservableCollection<UIElement> Overlays

@@ -1,14 +1,12 @@
 using Galroza.Data.GraphTypes;
 using System.Windows;
 using System.Windows.Media;
-using DependencyProperties = System.Windows.DependencyProperty;
-using PropertyMetadata = System.Windows.PropertyMetadata;
 
 namespace Galroza.GraphMode
 {
     public class DataPointsGroup : FrameworkElement
     {
-        public static readonly DependencyProperty PointsProperty = DependencyProperties.Register("Points", typeof(System.Collections.ObjectModel.ObservableCollection<TimeSpanDataPoint>), typeof(DataPointsGroup), new PropertyMetadata(null));
+        public static readonly DependencyProperty PointsProperty = DependencyProperty.Register("Points", typeof(System.Collections.ObjectModel.ObservableCollection<TimeSpanDataPoint>), typeof(DataPointsGroup), new PropertyMetadata(null));
 
         public System.Collections.ObjectModel.ObservableCollection<TimeSpanDataPoint> Points
         {
@@ -16,7 +14,7 @@ namespace Galroza.GraphMode
             set { SetValue(PointsProperty, value); }
         }
 
-        public static readonly DependencyProperty LabelProperty = DependencyProperties.Register("Label", typeof(string), typeof(DataPointsGroup), new PropertyMetadata(null));
+        public static readonly DependencyProperty LabelProperty = DependencyProperty.Register("Label", typeof(string), typeof(DataPointsGroup), new PropertyMetadata(null));
 
         public string Label
         {
@@ -24,7 +22,7 @@ namespace Galroza.GraphMode
             set { SetValue(LabelProperty, value); }
         }
 
-        public static readonly DependencyProperty ColorProperty = DependencyProperties.Register("Color", typeof(Color), typeof(DataPointsGroup), new PropertyMetadata(new Color()));
+        public static readonly DependencyProperty ColorProperty = DependencyProperty.Register("Color", typeof(Color), typeof(DataPointsGroup), new PropertyMetadata(new Color()));
 
         public Color Color
         {

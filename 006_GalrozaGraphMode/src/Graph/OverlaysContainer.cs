@@ -2,14 +2,12 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
-using DependencyProperties = System.Windows.DependencyProperty;
-using PropertyMetadata = System.Windows.PropertyMetadata;
 
 namespace Galroza.GraphMode
 {
     public class OverlaysContainer : Grid
     {
-        public static readonly DependencyProperty ItemsProperty = DependencyProperties.Register("Items",
+        public static readonly DependencyProperty ItemsProperty = DependencyProperty.Register("Items",
             typeof(ObservableCollection<UIElement>), typeof(OverlaysContainer), new PropertyMetadata(null, ItemsProperty_Changed));
 
         // Handle the "Items" property being changed
