@@ -12,7 +12,7 @@ namespace Galroza.Services.ForceCell.Util
             TimeSpan thisTimeSpan, ref int savedIndex, bool multiplyByWorkScale = false)
         {
             var output = CalculateOutputAtThisTimeWork(ghostCarPoints, thisTimeSpan, ref savedIndex);
-            return multiplyByWorkScale ? (output * 10) : output;
+            return multiplyByWorkScale ? (output * ExerciseConstants.WorkScale) : output;
         }
 
         private static double CalculateOutputAtThisTimeWork(ObservableCollection<TimeSpanDataPoint> ghostCarPoints,

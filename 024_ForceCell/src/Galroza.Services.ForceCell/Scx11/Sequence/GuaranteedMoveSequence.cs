@@ -63,7 +63,7 @@ namespace Galroza.Services.ForceCell.Scx11
             _motorController.SetDeadManWaitTime(_pauseTime ?? 0);
 
             /* 2 */
-            _motorController.SetIndexedPosition(3, _position);
+            _motorController.SetIndexedPosition(OnboardVariables.GuaranteedMoveIndex, _position);
             _callToRunSequence();
             IsRunning = true;
             return CurrentTask;

@@ -34,7 +34,7 @@ namespace Galroza.Services.ForceCell.LoadCell
       }
       catch (Exception ex)
       {
-        this.AddLogLine("Got an exception when trying to read force from source: " + ex.Message + "\n\n" + ex.NiceLog(), ref this._numReadingExceptions, 15);
+        this.AddLogLine("Got an exception when trying to read force from source: " + ex.Message + "\n\n" + ex.NiceLog(), ref this._numReadingExceptions, MaxNumLogsPerType);
         this.MarkLogInteresting();
         return ForceCellReadResult.FromException(ex);
       }

@@ -97,7 +97,7 @@ namespace Galroza.Services.ForceCell.Scx11
 				ClearRunningState();
 
 				//Set Home Thing!
-				SetIndexedPosition(4, homePosition);
+				SetIndexedPosition(OnboardVariables.RetractPositionIndex, homePosition);
 
 				//Check on failure to set speed, and don't proceed if there is one!
 				
@@ -1068,7 +1068,7 @@ namespace Galroza.Services.ForceCell.Scx11
 				var indexStartNoPrefix = response.IndexOf(verbosePrefix, StringComparison.Ordinal);
 				if (indexStartNoPrefix == -1)
 				{
-					HandleUnexpectedCondition("Expected '" + dc(in response) + "' to have a response prefix of '" + verbosePrefix + "' but it's not here...");
+					HandleUnexpectedCondition("Expected '" + EscapeLineBreaks(in response) + "' to have a response prefix of '" + verbosePrefix + "' but it's not here...");
 				}
 
 				indexStartNoPrefix += verbosePrefix.Length;
@@ -1086,7 +1086,7 @@ namespace Galroza.Services.ForceCell.Scx11
 							var end = response.IndexOf(unitSuffix, StringComparison.Ordinal);
 							if (end == -1)
 							{
-								HandleUnexpectedCondition("Expected '" + dc(in response) + "' to have an suffix of '" + unitSuffix + "' but it's not here...");
+								HandleUnexpectedCondition("Expected '" + EscapeLineBreaks(in response) + "' to have an suffix of '" + unitSuffix + "' but it's not here...");
 							}
 							var ret = response.Substring(indexStartNoPrefix, end - indexStartNoPrefix);
 							return ret;
@@ -1098,7 +1098,7 @@ namespace Galroza.Services.ForceCell.Scx11
 							var end = response.IndexOf(unitSuffix, StringComparison.Ordinal);
 							if (end == -1)
 							{
-								HandleUnexpectedCondition("Expected '" + dc(in response) + "' to have an suffix of '" + unitSuffix + "' but it's not here...");
+								HandleUnexpectedCondition("Expected '" + EscapeLineBreaks(in response) + "' to have an suffix of '" + unitSuffix + "' but it's not here...");
 							}
 							var ret = response.Substring(indexStartNoPrefix, end - indexStartNoPrefix);
 							return ret;
@@ -1201,7 +1201,7 @@ namespace Galroza.Services.ForceCell.Scx11
 			WrappedRun(() =>
 			{
 				AddLogLine($"Moving to {position:F3}", ref _numMovingToLogs);
-				SetIndexedPosition(8, position);
+				SetIndexedPosition(OnboardVariables.RemoteMovePositionIndex, position);
 
 				_dataSource.WriteCommand($"N = {(int)SequenceNumber.RemoteMove}");
 				EnhancedReadUntilExpected(">", timeout: ReadingTimeoutInMs);
@@ -1617,7 +1617,7 @@ namespace Galroza.Services.ForceCell.Scx11
 		#endregion Instance
 		
 		
-		internal static string dc(in string s)
+		internal static string EscapeLineBreaks(in string s)
 			=> s.Replace("\r", "\\r").Replace("\n", "\\n");
 
 		private bool _sequenceRunning;
