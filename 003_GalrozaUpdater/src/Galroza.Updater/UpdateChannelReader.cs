@@ -17,8 +17,7 @@ namespace Galroza.Updater
 		{
 			var channels = GetChannels(Path.Combine(System.Environment.CurrentDirectory, @"updatechannels.json"));
 			var matchingRecord = channels.Where(c => c.Id == channelName);
-			var sss = matchingRecord.Select(c => c.Url);
-			return sss.First();
+			return matchingRecord.Select(c => c.Url).First();
 		}
 	}
 }

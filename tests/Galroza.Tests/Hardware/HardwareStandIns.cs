@@ -193,26 +193,26 @@ namespace Galroza.Tests.Hardware
 
             var assignment = Regex.Match(line, @"^(\w+(\[\d+\])?)\s*=\s*(.+)$");
             var spaced = Regex.Match(line, @"^(vr|vs|ta|td) (.+)$");
-            string name1;
+            string variableName;
             if (assignment.Success)
             {
-                name1 = assignment.Groups[1].Value.ToUpperInvariant();
-                Vars[name1] = assignment.Groups[3].Value.Trim();
-                if (name1 == "N") RunProgram(int.Parse(Vars["N"], CultureInfo.InvariantCulture));
+                variableName = assignment.Groups[1].Value.ToUpperInvariant();
+                Vars[variableName] = assignment.Groups[3].Value.Trim();
+                if (variableName == "N") RunProgram(int.Parse(Vars["N"], CultureInfo.InvariantCulture));
             }
             else if (spaced.Success)
             {
-                name1 = spaced.Groups[1].Value.ToUpperInvariant();
-                Vars[name1] = spaced.Groups[2].Value.Trim();
+                variableName = spaced.Groups[1].Value.ToUpperInvariant();
+                Vars[variableName] = spaced.Groups[2].Value.Trim();
             }
             else
             {
-                name1 = line.ToUpperInvariant();
+                variableName = line.ToUpperInvariant();
             }
 
             var output = PendingOutput;
             PendingOutput = string.Empty;
-            return output + Reply(name1);
+            return output + Reply(variableName);
         }
 
         private string Reply(string name)

@@ -315,10 +315,10 @@ namespace Galroza.GraphMode.Axes
                 i++;
             }
 
-            int width1 = i;
-            if (_labelRoot.Children.Count > width1)
+            int labelCount = i;
+            if (_labelRoot.Children.Count > labelCount)
             {
-                _labelRoot.Children.RemoveRange(width1, _labelRoot.Children.Count - width1);
+                _labelRoot.Children.RemoveRange(labelCount, _labelRoot.Children.Count - labelCount);
             }
             InternalWidth = _labelRoot.ActualWidth;
         }

@@ -94,9 +94,9 @@ namespace Galroza.Services.DataSync.EstopStatusEvents
 
                 while (usersToSync.Any())
                 {
-                    foreach (var uqd in usersToSync)
+                    foreach (var userEvents in usersToSync)
                     {
-                        bool success = await SyncUserData(f, uqd.Key, uqd.ToList());
+                        bool success = await SyncUserData(f, userEvents.Key, userEvents.ToList());
                         if (!success)
                         {
                             return false;
