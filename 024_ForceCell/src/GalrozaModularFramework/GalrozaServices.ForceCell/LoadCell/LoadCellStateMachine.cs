@@ -53,7 +53,7 @@ namespace Galroza.Services.ForceCell.LoadCell
 
     private readonly List<HardwareFindResult<IForceCellReader>> _connectionFailures = new List<HardwareFindResult<IForceCellReader>>();
 
-    IEnumerable<HardwareFindResult<IForceCellReader>> IIntervenable<IForceCellReader>.ConnectionFailures => (IEnumerable<HardwareFindResult<IForceCellReader>>) this._connectionFailures;
+    IEnumerable<HardwareFindResult<IForceCellReader>> IIntervenable<IForceCellReader>.ConnectionFailures => this._connectionFailures;
 
     public LoadCellStateMachine(
       IUiThreadInvoker uiInvoker,
@@ -74,10 +74,10 @@ namespace Galroza.Services.ForceCell.LoadCell
       this.SourceState = sourceState;
       this.Logger = logger;
       this.CalibrationDetector = calibrationDetector;
-      this.CalibrationDetector.PropertyChanged += new PropertyChangedEventHandler(this.CalibrationDetectorOnPropertyChanged);
-      this.CurrentState = (IHardwareStatus) new EmptyState();
+      this.CalibrationDetector.PropertyChanged += this.CalibrationDetectorOnPropertyChanged;
+      this.CurrentState = new EmptyState();
       this.PowerHandler = powerManagementHandler;
-      this._interventionHandler = new InterventionHandler<IForceCellReader>((IIntervenable<IForceCellReader>) this);
+      this._interventionHandler = new InterventionHandler<IForceCellReader>(this);
     }
 
     private void CalibrationDetectorOnPropertyChanged(
@@ -106,17 +106,17 @@ namespace Galroza.Services.ForceCell.LoadCell
           return;
         if (this._currentState != null)
         {
-          this._currentState.PropertyChanged -= new PropertyChangedEventHandler(this.CurrentStateOnPropertyChanged);
-          this._currentState.OnException -= new EventHandler<NotifyExceptionEventArgs>(this.NotifyExceptionFromState);
+          this._currentState.PropertyChanged -= this.CurrentStateOnPropertyChanged;
+          this._currentState.OnException -= this.NotifyExceptionFromState;
           if (this._currentState is IDisposable currentState)
             currentState.Dispose();
         }
         this._currentState = value;
         if (value == null)
           return;
-        this.Logger.AddLog(string.Format("{0} {1}", (object) "CURRENT STATE OF LOAD CELL STATE MACHINE CHANGED TO AN INSTANCE OF:", (object) ((object) value).GetType().Name));
-        value.PropertyChanged += new PropertyChangedEventHandler(this.CurrentStateOnPropertyChanged);
-        value.OnException += new EventHandler<NotifyExceptionEventArgs>(this.NotifyExceptionFromState);
+        this.Logger.AddLog(string.Format("{0} {1}", "CURRENT STATE OF LOAD CELL STATE MACHINE CHANGED TO AN INSTANCE OF:", value.GetType().Name));
+        value.PropertyChanged += this.CurrentStateOnPropertyChanged;
+        value.OnException += this.NotifyExceptionFromState;
         this.NotifyPropertyChanged("MainStatus");
         this.NotifyPropertyChanged("SubStatus");
         this.NotifyPropertyChanged("CurrentState");
@@ -192,15 +192,15 @@ namespace Galroza.Services.ForceCell.LoadCell
     public Task BeginConnecting(bool waitForCloseToComplete = false)
     {
       this.MarkNotReady();
-      this.CurrentState = (IHardwareStatus) new StartingState((IStartingStateCompatible) this);
+      this.CurrentState = new StartingState(this);
       if (!waitForCloseToComplete)
         return this.CurrentState.ApplyState();
-      return Task.Delay(TimeSpan.FromSeconds(1.0)).ContinueWith<Task>((Func<Task, Task>) (t =>
+      return Task.Delay(TimeSpan.FromSeconds(1.0)).ContinueWith(t =>
       {
         GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced);
         GC.WaitForPendingFinalizers();
         return this.CurrentState.ApplyState();
-      })).Unwrap();
+      }).Unwrap();
     }
 
     public void CloseReadSources()
@@ -208,23 +208,23 @@ namespace Galroza.Services.ForceCell.LoadCell
       this.RemoveOrchestratorListener();
       this.Orchestrator?.Stop();
       this.CloseConnectedSource();
-      this.Reader = (IForceCellReader) null;
-      this._accumulator.LoadCellStats = (ILoadCellStats) null;
-      this.Orchestrator = (IReadingOrchestrator) null;
-      this.TimeoutOrchestrator = (ITimeoutAware) null;
+      this.Reader = null;
+      this._accumulator.LoadCellStats = null;
+      this.Orchestrator = null;
+      this.TimeoutOrchestrator = null;
     }
 
     public async Task HardwareIsReady(HardwareFindResult<IForceCellReader> result = null)
     {
       if (result != null)
       {
-        this.Connected?.Invoke((object) this, result);
+        this.Connected?.Invoke(this, result);
         await this.RegisterReader(result);
       }
       this.ListenForPowerEvents();
       this.CleanUpWorkaroundStatus();
       ((IStartingStateCompatible) this).ClearFailures();
-      this.CurrentState = (IHardwareStatus) new ReadyState();
+      this.CurrentState = new ReadyState();
       this.OpsLogger.DeviceMarkedReady(this.ConnectorSourcePair?.DataSourceIdentifier);
       this.IsReady = true;
     }
@@ -234,8 +234,8 @@ namespace Galroza.Services.ForceCell.LoadCell
       if (this.WorkaroundStatus == null)
         return;
       this.OpsLogger.PairUnpairWorkaroundSucceeded(this.ConnectorSourcePair.DataSourceIdentifier, this.WorkaroundStatus);
-      this.OnException.RaiseEvent<NotifyExceptionEventArgs>((object) this, new NotifyExceptionEventArgs("AUTOMATED WORKAROUND WORKED", new Exception(string.Format((IFormatProvider) null, "The automated workaround for Bluetooth worked.  It took {0} attempts and {1} seconds before the hardware became 'Ready'", (object) this.WorkaroundStatus.UnpairAttempts, (object) (DateTime.Now - this.WorkaroundStatus.StartTime).TotalSeconds.ToString("F2")))));
-      this.WorkaroundStatus = (WorkaroundStatus) null;
+      this.OnException.RaiseEvent(this, new NotifyExceptionEventArgs("AUTOMATED WORKAROUND WORKED", new Exception(string.Format((IFormatProvider) null, "The automated workaround for Bluetooth worked.  It took {0} attempts and {1} seconds before the hardware became 'Ready'", this.WorkaroundStatus.UnpairAttempts, (DateTime.Now - this.WorkaroundStatus.StartTime).TotalSeconds.ToString("F2")))));
+      this.WorkaroundStatus = null;
     }
 
     public Task ConnectFailed(HardwareFindResult<IForceCellReader> result)
@@ -255,17 +255,17 @@ namespace Galroza.Services.ForceCell.LoadCell
     public Task ConnectToDevice(HardwareConnectorSourcePair pair)
     {
       this.ConnectorSourcePair = pair;
-      this.CurrentState = (IHardwareStatus) new ConnectingToDeviceState(this);
+      this.CurrentState = new ConnectingToDeviceState(this);
       return this.CurrentState.ApplyState();
     }
 
     public Task DiscoverDevices()
     {
-      this.CurrentState = (IHardwareStatus) new DiscoverDevicesState((Func<IReadOnlyCollection<string>, Task>) (discovered => this.DiscoveredDevices(discovered)), this.SourceState);
+      this.CurrentState = new DiscoverDevicesState(discovered => this.DiscoveredDevices(discovered), this.SourceState);
       return this.CurrentState.ApplyState();
     }
 
-    public Func<string, (HardwarePiece, HardwareFormat)> ConnectorBuilderFunc => new Func<string, (HardwarePiece, HardwareFormat)>(HardwareFindResultFactory.ParseReaderBuilder);
+    public Func<string, (HardwarePiece, HardwareFormat)> ConnectorBuilderFunc => HardwareFindResultFactory.ParseReaderBuilder;
 
     private Task DiscoveredDevices(IReadOnlyCollection<string> dataReadSources)
     {
@@ -279,8 +279,8 @@ namespace Galroza.Services.ForceCell.LoadCell
     {
       if (this.AllowsRngFallback)
         return this.HardwareIsReady(HardwareFindResultFactory.CreateRngForceCellReader());
-      string str = this.SearchForBluetooth && !InTheHand.Net.Bluetooth.BluetoothRadio.IsSupported ? "Bluetooth is turned off on this computer.  Please turn on Bluetooth.  Also please" : "Please";
-      return this.NeedsUserIntervention(new NeedsInterventionException("Could not find the GALROZA Hardware.  " + str + " make sure the GALROZA hardware is plugged in.", (string) null, true));
+      string pleasePrefix = this.SearchForBluetooth && !InTheHand.Net.Bluetooth.BluetoothRadio.IsSupported ? "Bluetooth is turned off on this computer.  Please turn on Bluetooth.  Also please" : "Please";
+      return this.NeedsUserIntervention(new NeedsInterventionException("Could not find the GALROZA Hardware.  " + pleasePrefix + " make sure the GALROZA hardware is plugged in.", null, true));
     }
 
     public Task NeedsUserIntervention(
@@ -290,18 +290,18 @@ namespace Galroza.Services.ForceCell.LoadCell
       this.MarkNotReady();
       this.CloseReadSources();
       this.OpsLogger.RequiresUserIntervention(nie);
-      this.OnException.RaiseEvent<NotifyExceptionEventArgs>((object) this, new NotifyExceptionEventArgs("Got to a point where User Intervention was needed to connect the GALROZA Hardware", (Exception) nie));
-      this.CurrentState = (IHardwareStatus) new NeedsInterventionState((IBeginConnecting) this, nie, replacementButtons);
+      this.OnException.RaiseEvent(this, new NotifyExceptionEventArgs("Got to a point where User Intervention was needed to connect the GALROZA Hardware", nie));
+      this.CurrentState = new NeedsInterventionState(this, nie, replacementButtons);
       return this.CurrentState.ApplyState();
     }
 
     private void NotifyAndBeginConnecting(string subject, Exception e)
     {
       if (this._lastAutoReconnectAttempt.HasValue && DateTime.Now - this._lastAutoReconnectAttempt.Value < TimeSpan.FromSeconds(5.0))
-        this.OnException.RaiseConditionally<NotifyExceptionEventArgs, LoadCellStateMachine>(this, (Func<NotifyExceptionEventArgs>) (() => new NotifyExceptionEventArgs("Got two reconnects within 5 seconds of each other.  Second reason: " + subject, e)), this._multiReconnectOptions);
+        this.OnException.RaiseConditionally(this, () => new NotifyExceptionEventArgs("Got two reconnects within 5 seconds of each other.  Second reason: " + subject, e), this._multiReconnectOptions);
       else
-        this.OnException.RaiseEvent<NotifyExceptionEventArgs>((object) this, new NotifyExceptionEventArgs(subject, e));
-      this._lastAutoReconnectAttempt = new DateTime?(DateTime.Now);
+        this.OnException.RaiseEvent(this, new NotifyExceptionEventArgs(subject, e));
+      this._lastAutoReconnectAttempt = DateTime.Now;
       this.CloseReadSources();
       ((IStartingStateCompatible) this).ClearFailures();
       this.BeginConnecting(true);
@@ -309,7 +309,7 @@ namespace Galroza.Services.ForceCell.LoadCell
 
     public void PairDevice()
     {
-      this.CurrentState = (IHardwareStatus) new PairingState((IPairingStateCompatible) this);
+      this.CurrentState = new PairingState(this);
       this.CurrentState.ApplyState();
     }
 
@@ -322,27 +322,27 @@ namespace Galroza.Services.ForceCell.LoadCell
       {
         this.WorkaroundStatus.AddAttempt();
         this.OpsLogger.PairUnpairWorkaroundStart(this.ConnectorSourcePair.DataSourceIdentifier, this.WorkaroundStatus);
-        this.OnException.RaiseEvent<NotifyExceptionEventArgs>((object) this, new NotifyExceptionEventArgs(string.Format((IFormatProvider) null, "Got to a place where we require the pair / unpair workaround.  This is attempt #{0}", (object) this.WorkaroundStatus.UnpairAttempts), (Exception) e));
-        this.CurrentState = (IHardwareStatus) new UnpairingState((IUnpairStateCompatible) this, new Action(this.PairDevice));
+        this.OnException.RaiseEvent(this, new NotifyExceptionEventArgs(string.Format((IFormatProvider) null, "Got to a place where we require the pair / unpair workaround.  This is attempt #{0}", this.WorkaroundStatus.UnpairAttempts), e));
+        this.CurrentState = new UnpairingState(this, this.PairDevice);
         this.CurrentState.ApplyState();
       }
       else
       {
         this.OpsLogger.PairUnpairWorkaroundFailed(this.ConnectorSourcePair.DataSourceIdentifier, this.WorkaroundStatus);
-        this.NeedsUserIntervention(new NeedsInterventionException(string.Format((IFormatProvider) null, "Our automatic fix didn't work to restore hardware connectivity even after {0} attempts.", (object) this.WorkaroundStatus.UnpairAttempts), (Exception) e, (string) null, true));
+        this.NeedsUserIntervention(new NeedsInterventionException(string.Format((IFormatProvider) null, "Our automatic fix didn't work to restore hardware connectivity even after {0} attempts.", this.WorkaroundStatus.UnpairAttempts), e, null, true));
       }
     }
 
     public void Dispose()
     {
       if (this.CurrentState != null)
-        this.CurrentState.PropertyChanged -= new PropertyChangedEventHandler(this.CurrentStateOnPropertyChanged);
+        this.CurrentState.PropertyChanged -= this.CurrentStateOnPropertyChanged;
       this.Orchestrator?.Stop();
       this.Orchestrator?.Dispose();
       this.CloseConnectedSource();
       if (this.CalibrationDetector == null)
         return;
-      this.CalibrationDetector.PropertyChanged -= new PropertyChangedEventHandler(this.CalibrationDetectorOnPropertyChanged);
+      this.CalibrationDetector.PropertyChanged -= this.CalibrationDetectorOnPropertyChanged;
       this.CalibrationDetector.Dispose();
     }
 
@@ -350,43 +350,41 @@ namespace Galroza.Services.ForceCell.LoadCell
 
     public event EventHandler<NotifyExceptionEventArgs> OnException;
 
-    private Task RegisterReader(HardwareFindResult<IForceCellReader> findResult) => this._uiInvoker.InvokeOnUiThreadAsync((Action) (() =>
+    private Task RegisterReader(HardwareFindResult<IForceCellReader> findResult) => this._uiInvoker.InvokeOnUiThreadAsync(() =>
     {
       this.ConnectorSourcePair = findResult.HardwareConnectorSourcePair;
       this.Reader = findResult.Hardware;
       this.ConnectedSource = findResult.DataSource;
       LoadCellHardwareStats loadCellHardwareStats = new LoadCellHardwareStats(this.Reader);
-      ReadingOrchestratorBuilder<ForceCellReadResult> hardwareOrchestratorBuilder = this._readingOrchestratorBuilder;
-      LoadCellHardwareStats stats = loadCellHardwareStats;
       bool? isLaurelReader = this.Reader?.UnderlyingReader?.Contains("LaurelCommandReader");
       bool isOldProtocol = isLaurelReader ?? true;
       IJankLogger logger = this.Logger;
 
-      IReadingOrchestrator newOrchestrator = hardwareOrchestratorBuilder(stats, isOldProtocol, logger);
-      this._accumulator.LoadCellStats = (ILoadCellStats) loadCellHardwareStats;
+      IReadingOrchestrator newOrchestrator = this._readingOrchestratorBuilder(loadCellHardwareStats, isOldProtocol, logger);
+      this._accumulator.LoadCellStats = loadCellHardwareStats;
       this.RemoveOrchestratorListener();
       this.Orchestrator?.Stop();
       this.Orchestrator = newOrchestrator;
       this.TimeoutOrchestrator = (ITimeoutAware) newOrchestrator;
       this.AddOrchestratorListener();
       this.Orchestrator.Start();
-    }));
+    });
 
     private void AddOrchestratorListener()
     {
       if (this.Orchestrator != null)
-        this.Orchestrator.OnException += new EventHandler<NotifyExceptionEventArgs>(this.OrchestratorOnNotifyException);
+        this.Orchestrator.OnException += this.OrchestratorOnNotifyException;
       if (this.TimeoutOrchestrator == null)
         return;
-      this.TimeoutOrchestrator.TimedOut += new EventHandler<ReadTimeoutEventArgs>(this.OnCommunicationsTimeout);
+      this.TimeoutOrchestrator.TimedOut += this.OnCommunicationsTimeout;
     }
 
     private void RemoveOrchestratorListener()
     {
       if (this.Orchestrator != null)
-        this.Orchestrator.OnException -= new EventHandler<NotifyExceptionEventArgs>(this.OrchestratorOnNotifyException);
+        this.Orchestrator.OnException -= this.OrchestratorOnNotifyException;
       if (this.TimeoutOrchestrator != null)
-        this.TimeoutOrchestrator.TimedOut -= new EventHandler<ReadTimeoutEventArgs>(this.OnCommunicationsTimeout);
+        this.TimeoutOrchestrator.TimedOut -= this.OnCommunicationsTimeout;
       this.Orchestrator?.Dispose();
     }
 
@@ -398,10 +396,10 @@ namespace Galroza.Services.ForceCell.LoadCell
         throw new ShouldNeverHappenException(args.Subject, args.Exception);
       Exception exception = args.Exception;
       List<string> log = (this.ConnectedSource as LoggingDataReadWriteSource)?.Log;
-      string str1 = string.Join("\n", (IEnumerable<string>) (log ?? new List<string>()));
+      string meterLog = string.Join("\n", log ?? new List<string>());
       this.Logger.AddLog("CAUGHT EXCEPTION FROM ORCHESTRATOR: " + args.Subject + " / " + args.Exception.Message);
-      this.Logger.AddLog("Here are the logs from the Load Cell meter: " + str1);
-      Exception e = new Exception("Here are the logs from the Load Cell meter:\n\n" + str1, exception);
+      this.Logger.AddLog("Here are the logs from the Load Cell meter: " + meterLog);
+      Exception e = new Exception("Here are the logs from the Load Cell meter:\n\n" + meterLog, exception);
       this.NotifyAndBeginConnecting(args.Subject, e);
     }
 
@@ -412,8 +410,8 @@ namespace Galroza.Services.ForceCell.LoadCell
       if (this._listeningForPowerEvents)
         return;
       this.PowerHandler.ListenForPowerChanges();
-      this.PowerHandler.GoingToSleep += new EventHandler(this.OnGoingToSleep);
-      this.PowerHandler.RecentlyWoke += new EventHandler(this.OnRecentlyWoke);
+      this.PowerHandler.GoingToSleep += this.OnGoingToSleep;
+      this.PowerHandler.RecentlyWoke += this.OnRecentlyWoke;
       this._listeningForPowerEvents = true;
     }
 
@@ -430,7 +428,7 @@ namespace Galroza.Services.ForceCell.LoadCell
       if (this.ConnectedSource == null)
         return;
       this.SourceState.CloseSource(this.ConnectedSource, this.HardwarePiece);
-      this.ConnectedSource = (IDataReadWriteSource) null;
+      this.ConnectedSource = null;
     }
 
     private void OnRecentlyWoke(object sender, EventArgs e)
@@ -438,11 +436,11 @@ namespace Galroza.Services.ForceCell.LoadCell
       this.Logger.AddLog("MACHINE RECENTLY WOKE...Attempting to re-open communications to hardware...");
       this.MarkNotReady();
       this.Orchestrator?.Stop();
-      this.CurrentState = (IHardwareStatus) new ConnectingToDeviceState(this);
+      this.CurrentState = new ConnectingToDeviceState(this);
       this.CurrentState.ApplyState();
     }
 
-    private void NotifyExceptionFromState(object sender, NotifyExceptionEventArgs e) => this.OnException.RaiseEvent<NotifyExceptionEventArgs>(sender, e);
+    private void NotifyExceptionFromState(object sender, NotifyExceptionEventArgs e) => this.OnException.RaiseEvent(sender, e);
 
     private void CurrentStateOnPropertyChanged(
       object sender,
@@ -451,7 +449,7 @@ namespace Galroza.Services.ForceCell.LoadCell
       this.NotifyPropertyChanged(args.PropertyName);
     }
 
-    private void CommunicationsTimedOut(DateTime lastGoodRead) => this.NotifyAndBeginConnecting("Communications Timed Out - Attempting to reconnect automatically", (Exception) new NeedsInterventionException("Communication with the GALROZA hardware has timed out.  The last time we read something " + string.Format((IFormatProvider) null, "from the hardware was {0:F2} seconds ago.  ", (object) (DateTime.Now - lastGoodRead).TotalSeconds) + "If this is the first time this happened, please click on Try Connecting Again.  If this continues to happen, please contact GALROZA support.", (string) null, true));
+    private void CommunicationsTimedOut(DateTime lastGoodRead) => this.NotifyAndBeginConnecting("Communications Timed Out - Attempting to reconnect automatically", new NeedsInterventionException("Communication with the GALROZA hardware has timed out.  The last time we read something " + string.Format((IFormatProvider) null, "from the hardware was {0:F2} seconds ago.  ", (DateTime.Now - lastGoodRead).TotalSeconds) + "If this is the first time this happened, please click on Try Connecting Again.  If this continues to happen, please contact GALROZA support.", null, true));
 
     private Task TryNextDevice(HardwareFindResult<IForceCellReader> previousResult = null)
     {
@@ -473,13 +471,13 @@ namespace Galroza.Services.ForceCell.LoadCell
 
     public Task ResetRememberedSource(bool reconnect = true)
     {
-      this.RememberedSource = (string) null;
-      Func<Task> funcDoNext = reconnect ? (Func<Task>) (() => this.BeginConnecting()) : (Func<Task>) (() => this.NullDoNext());
-      this.CurrentState = (IHardwareStatus) new UnpairAllState((IUnpairStateCompatible) this, funcDoNext);
+      this.RememberedSource = null;
+      Func<Task> funcDoNext = reconnect ? () => this.BeginConnecting() : () => this.NullDoNext();
+      this.CurrentState = new UnpairAllState(this, funcDoNext);
       return this.CurrentState.ApplyState();
     }
 
-    private Task NullDoNext() => Task.FromResult<bool>(true);
+    private Task NullDoNext() => Task.FromResult(true);
 
     void IStartingStateCompatible.ClearFailures() => this._connectionFailures.Clear();
   }
