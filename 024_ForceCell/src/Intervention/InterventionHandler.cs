@@ -290,7 +290,7 @@ namespace Galroza.Services.ForceCell.Intervention
             return new NeedsInterventionException(
                 "Please e-mail helpdesk@support.example for support.\n\n" +
                 rememberedString +
-                "Reason: " + reason, (string)null, true);
+                "Reason: " + reason, null, true);
         }
 
         private Task DoFirstTimeConnectivity()

@@ -269,8 +269,8 @@ namespace Galroza.Screens.MainShell
 
         private void HandleMultipleUsersSameName(string clientName)
         {
-            var users = _sessionWrapper.RunInSession(((Func<IDaoFactory, IList<User>>)(f =>
-                   new LoginService(f.Get<UserDao>(), f.Get<PinAuthDao>()).GetUsersWithName(clientName))));
+            var users = _sessionWrapper.RunInSession(f =>
+                   new LoginService(f.Get<UserDao>(), f.Get<PinAuthDao>()).GetUsersWithName(clientName));
 
             ChooseUserBox.DataContext = new ChooseUserScreenViewModel(users, _options, _eventAggregator, _sessionWrapper);
             ChooseUserVisible = true;

@@ -60,13 +60,13 @@ namespace Galroza.Screens.ExerciseScreen.Controls
 
         public object MainPropertyValue
         {
-            get { return (object) this.GetValue(MainPropertyValueProperty); }
+            get { return this.GetValue(MainPropertyValueProperty); }
             set { this.SetValue(MainPropertyValueProperty, value); }
         }
 
         public object PreviousPropertyValue
         {
-            get { return (object)this.GetValue(PreviousPropertyValueProperty); }
+            get { return this.GetValue(PreviousPropertyValueProperty); }
             set { this.SetValue(PreviousPropertyValueProperty, value); }
         }
 

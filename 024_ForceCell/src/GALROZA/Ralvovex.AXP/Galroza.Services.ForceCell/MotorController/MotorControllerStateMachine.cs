@@ -642,7 +642,7 @@ namespace Galroza.Services.ForceCell.MotorController
                                          "Communication with the GALROZA hardware has timed out.  The last time we read something " +
                                          $"from the hardware was {(DateTime.Now - lastGoodRead).TotalSeconds:F2} seconds ago.  " +
                                          "If this is the first time this happened, please click on Try Connecting Again.  If this continues to happen, please contact GALROZA support.",
-                                         (string) null, true));
+                                         null, true));
         }
 
         private DateTime? _lastAutoReconnectAttempt;

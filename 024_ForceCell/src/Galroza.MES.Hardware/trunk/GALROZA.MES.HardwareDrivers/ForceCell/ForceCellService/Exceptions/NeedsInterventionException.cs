@@ -13,7 +13,7 @@ namespace Galroza.Services.ForceCell.Exceptions
             bool showTryConnectingAgain = true
            ) : base(message)
         {
-            Title = title ?? null;
+            Title = title;
             ShowTryConnectingAgain = showTryConnectingAgain;
         }
 
@@ -24,7 +24,7 @@ namespace Galroza.Services.ForceCell.Exceptions
             bool showTryConnectingAgain = true
         ) : base(message, innerException)
         {
-            Title = title ?? null;
+            Title = title;
             ShowTryConnectingAgain = showTryConnectingAgain;
         }
     }
