@@ -212,7 +212,7 @@ namespace Galroza.Services.DataSync.ExerciseSets
                 CloudLogging.Work.SetStatus(phaseKey,
                     StatusDetails.Failed(
                         new DataDownloadException(
-                            $"Error when downloading exercise set data for: {user.FirstName?.Substring(0, Math.Min(1, user.FirstName.Length))} {user.LastName?.Substring(0, Math.Min(1, user.LastName.Length))}.  Trying again in 15 seconds", e)));
+                            $"Error when downloading exercise set data for: {phaseKey.UsersName}.  Trying again in 15 seconds", e)));
 
                 await Task.Delay(TimeSpan.FromSeconds(15));
                 return false;

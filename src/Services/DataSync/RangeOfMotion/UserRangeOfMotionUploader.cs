@@ -59,7 +59,7 @@ namespace Galroza.Services.DataSync.RangeOfMotion
 
                 if (string.IsNullOrEmpty(ranges[0].User.CloudId) || string.IsNullOrEmpty(ranges[0].User.TokenCode))
                 {
-                    throw new ArgumentException($"Cannot upload data!  Database is missing TokenCode or Cloud ID for user: {user.FirstName?.Substring(0, Math.Min(1, user.FirstName.Length))} {user.LastName?.Substring(0, Math.Min(1, user.LastName.Length))}", nameof(ranges));
+                    throw new ArgumentException($"Cannot upload data!  Database is missing TokenCode or Cloud ID for user: {phaseKey.UsersName}", nameof(ranges));
                 }
 
                 var credential = await Broker.GetCredentialForUser(user.CloudId, user.TokenCode);
