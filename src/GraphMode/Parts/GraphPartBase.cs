@@ -18,20 +18,15 @@ namespace Galroza.GraphMode.Parts
             _randomName = GuidUtil.CreateGuid();
             Unloaded += OnUnloaded;
             Loaded += OnLoaded;
-            Loaded += ReattachGraphWidthChangedListener;
         }
 
-        private void ReattachGraphWidthChangedListener(object sender, RoutedEventArgs e)
+        protected virtual void OnLoaded(object sender, RoutedEventArgs e)
         {
             if (ParentGraph != null)
             {
                 RemoveGraphWidthChangedListener();
                 ParentGraph.GraphWidthChanged += HandleGraphWidthChanged;
             }
-        }
-
-        protected virtual void OnLoaded(object sender, RoutedEventArgs e)
-        {
         }
 
         private void OnUnloaded(object sender, RoutedEventArgs routedEventArgs)
