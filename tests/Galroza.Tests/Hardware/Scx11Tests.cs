@@ -117,6 +117,14 @@ namespace Galroza.Tests.Hardware
             device.Vars["ALM"] = "00";
             controller.CheckForAlarm();
             Assert.False(controller.AlarmStatus);
+
+            // A code the program doesn't know is reported as Unknown, apart from the tension alarm.
+            device.Vars["ALM"] = "99";
+            controller.CheckForAlarm();
+            Assert.Equal(AlarmReason.Unknown, alarms.Last().Reason);
+            Assert.NotEqual(AlarmReason.ExceededTensionSafetyThreshold, alarms.Last().Reason);
+            device.Vars["ALM"] = "00";
+            controller.CheckForAlarm();
         }
 
         [Fact]

@@ -9,6 +9,6 @@ namespace Galroza.Services.ForceCell.Scx11
 		NoAlarm = None,
 		EStop = PanicStop,
 		ExceededCurrentSafetyThreshold = DriverAlarm,
-		ExceededTensionSafetyThreshold
+		ExceededTensionSafetyThreshold = Unknown + 1
 	}
 }

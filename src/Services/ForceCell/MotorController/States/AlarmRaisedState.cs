@@ -15,6 +15,7 @@ namespace Galroza.Services.ForceCell.MotorController.States
                 case AlarmReason.EStop:
                 case AlarmReason.ExceededTensionSafetyThreshold:
                 case AlarmReason.ExceededCurrentSafetyThreshold:
+                case AlarmReason.Unknown:
                     MainStatus = "Status: Alarm Raised on Motor";
                     SubStatus = "Please contact GALROZA support at helpdesk@vendor.example to resolve this issue.";
                     break;
