@@ -96,6 +96,21 @@ namespace Galroza.Tests.Cloud
         }
 
         [Fact]
+        public async Task AMachineCodeTheCloudRejectsIsTriedAgainOnlyAfterAPause()
+        {
+            await _machine.CloudSupport.SetupMessageQueue();
+            _machine.CloudSupport.StartMessageQueue();
+            _machine.Options.MachineGalrozaCode = "not-the-machines-code";
+
+            _ = _machine.CloudSupport.EnsurePhaseTwoInitialized();
+
+            await CloudMachine.Eventually(() => _machine.Exceptions.Count > 0);
+            await Task.Delay(TimeSpan.FromSeconds(1));
+            Assert.Contains("TokenResponseException", Assert.Single(_machine.Exceptions));
+            Assert.False(_machine.AllServicesRegistered);
+        }
+
+        [Fact]
         public async Task StartupSyncDownloadsTheLocationsUsersAndTheSyncCycleUploadsNewSetsInBatches()
         {
             var cloudUser = _machine.Server.Cloud.AddUser("Ada", "Lovelace", new DateTime(1985, 12, 10), _machine.Location.Id);

@@ -273,6 +273,8 @@ namespace Galroza.Services.DataSync.Setup
                             "Error when registering machine-level Cloud Services (HttpRequestException)", hre),
                         _hreMachineServiceRegistrationOptions);
                 }
+
+                await Task.Delay(TimeSpan.FromSeconds(30));
             }
 
             RemoveRegisteredInstance(typeof(BaseDataSyncService.Initializer), "machine");
