@@ -1484,7 +1484,7 @@ public class GalrozaStateMachine
         if (Container.IsRegistered<GalrozaUserCodeOauthBroker>()
             && Container.IsRegistered<UserTokenCodeDownloader>())
         {
-            return Container.Resolve<IRetrieveUserData>();
+            return Container.Resolve<UserDataRetriever>();
         }
 
         return new UserDataRetriever();
